@@ -1,0 +1,30 @@
+namespace GarmeVik {
+    using System;
+    using System.Windows.Data;
+    using GarmeVik.Controllers;
+
+    public class LocalizationConverter : IValueConverter {
+        #region IValueConverter Members
+
+        /// <summary>
+        /// The parameter is a localization key, optionally suffixed "|l" to lower-case the result,
+        /// e.g. "Title|l" looks up "Title" and lower-cases it.
+        /// </summary>
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
+            string param = parameter as string;
+            // The parameter must be a string; a null parameter throws here.
+            bool lowerCase = param.Contains("|l");
+            var txt = value as Localization;
+
+            if (lowerCase)
+                return txt[param.Substring(0, param.IndexOf("|"))].ToLower();
+            return txt[param];
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
+            return "not implemented";
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using Microsoft.Phone.Controls;
+
+namespace GarmeVik.Utils
+{
+    public static class PageExtensions
+    {
+        /// <summary>
+        /// Plays a small bobbing animation on the listbox item passed in.
+        /// </summary>
+        /// <param name="page"></param>
+        /// <param name="item"></param>
+        public static void AnimateListItem(this PhoneApplicationPage page, ListBoxItem item)
+        {
+            if (item == null)
+                return;
+            // A new transform replaces any RenderTransform the item already had.
+            TranslateTransform z = new TranslateTransform();
+            item.RenderTransform = z;
+
+            DoubleAnimation moveUp = new DoubleAnimation();
+            moveUp.From = 0.0;
+            moveUp.To = -10;
+            moveUp.Duration = TimeSpan.FromMilliseconds(150);
+            // Negative Y moves the item up 10 pixels over 150 ms. AutoReverse brings it back, so
+            // the whole bob lasts 300 ms.
+            moveUp.AutoReverse = true;
+            CubicEase elasticEase = new CubicEase();
+            elasticEase.EasingMode = EasingMode.EaseOut;
+            moveUp.EasingFunction = elasticEase;
+            Storyboard.SetTarget(moveUp, z);
+            Storyboard.SetTargetProperty(moveUp, new PropertyPath(TranslateTransform.YProperty));
+
+            Storyboard storyboard = new Storyboard();
+            storyboard.Children.Add(moveUp);
+            storyboard.Begin();
+        }
+    }
+}
