@@ -1,6 +1,7 @@
 // Stand-in host: where the phone stand-in prints what the phone would show (navigations, message
 // boxes, launchers, tiles, hub items, audio states). The example prints to the console; tests may
 // read Lines.
+using System;
 using System.Collections.Generic;
 using System.IO;
 
