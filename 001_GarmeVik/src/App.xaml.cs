@@ -32,6 +32,26 @@ namespace GarmeVik
         public Player Player { get; private set; }
         public PhoneApplicationFrame RootFrame { get; private set; }
 
+        public App()
+        {
+            UnhandledException += Application_UnhandledException;
+
+            InitializeComponent();
+
+            InitializePhoneApplication();
+
+            L = Resources["L"] as Localization;
+            L.LoadFormService();
+
+            Player = new Player();
+            Player.PlaybackFailed += Player_PlaybackFailed;
+
+            RootFrame.UriMapper = Resources["UriMapper"] as UriMapper;
+            RootFrame.Loaded += RootFrame_Loaded;
+            RootFrame.Obscured += RootFrame_Obscured;
+            RootFrame.Unobscured += RootFrame_Unobscured;
+        }
+
         public static String CurrentVersion
         {
             get {

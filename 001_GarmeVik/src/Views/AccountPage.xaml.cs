@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using Newtonsoft.Json.Linq;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using GarmeVik.Controllers;
 using GarmeVik.Services;

@@ -4,6 +4,7 @@ using GarmeVik.Utils;
 using ZensaVan.Utils;
 using System.Collections.Generic;
 using System.IO;
+using System.Windows.Media;
 
 namespace GarmeVik.Streaming
 {

@@ -99,9 +99,9 @@ namespace GarmeVik.Streaming
                     this.FrameSize = 
                         BitTools.MaskBits(header, 30, 13);
 
-                    // A length below 7 bytes cannot even hold the header, so the frame is marked
-                    // invalid.
-                    if (this.FrameSize < FrameHeaderSize)
+                    // A length below 7 bytes cannot even hold the header, and a reserved rate
+                    // index has no rate, so the frame is marked invalid.
+                    if (this.FrameSize < FrameHeaderSize || this.SamplingRate < 0)
                     {
                         // invalid frame since cannot be smaller than the header size
                         this.SamplingRateIndex = -1;

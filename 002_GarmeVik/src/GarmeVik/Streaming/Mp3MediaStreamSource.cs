@@ -4,6 +4,7 @@ namespace GarmeVik.Streaming
     using System.IO;
     using System.Collections.Generic;
     using System.Globalization;
+    using System.Windows.Media;
     using ZensaVan.Utils;
 
     // Sources.

@@ -121,7 +121,7 @@ namespace GarmeVik.Streaming
                 _query = query;
                 // The extension must end the path, so "list.pls?id=1" leaves Format at its
                 // default.
-                pattern = @"\.(pls|m3u|asx|wax|vwx|wmx|ram|smil|smi|mp3)$";
+                pattern = @"\.(pls|m3u|asx|wax|wvx|wmx|ram|smil|smi|mp3)$";
                 r = new Regex(pattern, RegexOptions.IgnoreCase);
                 if (r.IsMatch(query))
                 {

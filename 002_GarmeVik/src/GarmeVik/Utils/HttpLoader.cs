@@ -451,7 +451,7 @@ namespace GarmeVik.Utils
                         break;
                     }
 
-                    string[] chunks = s.Trim().Split(new char[] { ':' });
+                    string[] chunks = s.Trim().Split(new char[] { ':' }, 2);
                     if (chunks.Length == 2)
                     {
                         responseHeaders[chunks[0].ToLower()] = chunks[1];

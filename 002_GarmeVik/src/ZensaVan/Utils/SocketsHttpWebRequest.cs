@@ -133,6 +133,8 @@ namespace ZensaVan.Utils
             /// or above; a WebException lets HttpLoader retry. The description keeps only the word
             /// after the code. For a repeated header name, the last value wins.
             /// </summary>
+            // .NET lets only obsolete code call HttpWebResponse(), the base constructor used here.
+            [Obsolete("Calls the obsolete HttpWebResponse().")]
             public SocketsHttpWebResponse(Uri uri, List<string> lines, NetworkStream stream)
             {
                 if (stream.Exception != null)

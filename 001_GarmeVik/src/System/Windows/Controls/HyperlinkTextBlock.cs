@@ -3,10 +3,7 @@ namespace System.Windows.Controls
     using System;
     using System.ComponentModel;
     using System.Windows;
-    using System.Windows.Automation;
-    using System.Windows.Automation.Peers;
     using System.Windows.Controls;
-    using System.Windows.Ink;
     using System.Windows.Input;
     using System.Runtime.CompilerServices;
     using GarmeVik;
@@ -87,10 +84,7 @@ namespace System.Windows.Controls {
     using System;
     using System.Collections.ObjectModel;
     using System.Windows;
-    using System.Windows.Automation;
-    using System.Windows.Automation.Peers;
     using System.Windows.Controls;
-    using System.Windows.Ink;
     using System.Windows.Input;
     using System.Runtime.CompilerServices;
 
