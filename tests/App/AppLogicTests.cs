@@ -58,6 +58,23 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Theory]
+        [InlineData(typeof(GarmeVik.MainPage))]
+        [InlineData(typeof(GarmeVik.Views.NowPlayingPage))]
+        [InlineData(typeof(GarmeVik.Views.SettingsPage))]
+        [InlineData(typeof(GarmeVik.Views.AccountPage))]
+        [InlineData(typeof(Ads.AdControl))]
+        [InlineData(typeof(GarmeVik.Helpers.TileControl.TileFront))]
+        public void XamlGivesEveryNamedElement(Type type)
+        {
+            Assert.NotNull(_fixture.App);
+            object made = Activator.CreateInstance(type);
+            var named = type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                .Where(f => f.IsAssembly && typeof(DependencyObject).IsAssignableFrom(f.FieldType)).ToList();
+            Assert.NotEmpty(named);
+            Assert.Empty(named.Where(f => f.GetValue(made) == null).Select(f => f.Name));
+        }
+
+        [Theory]
         [InlineData("7 - Blue Hour|Lou Marchetti_123", "Lou Marchetti", "Blue Hour")]
         [InlineData(" Nova Lane - Paper Planes ", "Nova Lane", "Paper Planes")]
         [InlineData("Nova Lane CD: Best - Paper Planes CD:2 - Live", "Nova Lane", "Paper Planes")]

@@ -55,10 +55,10 @@ namespace WindowsPhone.Host
             string[] w = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0 || w[0].StartsWith("#")) return !Closed;
             string cmd = w[0].ToLowerInvariant(), arg = string.Join(" ", w.Skip(1));
-            HostLog.Print("> {0}", line.Trim());
             bool setting = cmd == "answer" || cmd == "zune" || cmd == "fm" || cmd == "gps";
             try {
                 if (!setting) Pump(Settle);
+                HostLog.Print("> {0}", line.Trim());
                 if (_away != null && !setting && cmd != "screen" && cmd != "wait" && cmd != "back" && cmd != "return" && cmd != "quit" && cmd != "unlock" && cmd != "tiles" && cmd != "hub") {
                     HostLog.Print("(the app is away: {0}; back or return)", _away);
                     return true;
@@ -96,7 +96,7 @@ namespace WindowsPhone.Host
                     if (_away == "locked") Return(false);
                     Frame.RaiseUnobscured();
                     break;
-                case "rotate": HostLog.Print("[phone] orientation: {0}", Frame.Rotate()); break;
+                case "rotate": HostLog.Print("[phone] turned; the page is {0}", Frame.Rotate()); break;
                 case "zune": Devices.ZuneConnected = arg.ToLowerInvariant() == "on"; HostLog.Print("[phone] zune {0}", Devices.ZuneConnected ? "on" : "off"); break;
                 case "fm": Devices.FmSignal = double.Parse(w.Last(), CultureInfo.InvariantCulture); HostLog.Print("[phone] fm signal {0}", Devices.FmSignal); break;
                 case "gps": Devices.Gps(double.Parse(w[1], CultureInfo.InvariantCulture), double.Parse(w[2], CultureInfo.InvariantCulture)); break;
@@ -178,9 +178,26 @@ namespace WindowsPhone.Host
             return Tree.Children(d).Where(IsShown);
         }
 
+        // A check box without content is labelled by the text just before it in its panel.
+        private static ToggleButton LabelledBy(TextBlock text)
+        {
+            var panel = text.Parent as Panel;
+            if (panel == null) return null;
+            int i = panel.Children.IndexOf(text);
+            var t = i + 1 < panel.Children.Count ? panel.Children[i + 1] as ToggleButton : null;
+            return t != null && t.Content == null ? t : null;
+        }
+
         private static List<string> Texts(DependencyObject d)
         {
             var all = new List<string>();
+            var toggle = d as ToggleButton;
+            if (toggle != null && toggle.Content == null) {
+                var panel = toggle.Parent as Panel;
+                int i = panel == null ? -1 : panel.Children.IndexOf(toggle);
+                var label = i > 0 ? panel.Children[i - 1] as TextBlock : null;
+                if (label != null && IsShown(label) && !string.IsNullOrWhiteSpace(label.Text)) all.Add(label.Text.Trim());
+            }
             foreach (DependencyObject x in new[] { d }.Concat(Visible(d))) {
                 string t = x is TextBlock ? ((TextBlock)x).Text : x is TextBox ? ((TextBox)x).Text : null;
                 if (!string.IsNullOrWhiteSpace(t)) all.Add(t.Trim());
@@ -224,15 +241,14 @@ namespace WindowsPhone.Host
                     HostLog.Print("{0}- {1}{2}", indent, Shown(c), HasMenu(c) ? "  (hold)" : "");
                 } else if (c is ToggleButton) {
                     var t = (ToggleButton)c;
-                    string label = Shown(t.Content);
-                    HostLog.Print("{0}[{1}] {2}", indent, t.IsChecked == true ? "x" : " ", label.Length > 0 ? label : t.Name);
+                    HostLog.Print("{0}[{1}] {2} ({3})", indent, t.IsChecked == true ? "x" : " ", string.Join(" · ", Texts(t)), t.Name);
                 } else if (c is ButtonBase) {
                     HostLog.Print("{0}<{1}>{2}", indent, Shown(c), ((Control)c).IsEnabled ? "" : " (disabled)");
                 } else if (c is TextBox) {
                     HostLog.Print("{0}box {1}: \"{2}\"{3}", indent, ((TextBox)c).Name, ((TextBox)c).Text, Tree.Focused == c ? " (focus)" : "");
                 } else if (c is TextBlock) {
                     string t = ((TextBlock)c).Text;
-                    if (!string.IsNullOrWhiteSpace(t)) HostLog.Print("{0}{1}{2}", indent, t.Trim(), ((UIElement)c).HasTapHandlers ? "  (tap)" : "");
+                    if (!string.IsNullOrWhiteSpace(t) && LabelledBy((TextBlock)c) == null) HostLog.Print("{0}{1}{2}", indent, t.Trim(), ((UIElement)c).HasTapHandlers ? "  (tap)" : "");
                 } else if (c is UIElement && ((UIElement)c).HasTapHandlers && !(c is WebBrowser)) {
                     string label = Shown(c);
                     HostLog.Print("{0}{{{1}}}  (tap)", indent, label.Length > 0 ? label : NameOf(c));

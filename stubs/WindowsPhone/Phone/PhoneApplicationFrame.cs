@@ -110,7 +110,7 @@ namespace Microsoft.Phone.Controls
             }
             Source = CurrentSource = uri;
             Content = page;
-            HostLog.Print("navigated: {0} ({1})", uri, page.GetType().Name);
+            HostLog.Print("navigated{0}: {1} ({2})", mode == NavigationMode.Back ? " back" : "", uri, page.GetType().Name);
             if (Navigated != null) Navigated(this, args);
             page.RaiseNavigatedTo(args);
         }
@@ -188,6 +188,7 @@ namespace Microsoft.Phone.Controls
                 }
                 Content = page;
             }
+            HostLog.Print("returned: {0} ({1})", CurrentSource, page.GetType().Name);
             var args = new NavigationEventArgs(page, CurrentSource, NavigationMode.Back);
             if (Navigated != null) Navigated(this, args);
             page.RaiseNavigatedTo(args);
