@@ -19,9 +19,7 @@ namespace GarmeVik.Stubs.Services
         {
             var hosts = new List<IStubHost>
             {
-                new StreamHost(),
-                // The guide helper's hosts:
-                // new GuideHost(), new LastFmHost(), new TwitterHost(), new SmaatoHost(),
+                new StreamHost(), new GuideHost(), new LastFmHost(), new TwitterHost(), new SmaatoHost(),
             };
             var services = new StubServices();
             services._server = new StubServer(port, hosts, _certificate.Value);

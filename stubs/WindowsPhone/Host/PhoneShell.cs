@@ -222,7 +222,7 @@ namespace WindowsPhone.Host
             if (bar != null && bar.IsVisible) {
                 string buttons = string.Join(" ", bar.Buttons.Cast<ApplicationBarMenuItem>().Select(b => "[" + b.Text + (b.IsEnabled ? "" : " (disabled)") + "]"));
                 string items = string.Join(" | ", bar.MenuItems.Cast<ApplicationBarMenuItem>().Select(b => b.Text + (b.IsEnabled ? "" : " (disabled)")));
-                HostLog.Print("appbar: {0}{1}", buttons, items.Length > 0 ? "  menu: " + items : "");
+                HostLog.Print("appbar:{0}{1}", buttons.Length > 0 ? " " + buttons : "", items.Length > 0 ? " menu: " + items : "");
             }
             if (_menu != null) PrintMenu();
         }
@@ -374,7 +374,7 @@ namespace WindowsPhone.Host
                 sel.SelectedIndex = i;
                 return;
             }
-            HostLog.Print("(no pivot item \"{0}\")", header);
+            HostLog.Print(header.Length == 0 ? "(no pivot on screen)" : "(no pivot item \"{0}\")", header);
         }
     }
 }

@@ -12,6 +12,7 @@ namespace GarmeVik.Streaming
         RAM,
         SMIL,
         MP3,
+        MMS,
         UNKNOWN
     }
 }
