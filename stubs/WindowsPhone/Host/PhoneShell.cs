@@ -78,7 +78,9 @@ namespace WindowsPhone.Host
                 case "hold": Hold(arg); break;
                 case "type": TypeInto(w.Skip(1).ToArray()); break;
                 case "enter":
-                    if (Tree.Focused == null) HostLog.Print("(no box has the focus)"); else Tree.Key(Tree.Focused, Key.Enter);
+                    Control box = Tree.Focused;
+                    if (box == null || Frame.Page == null || !Visible(Frame.Page).Contains(box)) HostLog.Print("(no box on screen has the focus)");
+                    else Tree.Key(box, Key.Enter);
                     break;
                 case "swipe": Swipe(arg); break;
                 case "back": Back(); break;
