@@ -44,7 +44,7 @@ namespace GarmeVik.Tests.AppLogic
         }
     }
 
-    [CollectionDefinition("App")]
+    [CollectionDefinition("App", DisableParallelization = true)]
     public class AppCollection : ICollectionFixture<AppFixture> { }
 
     [Collection("App")]

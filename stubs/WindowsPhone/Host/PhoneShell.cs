@@ -31,12 +31,21 @@ namespace WindowsPhone.Host
         private static PhoneApplicationFrame Frame { get { return Application.Current.RootVisual as PhoneApplicationFrame ?? PhoneApplicationFrame.Last; } }
         private static System.Windows.Threading.Dispatcher Ui { get { return Deployment.Current.Dispatcher; } }
 
-        /// <summary>A fresh start of the app object: Launching, as the phone raises it.</summary>
+        /// <summary>
+        /// A fresh start: Launching, as the phone raises it. After a close the one App object starts
+        /// again as a new process would: no pages, idle detection reset, the frame loads again.
+        /// </summary>
         public static void Launch()
         {
             if (!_hooked) { _hooked = true; Devices.LauncherShown += () => Leave("launcher"); }
+            if (Closed) {
+                Frame.Restart();
+                PhoneApplicationService.Current.Restart();
+                PhoneApplicationService.Current.State.Clear();
+            }
             Closed = false;
             _away = null;
+            _menu = null;
             HostLog.Print("[app] launching");
             PhoneApplicationService.Current.RaiseLaunching();
         }
@@ -59,13 +68,13 @@ namespace WindowsPhone.Host
             try {
                 if (!setting) Pump(Settle);
                 HostLog.Print("> {0}", line.Trim());
-                if (_away != null && !setting && cmd != "screen" && cmd != "wait" && cmd != "back" && cmd != "return" && cmd != "quit" && cmd != "unlock" && cmd != "tiles" && cmd != "hub") {
+                if (_away != null && !setting && !" screen wait back return quit unlock tiles hub ".Contains(" " + cmd + " ")) {
                     HostLog.Print("(the app is away: {0}; back or return)", _away);
                     return true;
                 }
                 Do(cmd, arg, w);
             } catch (Exception e) {
-                HostLog.Print("[unhandled] {0}: {1}\n{2}", e.GetType().Name, e.Message, e.StackTrace);
+                HostLog.Print("[unhandled] {0}", e);
             }
             return !Closed;
         }
@@ -133,6 +142,7 @@ namespace WindowsPhone.Host
             if (_away == null) { HostLog.Print("(the app is on screen)"); return; }
             _away = null;
             HostLog.Print("[app] activated ({0})", tombstoned ? "tombstoned" : "preserved");
+            if (tombstoned) PhoneApplicationService.Current.Restart();
             PhoneApplicationService.Current.RaiseActivated(!tombstoned);
             Frame.ReturnFromExternal(tombstoned);
         }
@@ -141,6 +151,11 @@ namespace WindowsPhone.Host
         {
             if (_away != null) { Return(false); return; }
             if (_menu != null) { _menu.IsOpen = false; _menu = null; return; }
+            if (Tree.Focused is TextBox && Visible(Frame.Page).Contains(Tree.Focused)) {
+                Tree.Focus(Frame.Page);   // the back key first puts the keyboard away
+                HostLog.Print("(keyboard closed)");
+                return;
+            }
             if (!Frame.PressBack()) Close();
         }
 
@@ -169,10 +184,10 @@ namespace WindowsPhone.Host
             }
         }
 
-        // A pivot or panorama shows its headers and only its selected item.
+        // A pivot shows its headers and only its selected item.
         private static IEnumerable<DependencyObject> ChildrenShown(DependencyObject d)
         {
-            var sel = d as HeaderedItemsSelector;
+            var sel = d as Pivot;
             if (sel != null) {
                 var item = sel.SelectedItem as DependencyObject;
                 return sel.Headers.Cast<DependencyObject>().Concat(item != null ? new[] { item } : new DependencyObject[0]).Where(IsShown);
@@ -232,7 +247,7 @@ namespace WindowsPhone.Host
         private static void Print(DependencyObject d, string indent)
         {
             foreach (DependencyObject c in ChildrenShown(d)) {
-                var sel = c as HeaderedItemsSelector;
+                var sel = c as Pivot;
                 if (sel != null) {
                     HostLog.Print("{0}pivot: {1}", indent, string.Join(" | ", sel.Items.Select((item, i) => {
                         string h = Shown(sel.Headers[i]);
@@ -334,6 +349,7 @@ namespace WindowsPhone.Host
             } else if (e is Control && !((Control)e).IsEnabled) {
                 HostLog.Print("(disabled)");
             } else {
+                if (e is Control && ((Control)e).IsTabStop) Tree.Focus((Control)e);
                 Tree.Tap((UIElement)e);
             }
         }
@@ -368,7 +384,7 @@ namespace WindowsPhone.Host
         private static void Swipe(string header)
         {
             PhoneApplicationPage page = Frame.Page;
-            foreach (HeaderedItemsSelector sel in Visible(page).OfType<HeaderedItemsSelector>()) {
+            foreach (Pivot sel in Visible(page).OfType<Pivot>()) {
                 if (sel.Items.Count == 0) continue;
                 int i = header.Length == 0 ? (sel.SelectedIndex + 1) % sel.Items.Count
                     : Enumerable.Range(0, sel.Items.Count).FirstOrDefault(k => string.Equals(Shown(sel.Headers[k]), header, StringComparison.OrdinalIgnoreCase), -1);

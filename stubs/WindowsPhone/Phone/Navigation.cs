@@ -13,7 +13,6 @@ namespace System.Windows.Navigation
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
     public delegate void NavigatingCancelEventHandler(object sender, NavigatingCancelEventArgs e);
     public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
-    public delegate void NavigationStoppedEventHandler(object sender, NavigationEventArgs e);
 
     public class NavigationEventArgs : EventArgs
     {
@@ -27,7 +26,6 @@ namespace System.Windows.Navigation
         public object Content { get; private set; }
         public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
-        public bool IsNavigationInitiator { get { return Uri == null || !Uri.OriginalString.StartsWith("app://external"); } }
     }
 
     public class NavigatingCancelEventArgs : CancelEventArgs
@@ -40,7 +38,6 @@ namespace System.Windows.Navigation
 
         public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
-        public bool IsCancelable { get { return true; } }
     }
 
     public class NavigationFailedEventArgs : EventArgs
@@ -73,7 +70,7 @@ namespace System.Windows.Navigation
                     if (pair.Length == 0) continue;
                     int eq = pair.IndexOf('=');
                     string k = Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq));
-                    q[k] = eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' '));
+                    q[k] = eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1));
                 }
             }
             return new NavigationContext(q);
@@ -98,17 +95,7 @@ namespace System.Windows.Navigation
 
         public bool Navigate(Uri source) { return _frame.Navigate(source); }
         public void GoBack() { _frame.GoBack(); }
-        public void GoForward() { throw new InvalidOperationException("No forward navigation on the phone."); }
         public bool CanGoBack { get { return _frame.CanGoBack; } }
-        public bool CanGoForward { get { return false; } }
-        public Uri Source { get { return _frame.Source; } set { _frame.Navigate(value); } }
-        public Uri CurrentSource { get { return _frame.CurrentSource; } }
-        public IEnumerable<JournalEntry> BackStack { get { return _frame.BackStack; } }
-        public JournalEntry RemoveBackEntry() { return _frame.RemoveBackEntry(); }
-
-        public event NavigatedEventHandler Navigated { add { _frame.Navigated += value; } remove { _frame.Navigated -= value; } }
-        public event NavigatingCancelEventHandler Navigating { add { _frame.Navigating += value; } remove { _frame.Navigating -= value; } }
-        public event NavigationFailedEventHandler NavigationFailed { add { _frame.NavigationFailed += value; } remove { _frame.NavigationFailed -= value; } }
     }
 
     public abstract class UriMapperBase : DependencyObject
@@ -150,8 +137,8 @@ namespace System.Windows.Navigation
             int q = s.IndexOf('?');
             string path = q < 0 ? s : s.Substring(0, q), query = q < 0 ? "" : s.Substring(q + 1);
             var names = new List<string>();
-            string pattern = "^" + Regex.Replace(Regex.Escape(Uri.OriginalString), @"\\\{(\w+)}|\{(\w+)}", m => {
-                names.Add(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
+            string pattern = "^" + Regex.Replace(Regex.Escape(Uri.OriginalString), @"\\\{(\w+)}", m => {
+                names.Add(m.Groups[1].Value);
                 return "(.*?)";
             }) + "$";
             Match match = Regex.Match(path, pattern, RegexOptions.IgnoreCase);

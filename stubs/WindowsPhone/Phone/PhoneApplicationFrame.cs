@@ -28,6 +28,7 @@ namespace Microsoft.Phone.Controls
 
         private readonly List<JournalEntry> _back = new List<JournalEntry>();
         private readonly NavigationService _service;
+        private bool _loadAgain;
 
         public PhoneApplicationFrame()
         {
@@ -39,7 +40,6 @@ namespace Microsoft.Phone.Controls
         public Uri Source { get; private set; }
         public Uri CurrentSource { get; private set; }
         public bool CanGoBack { get { return _back.Count > 0; } }
-        public bool CanGoForward { get { return false; } }
         public PageOrientation Orientation { get { return Page != null ? Page.Orientation : PageOrientation.PortraitUp; } }
 
         /// <summary>Most recent first, as the phone lists it.</summary>
@@ -65,14 +65,6 @@ namespace Microsoft.Phone.Controls
         {
             if (!CanGoBack) throw new InvalidOperationException("Cannot go back when CanGoBack is false.");
             Dispatcher.BeginInvoke(GoBackNow);
-        }
-
-        public JournalEntry RemoveBackEntry()
-        {
-            if (!CanGoBack) throw new InvalidOperationException("The back stack is empty.");
-            JournalEntry e = _back[_back.Count - 1];
-            _back.RemoveAt(_back.Count - 1);
-            return e;
         }
 
         internal void GoBackNow()
@@ -113,6 +105,7 @@ namespace Microsoft.Phone.Controls
             HostLog.Print("navigated{0}: {1} ({2})", mode == NavigationMode.Back ? " back" : "", uri, page.GetType().Name);
             if (Navigated != null) Navigated(this, args);
             page.RaiseNavigatedTo(args);
+            if (_loadAgain) { _loadAgain = false; Dispatcher.BeginInvoke(RaiseLoaded); }
         }
 
         // The page that the mapped uri's XAML names by its x:Class, from the app's assembly.
@@ -192,6 +185,16 @@ namespace Microsoft.Phone.Controls
             var args = new NavigationEventArgs(page, CurrentSource, NavigationMode.Back);
             if (Navigated != null) Navigated(this, args);
             page.RaiseNavigatedTo(args);
+            if (tombstoned) Dispatcher.BeginInvoke(RaiseLoaded);   // the new process's frame loads
+        }
+
+        /// <summary>The app starts again in this process: no pages; the frame loads again after the first.</summary>
+        internal void Restart()
+        {
+            _back.Clear();
+            Content = null;
+            Source = CurrentSource = null;
+            _loadAgain = true;
         }
 
         internal void RaiseObscured(bool locked) { if (Obscured != null) Obscured(this, new ObscuredEventArgs(locked)); }

@@ -1,7 +1,6 @@
-// Stand-in of Microsoft.Phone.Controls' Pivot and Panorama, the toolkit's ContextMenu, and the
+// Stand-in of Microsoft.Phone.Controls' Pivot, the toolkit's ContextMenu, and the
 // phone's WebBrowser (headless: it runs only window.external.notify(...) calls of its pages).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -12,18 +11,15 @@ using Microsoft.Phone.Info;
 namespace Microsoft.Phone.Controls
 {
     public class PivotItem : HeaderedContentControl { }
-    public class PanoramaItem : HeaderedContentControl { }
 
     /// <summary>Items with headers (made from HeaderTemplate), one selected; the first by default.</summary>
-    public abstract class HeaderedItemsSelector : ItemsControl
+    public class Pivot : ItemsControl
     {
         private object _selected;
         private readonly List<FrameworkElement> _headers = new List<FrameworkElement>();
         private bool _headersDirty = true;
         private List<object> _headerValues = new List<object>();
 
-        public object Title { get { return Get<object>(); } set { Set(value); } }
-        public DataTemplate TitleTemplate { get { return Get<DataTemplate>(); } set { Set(value); } }
         public DataTemplate HeaderTemplate { get { return Get<DataTemplate>(); } set { Set(value); _headersDirty = true; } }
 
         public event SelectionChangedEventHandler SelectionChanged;
@@ -93,14 +89,6 @@ namespace Microsoft.Phone.Controls
         }
     }
 
-    public class Pivot : HeaderedItemsSelector { }
-
-    public class Panorama : HeaderedItemsSelector
-    {
-        public object Background { get { return Get<object>(); } set { Set(value); } }
-        public object DefaultItem { get { return SelectedItem; } set { SelectedItem = value; } }
-    }
-
     /// <summary>The toolkit's context menu: its MenuItems, opened by a hold on its owner.</summary>
     public class ContextMenu : ItemsControl
     {
@@ -110,22 +98,10 @@ namespace Microsoft.Phone.Controls
             set {
                 if (IsOpen == value) return;
                 Set(value);
-                if (value) {
-                    DataContextChanged();   // the owner's DataContext may have come after the menu
-                    if (Opened != null) Opened(this, new RoutedEventArgs { OriginalSource = this });
-                } else if (Closed != null) {
-                    Closed(this, new RoutedEventArgs { OriginalSource = this });
-                }
+                if (value) DataContextChanged();   // the owner's DataContext may have come after the menu
             }
         }
 
-        public bool IsZoomEnabled { get { return Get(true); } set { Set(value); } }
-        public bool IsFadeEnabled { get { return Get(true); } set { Set(value); } }
-
-        public event RoutedEventHandler Opened;
-        public event RoutedEventHandler Closed;
-
-        internal DependencyObject Owner { get { return Parent; } }
     }
 
     public class MenuItem : HeaderedItemsControl
@@ -170,7 +146,6 @@ namespace Microsoft.Phone.Controls
     public class WebBrowser : Control
     {
         public bool IsScriptEnabled { get { return Get(false); } set { Set(value); } }
-        public Uri Source { get { return Get<Uri>(); } set { Navigate(value); } }
 
         public event EventHandler<NotifyEventArgs> ScriptNotify;
 
@@ -182,8 +157,6 @@ namespace Microsoft.Phone.Controls
                                      DeviceExtendedProperties.GetValue("DeviceName"));
             }
         }
-
-        public void Navigate(Uri uri) { Set(uri, "Source"); }
 
         public void NavigateToString(string html)
         {

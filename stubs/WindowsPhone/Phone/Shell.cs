@@ -55,6 +55,13 @@ namespace Microsoft.Phone.Shell
 
         public IdleDetectionMode UserIdleDetectionMode { get; set; }
 
+        // A new process: idle detection as the phone starts it.
+        internal void Restart()
+        {
+            _appIdle = UserIdleDetectionMode = IdleDetectionMode.Enabled;
+            _appIdleWasDisabled = false;
+        }
+
         internal void RaiseLaunching() { if (Launching != null) Launching(this, new LaunchingEventArgs()); }
         internal void RaiseActivated(bool preserved) { if (Activated != null) Activated(this, new ActivatedEventArgs(preserved)); }
         internal void RaiseDeactivated() { if (Deactivated != null) Deactivated(this, new DeactivatedEventArgs()); }
@@ -78,8 +85,6 @@ namespace Microsoft.Phone.Shell
     public interface IApplicationBar
     {
         bool IsVisible { get; set; }
-        bool IsMenuEnabled { get; set; }
-        double Opacity { get; set; }
         Color BackgroundColor { get; set; }
         Color ForegroundColor { get; set; }
         ApplicationBarMode Mode { get; set; }
@@ -96,13 +101,9 @@ namespace Microsoft.Phone.Shell
         public ApplicationBar()
         {
             IsVisible = true;
-            IsMenuEnabled = true;
-            Opacity = 1.0;
         }
 
         public bool IsVisible { get; set; }
-        public bool IsMenuEnabled { get; set; }
-        public double Opacity { get; set; }
         public Color BackgroundColor { get; set; }
         public Color ForegroundColor { get; set; }
         public ApplicationBarMode Mode { get; set; }
@@ -113,7 +114,6 @@ namespace Microsoft.Phone.Shell
     public class ApplicationBarMenuItem : IApplicationBarMenuItem
     {
         public ApplicationBarMenuItem() { IsEnabled = true; }
-        public ApplicationBarMenuItem(string text) : this() { Text = text; }
 
         public bool IsEnabled { get; set; }
         public string Text { get; set; }
