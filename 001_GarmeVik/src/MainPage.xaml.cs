@@ -372,6 +372,8 @@ namespace GarmeVik
         //
         private void StartPlaybackFromHistory()
         {
+            // Both the home list and the presets list call this when they fill; only the first plays.
+            _lauchedFromHistory = false;
             //
             // Get the information for the item we want to play - very annoying that we need to pass it around as fields to the
             // querystring - serializing a RadioGuideNode didn't work last time I tried it
@@ -507,6 +509,8 @@ namespace GarmeVik
                                 int groups = nodes2.Where(r => r.Type == RadioGuideNodeType.Group).Count();
                                 if (groups > 1)
                                 {
+                                    // Loaded runs again on each return to the page, so the tabs are made anew.
+                                    _pivot.Items.Clear();
                                     foreach (var node2 in page.Nodes)
                                     {
                                         if (node2.Type == RadioGuideNodeType.Group)

@@ -29,6 +29,9 @@ namespace GarmeVik.Stubs.Services
         private readonly HashSet<TcpClient> _clients = new HashSet<TcpClient>();
         private volatile bool _stopped;
 
+        /// <summary>Host-only: the urls of the last requests read, as asked (not unescaped), oldest first.</summary>
+        internal static readonly Queue<string> Recent = new Queue<string>();
+
         public StubServer(int port, IList<IStubHost> hosts, X509Certificate2 certificate)
         {
             _hosts = hosts;
@@ -196,6 +199,12 @@ namespace GarmeVik.Stubs.Services
             request.Host = authority.ToLowerInvariant();
             request.Port = port;
             request.PathAndQuery = pathAndQuery;
+            lock (Recent)
+            {
+                Recent.Enqueue(request.Scheme + "://" + request.Host + pathAndQuery);
+                if (Recent.Count > 200)
+                    Recent.Dequeue();
+            }
             int q = pathAndQuery.IndexOf('?');
             request.Path = q < 0 ? pathAndQuery : pathAndQuery.Substring(0, q);
             if (q >= 0)

@@ -40,6 +40,12 @@ namespace GarmeVik.Stubs.Services
                 errors == SslPolicyErrors.None || (certificate != null && certificate.GetCertHashString() == hash);
         }
 
+        /// <summary>Host-only: the urls of the last requests any stand-in read, as asked, oldest first.</summary>
+        public static string[] Requests
+        {
+            get { lock (StubServer.Recent) return StubServer.Recent.ToArray(); }
+        }
+
         /// <summary>Stops listening and closes every open connection, which ends live streams.</summary>
         public void Stop()
         {

@@ -42,6 +42,7 @@ namespace WindowsPhone.Host
                 Frame.Restart();
                 PhoneApplicationService.Current.Restart();
                 PhoneApplicationService.Current.State.Clear();
+                System.IO.IsolatedStorage.IsolatedStorageSettings.Forget();   // a new process reads the saved file
             }
             Closed = false;
             _away = null;
@@ -142,7 +143,7 @@ namespace WindowsPhone.Host
             if (_away == null) { HostLog.Print("(the app is on screen)"); return; }
             _away = null;
             HostLog.Print("[app] activated ({0})", tombstoned ? "tombstoned" : "preserved");
-            if (tombstoned) PhoneApplicationService.Current.Restart();
+            if (tombstoned) { PhoneApplicationService.Current.Restart(); System.IO.IsolatedStorage.IsolatedStorageSettings.Forget(); }
             PhoneApplicationService.Current.RaiseActivated(!tombstoned);
             Frame.ReturnFromExternal(tombstoned);
         }

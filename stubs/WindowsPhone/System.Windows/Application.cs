@@ -11,14 +11,6 @@ using System.Windows.Threading;
 
 namespace System.Windows
 {
-    public interface IApplicationService
-    {
-        void StartService(ApplicationServiceContext context);
-        void StopService();
-    }
-
-    public sealed class ApplicationServiceContext { }
-
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
         public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled) { ExceptionObject = ex; Handled = handled; }
@@ -26,34 +18,25 @@ namespace System.Windows
         public bool Handled { get; set; }
     }
 
-    public delegate void StartupEventHandler(object sender, StartupEventArgs e);
-
-    public sealed class StartupEventArgs : EventArgs
-    {
-        public IDictionary<string, string> InitParams { get { return new Dictionary<string, string>(); } }
-    }
-
     public class Application
     {
         private readonly ResourceDictionary _resources = new ResourceDictionary();
-        private readonly LifetimeList _lifetime = new LifetimeList();
+        private readonly List<object> _lifetime = new List<object>();
         private UIElement _rootVisual;
 
         public Application()
         {
             Current = this;
-            _resources.MergedDictionaries.Add(Theme.Resources);
+            _resources.Fallback = Theme.Resources;
             Dispatcher.Unhandled = RaiseUnhandled;
         }
 
         public static Application Current { get; private set; }
 
-        public ResourceDictionary Resources { get { return _resources; } set { foreach (DictionaryEntry kv in value) _resources[kv.Key] = kv.Value; } }
+        public ResourceDictionary Resources { get { return _resources; } }
         public IList ApplicationLifetimeObjects { get { return _lifetime; } }
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
-        public event StartupEventHandler Startup;
-        public event EventHandler Exit;
 
         // The root visual and what hangs under it are live: they get Loaded.
         public UIElement RootVisual
@@ -67,8 +50,6 @@ namespace System.Windows
                 if (fe != null) fe.SetLive(true);
             }
         }
-
-        public void Terminate() { if (Exit != null) Exit(this, EventArgs.Empty); }
 
         private bool RaiseUnhandled(Exception e)
         {
@@ -95,11 +76,6 @@ namespace System.Windows
         {
             Stream s = Open(uriResource);
             return s == null ? null : new StreamResourceInfo(s, ContentType(uriResource.OriginalString));
-        }
-
-        public static StreamResourceInfo GetResourceStream(StreamResourceInfo zipPackageStreamResourceInfo, Uri uriResource)
-        {
-            return GetResourceStream(uriResource);
         }
 
         // "/Asm;component/path" names an assembly; a plain relative path is the app's.
@@ -137,18 +113,6 @@ namespace System.Windows
                 case ".xaml": case ".xml": return "application/xaml+xml";
                 case ".json": return "application/json";
                 default: return "application/octet-stream";
-            }
-        }
-
-        // Lifetime objects that are application services are started as they join.
-        private sealed class LifetimeList : List<object>, IList
-        {
-            int IList.Add(object value)
-            {
-                Add(value);
-                var s = value as IApplicationService;
-                if (s != null) s.StartService(new ApplicationServiceContext());
-                return Count - 1;
             }
         }
     }

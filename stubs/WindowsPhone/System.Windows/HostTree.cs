@@ -38,7 +38,7 @@ namespace WindowsPhone.Host
         // Focus (GotFocus, and LostFocus on what had it), typing into a box, a key press.
         public static void Focus(Control c) { c.Focus(); }
         public static void Type(TextBox box, string text) { box.Focus(); box.Text = text; }
-        public static void Key(UIElement e, Key key) { e.RaiseKeyDown(key); e.RaiseKeyUp(key); }
+        public static void Key(UIElement e, Key key) { e.RaiseKeyUp(key); }
         public static Control Focused { get { return Control.Focused; } }
     }
 }

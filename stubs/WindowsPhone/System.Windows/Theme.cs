@@ -16,27 +16,15 @@ namespace System.Windows
             d["PhoneForegroundColor"] = fg; d["PhoneForegroundBrush"] = new SolidColorBrush(fg);
             d["PhoneAccentColor"] = accent; d["PhoneAccentBrush"] = new SolidColorBrush(accent);
             d["PhoneSubtleColor"] = subtle; d["PhoneSubtleBrush"] = new SolidColorBrush(subtle);
-            d["PhoneContrastBackgroundBrush"] = new SolidColorBrush(fg);
-            d["PhoneContrastForegroundBrush"] = new SolidColorBrush(bg);
-            d["PhoneChromeBrush"] = new SolidColorBrush(Color.FromArgb(255, 31, 31, 31));
-            d["PhoneDisabledBrush"] = new SolidColorBrush(Color.FromArgb(102, 255, 255, 255));
-            d["PhoneBorderBrush"] = new SolidColorBrush(Color.FromArgb(191, 255, 255, 255));
-            d["TransparentBrush"] = new SolidColorBrush(Colors.Transparent);
             string[] fonts = { "Normal", "Light", "SemiLight", "SemiBold" };
             foreach (string f in fonts) d["PhoneFontFamily" + f] = new FontFamily("Segoe WP" + (f == "Normal" ? "" : " " + f));
             string[] sizes = { "Small", "Normal", "Medium", "MediumLarge", "Large", "ExtraLarge", "ExtraExtraLarge", "Huge" };
             double[] px = { 18.667, 20, 22.667, 25.333, 32, 42.667, 72, 186.667 };
             for (int i = 0; i < sizes.Length; i++) d["PhoneFontSize" + sizes[i]] = px[i];
-            d["PhoneHorizontalMargin"] = new Thickness(12, 0, 12, 0);
-            d["PhoneVerticalMargin"] = new Thickness(0, 12, 0, 12);
-            d["PhoneMargin"] = new Thickness(12);
-            d["PhoneTouchTargetOverhang"] = new Thickness(12);
-            d["PhoneBorderThickness"] = new Thickness(3);
             d["PhoneTextNormalStyle"] = Text("Normal", "Normal", fg);
             d["PhoneTextSmallStyle"] = Text("Normal", "Small", subtle);
             d["PhoneTextSubtleStyle"] = Text("Normal", "Normal", subtle);
             d["PhoneTextAccentStyle"] = Text("SemiBold", "Normal", accent);
-            d["PhoneTextContrastStyle"] = Text("SemiBold", "Normal", bg);
             d["PhoneTextLargeStyle"] = Text("SemiLight", "Large", fg);
             d["PhoneTextExtraLargeStyle"] = Text("SemiLight", "ExtraLarge", fg);
             d["PhoneTextGroupHeaderStyle"] = Text("SemiLight", "Large", subtle);
@@ -48,10 +36,10 @@ namespace System.Windows
             Style Text(string font, string size, Color color)
             {
                 var s = new Style(typeof(TextBlock));
-                s.Setters.Add(new Setter { PropertyName = "FontFamily", Value = d["PhoneFontFamily" + font] });
-                s.Setters.Add(new Setter { PropertyName = "FontSize", Value = d["PhoneFontSize" + size] });
-                s.Setters.Add(new Setter { PropertyName = "Foreground", Value = new SolidColorBrush(color) });
-                s.Setters.Add(new Setter { PropertyName = "Margin", Value = new Thickness(12, 0, 12, 0) });
+                s.Setters.Add(new Setter { Property = "FontFamily", Value = d["PhoneFontFamily" + font] });
+                s.Setters.Add(new Setter { Property = "FontSize", Value = d["PhoneFontSize" + size] });
+                s.Setters.Add(new Setter { Property = "Foreground", Value = new SolidColorBrush(color) });
+                s.Setters.Add(new Setter { Property = "Margin", Value = new Thickness(12, 0, 12, 0) });
                 return s;
             }
         }

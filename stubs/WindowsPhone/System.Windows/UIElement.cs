@@ -33,8 +33,6 @@ namespace System.Windows
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum TextWrapping { NoWrap = 1, Wrap = 2 }
-    public enum TextAlignment { Center, Left, Right, Justify }
-    public enum TextTrimming { None, WordEllipsis }
 
     public class UIElement : DependencyObject
     {
@@ -43,40 +41,29 @@ namespace System.Windows
 
         public Visibility Visibility { get { return (Visibility)GetValue(VisibilityProperty); } set { SetValue(VisibilityProperty, value); } }
         public double Opacity { get { return (double)GetValue(OpacityProperty); } set { SetValue(OpacityProperty, value); } }
-        public bool IsHitTestVisible { get { return Get(true); } set { Set(value); } }
         public Transform RenderTransform { get { return Get<Transform>(); } set { Set(value); } }
-        public Point RenderTransformOrigin { get { return Get<Point>(); } set { Set(value); } }
-        public CacheMode CacheMode { get { return Get<CacheMode>(); } set { Set(value); } }
-        public Size DesiredSize { get { return new Size(0, 0); } }
 
         public event MouseEventHandler MouseEnter;
-        public event MouseEventHandler MouseLeave;
         public event MouseButtonEventHandler MouseLeftButtonDown;
-        public event MouseButtonEventHandler MouseLeftButtonUp;
         public event EventHandler<GestureEventArgs> Tap;
         public event EventHandler<GestureEventArgs> Hold;
-        public event KeyEventHandler KeyDown;
         public event KeyEventHandler KeyUp;
         public event RoutedEventHandler GotFocus;
         public event RoutedEventHandler LostFocus;
 
         public void UpdateLayout() { }
-        public void InvalidateArrange() { }
-        public void InvalidateMeasure() { }
 
         // Host-only: the shell raises these as a finger or the keyboard would.
-        internal bool HasTapHandlers { get { return Tap != null || MouseLeftButtonUp != null || MouseLeftButtonDown != null || MouseEnter != null; } }
+        internal bool HasTapHandlers { get { return Tap != null || MouseLeftButtonDown != null || MouseEnter != null; } }
 
         internal virtual void HostTap()
         {
             if (MouseEnter != null) MouseEnter(this, new MouseEventArgs { OriginalSource = this });
             if (MouseLeftButtonDown != null) MouseLeftButtonDown(this, new MouseButtonEventArgs { OriginalSource = this });
-            if (MouseLeftButtonUp != null) MouseLeftButtonUp(this, new MouseButtonEventArgs { OriginalSource = this });
             if (Tap != null) Tap(this, new GestureEventArgs { OriginalSource = this });
         }
 
         internal void RaiseHold() { if (Hold != null) Hold(this, new GestureEventArgs { OriginalSource = this }); }
-        internal void RaiseKeyDown(Key key) { if (KeyDown != null) KeyDown(this, new KeyEventArgs(key) { OriginalSource = this }); }
         internal void RaiseKeyUp(Key key) { if (KeyUp != null) KeyUp(this, new KeyEventArgs(key) { OriginalSource = this }); }
 
         internal virtual void RaiseGotFocus() { if (GotFocus != null) GotFocus(this, new RoutedEventArgs { OriginalSource = this }); }
@@ -96,26 +83,16 @@ namespace System.Windows
 
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
-        public event SizeChangedEventHandler SizeChanged;
-        public event EventHandler LayoutUpdated;
 
         public string Name { get { return Get<string>(); } set { Set(value); } }
         public object Tag { get { return GetValue(TagProperty); } set { SetValue(TagProperty, value); } }
         public DependencyObject Parent { get; private set; }
         public double Width { get { return Get(double.NaN); } set { Set(value); } }
         public double Height { get { return Get(double.NaN); } set { Set(value); } }
-        public double MinWidth { get { return Get(0.0); } set { Set(value); } }
-        public double MinHeight { get { return Get(0.0); } set { Set(value); } }
-        public double MaxWidth { get { return Get(double.PositiveInfinity); } set { Set(value); } }
-        public double MaxHeight { get { return Get(double.PositiveInfinity); } set { Set(value); } }
-        public double ActualWidth { get { return double.IsNaN(Width) ? 480 : Width; } }
-        public double ActualHeight { get { return double.IsNaN(Height) ? 0 : Height; } }
         public Thickness Margin { get { return Get<Thickness>(); } set { Set(value); } }
         public HorizontalAlignment HorizontalAlignment { get { return Get(HorizontalAlignment.Stretch); } set { Set(value); } }
         public VerticalAlignment VerticalAlignment { get { return Get(VerticalAlignment.Stretch); } set { Set(value); } }
-        public FlowDirection FlowDirection { get { return Get<FlowDirection>(); } set { Set(value); } }
         public Style Style { get { return Get<Style>(); } set { Set(value); if (value != null) value.ApplyTo(this); } }
-        public Globalization.CultureInfo Language { get { return Get<Globalization.CultureInfo>(); } set { Set(value); } }
 
         public ResourceDictionary Resources
         {
@@ -152,11 +129,6 @@ namespace System.Windows
                 var fe = c as FrameworkElement;
                 if (fe != null && fe.ReadLocalValue(DataContextProperty) == DependencyProperty.UnsetValue) fe.DataContextChanged();
             }
-        }
-
-        public BindingExpressionBase SetBinding(DependencyProperty dp, Binding binding)
-        {
-            return BindingExpression.Attach(this, dp.Name, binding, dp);
         }
 
         public object FindName(string name)
@@ -244,15 +216,5 @@ namespace System.Windows
                 if (fe.HasResources && fe.Resources.Contains(key)) return fe.Resources[key];
             return Application.FindAppResource(key);
         }
-    }
-
-    public enum FlowDirection { LeftToRight, RightToLeft }
-
-    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
-
-    public class SizeChangedEventArgs : RoutedEventArgs
-    {
-        public Size NewSize { get; internal set; }
-        public Size PreviousSize { get; internal set; }
     }
 }

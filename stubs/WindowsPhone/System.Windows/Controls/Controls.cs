@@ -10,7 +10,6 @@ using System.Windows.Media;
 namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
-    public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
     public class Control : FrameworkElement
     {
@@ -18,18 +17,10 @@ namespace System.Windows.Controls
 
         public Brush Foreground { get { return Get<Brush>(); } set { Set(value); } }
         public Brush Background { get { return Get<Brush>(); } set { Set(value); } }
-        public Brush BorderBrush { get { return Get<Brush>(); } set { Set(value); } }
-        public Thickness BorderThickness { get { return Get<Thickness>(); } set { Set(value); } }
-        public Thickness Padding { get { return Get<Thickness>(); } set { Set(value); } }
         public FontFamily FontFamily { get { return Get<FontFamily>(); } set { Set(value); } }
         public double FontSize { get { return Get(20.0); } set { Set(value); } }
-        public FontWeight FontWeight { get { return Get(FontWeights.Normal); } set { Set(value); } }
-        public FontStyle FontStyle { get { return Get<FontStyle>(); } set { Set(value); } }
-        public HorizontalAlignment HorizontalContentAlignment { get { return Get(HorizontalAlignment.Left); } set { Set(value); } }
-        public VerticalAlignment VerticalContentAlignment { get { return Get(VerticalAlignment.Top); } set { Set(value); } }
         public bool IsEnabled { get { return Get(true); } set { Set(value); } }
         public bool IsTabStop { get { return Get(true); } set { Set(value); } }
-        public int TabIndex { get { return Get(0); } set { Set(value); } }
         public ControlTemplate Template { get { return Get<ControlTemplate>(); } set { Set(value); } }
 
         public bool Focus()
@@ -43,18 +34,12 @@ namespace System.Windows.Controls
         }
 
         internal static Control Focused { get { return _focused; } }
-
-        public bool ApplyTemplate() { return false; }
-        public virtual void OnApplyTemplate() { }
-        protected DependencyObject GetTemplateChild(string childName) { return null; }
     }
 
     public sealed class ControlTemplate : FrameworkTemplate
     {
         public Type TargetType { get; set; }
     }
-
-    public sealed class ItemsPanelTemplate : FrameworkTemplate { }
 
     // A control that shows one piece of content: an element as it is, else the ContentTemplate
     // made with the content as its DataContext, else the content's text in a TextBlock.
@@ -170,9 +155,6 @@ namespace System.Windows.Controls
         private readonly ItemsControl _owner;
         internal ItemContainerGenerator(ItemsControl owner) { _owner = owner; }
         public DependencyObject ContainerFromIndex(int index) { return _owner.ContainerAt(index); }
-        public DependencyObject ContainerFromItem(object item) { return _owner.ContainerAt(_owner.Items.IndexOf(item)); }
-        public object ItemFromContainer(DependencyObject container) { int i = _owner.IndexOfContainer(container); return i < 0 ? null : _owner.Items[i]; }
-        public int IndexFromContainer(DependencyObject container) { return _owner.IndexOfContainer(container); }
     }
 
     // Items (or ItemsSource) shown through item containers, each made from ItemTemplate with the
@@ -192,9 +174,6 @@ namespace System.Windows.Controls
 
         public ItemCollection Items { get { return _items; } }
         public DataTemplate ItemTemplate { get { return Get<DataTemplate>(); } set { Set(value); _fresh = true; Build(); } }
-        public ItemsPanelTemplate ItemsPanel { get { return Get<ItemsPanelTemplate>(); } set { Set(value); } }
-        public Style ItemContainerStyle { get { return Get<Style>(); } set { Set(value); } }
-        public string DisplayMemberPath { get { return Get<string>(); } set { Set(value); } }
         public ItemContainerGenerator ItemContainerGenerator { get { return _generator ?? (_generator = new ItemContainerGenerator(this)); } }
 
         public IEnumerable ItemsSource
@@ -231,7 +210,6 @@ namespace System.Windows.Controls
                 cc.DataContext = item;
                 if (cc.ContentTemplate == null) cc.ContentTemplate = ItemTemplate;
                 cc.Content = item;
-                if (ItemContainerStyle != null) cc.Style = ItemContainerStyle;
             }
             var cp = element as ContentPresenter;
             if (cp != null) {
@@ -313,31 +291,14 @@ namespace System.Windows.Controls
         public Orientation Orientation { get { return Get(Orientation.Vertical); } set { Set(value); } }
     }
 
-    public class Canvas : Panel
-    {
-        public static readonly DependencyProperty LeftProperty = DependencyProperty.RegisterAttached("Left", typeof(double), typeof(Canvas), new PropertyMetadata(0.0));
-        public static readonly DependencyProperty TopProperty = DependencyProperty.RegisterAttached("Top", typeof(double), typeof(Canvas), new PropertyMetadata(0.0));
-        public static readonly DependencyProperty ZIndexProperty = DependencyProperty.RegisterAttached("ZIndex", typeof(int), typeof(Canvas), new PropertyMetadata(0));
-        public static double GetLeft(UIElement element) { return (double)element.GetValue(LeftProperty); }
-        public static void SetLeft(UIElement element, double length) { element.SetValue(LeftProperty, length); }
-        public static double GetTop(UIElement element) { return (double)element.GetValue(TopProperty); }
-        public static void SetTop(UIElement element, double length) { element.SetValue(TopProperty, length); }
-        public static int GetZIndex(UIElement element) { return (int)element.GetValue(ZIndexProperty); }
-        public static void SetZIndex(UIElement element, int value) { element.SetValue(ZIndexProperty, value); }
-    }
-
     public sealed class RowDefinition : DependencyObject
     {
         public GridLength Height { get { return Get(new GridLength(1, GridUnitType.Star)); } set { Set(value); } }
-        public double MinHeight { get { return Get(0.0); } set { Set(value); } }
-        public double MaxHeight { get { return Get(double.PositiveInfinity); } set { Set(value); } }
     }
 
     public sealed class ColumnDefinition : DependencyObject
     {
         public GridLength Width { get { return Get(new GridLength(1, GridUnitType.Star)); } set { Set(value); } }
-        public double MinWidth { get { return Get(0.0); } set { Set(value); } }
-        public double MaxWidth { get { return Get(double.PositiveInfinity); } set { Set(value); } }
     }
 
     public sealed class RowDefinitionCollection : Collection<RowDefinition> { }
@@ -347,50 +308,18 @@ namespace System.Windows.Controls
     {
         public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), new PropertyMetadata(0));
         public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), new PropertyMetadata(0));
-        public static readonly DependencyProperty RowSpanProperty = DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
-        public static readonly DependencyProperty ColumnSpanProperty = DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
 
         private readonly RowDefinitionCollection _rows = new RowDefinitionCollection();
         private readonly ColumnDefinitionCollection _columns = new ColumnDefinitionCollection();
 
         public RowDefinitionCollection RowDefinitions { get { return _rows; } }
         public ColumnDefinitionCollection ColumnDefinitions { get { return _columns; } }
-        public bool ShowGridLines { get { return Get(false); } set { Set(value); } }
 
         public static int GetRow(FrameworkElement element) { return (int)element.GetValue(RowProperty); }
         public static void SetRow(FrameworkElement element, int value) { element.SetValue(RowProperty, value); }
         public static int GetColumn(FrameworkElement element) { return (int)element.GetValue(ColumnProperty); }
         public static void SetColumn(FrameworkElement element, int value) { element.SetValue(ColumnProperty, value); }
-        public static int GetRowSpan(FrameworkElement element) { return (int)element.GetValue(RowSpanProperty); }
-        public static void SetRowSpan(FrameworkElement element, int value) { element.SetValue(RowSpanProperty, value); }
-        public static int GetColumnSpan(FrameworkElement element) { return (int)element.GetValue(ColumnSpanProperty); }
-        public static void SetColumnSpan(FrameworkElement element, int value) { element.SetValue(ColumnSpanProperty, value); }
     }
 
-    [ContentProperty("Child")]
-    public class Border : FrameworkElement
-    {
-        public UIElement Child
-        {
-            get { return Get<UIElement>(); }
-            set { Orphan(this, Child); Set(value); Adopt(this, value); }
-        }
-        public Brush Background { get { return Get<Brush>(); } set { Set(value); } }
-        public Brush BorderBrush { get { return Get<Brush>(); } set { Set(value); } }
-        public Thickness BorderThickness { get { return Get<Thickness>(); } set { Set(value); } }
-        public Thickness Padding { get { return Get<Thickness>(); } set { Set(value); } }
-        public CornerRadius CornerRadius { get { return Get<CornerRadius>(); } set { Set(value); } }
-
-        internal override IEnumerable<DependencyObject> LogicalChildren { get { if (Child != null) yield return Child; } }
-    }
-
-    public class ScrollViewer : ContentControl
-    {
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get { return Get(ScrollBarVisibility.Disabled); } set { Set(value); } }
-        public ScrollBarVisibility VerticalScrollBarVisibility { get { return Get(ScrollBarVisibility.Visible); } set { Set(value); } }
-        public double VerticalOffset { get { return Get(0.0); } private set { Set(value); } }
-        public double HorizontalOffset { get { return Get(0.0); } private set { Set(value); } }
-        public void ScrollToVerticalOffset(double offset) { VerticalOffset = offset; }
-        public void ScrollToHorizontalOffset(double offset) { HorizontalOffset = offset; }
-    }
+    public class ScrollViewer : ContentControl { }
 }

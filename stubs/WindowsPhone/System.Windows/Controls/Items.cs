@@ -26,76 +26,28 @@ namespace System.Windows.Controls
         public Brush Foreground { get { return Get<Brush>(); } set { Set(value); } }
         public FontFamily FontFamily { get { return Get<FontFamily>(); } set { Set(value); } }
         public double FontSize { get { return Get(20.0); } set { Set(value); } }
-        public FontWeight FontWeight { get { return Get(FontWeights.Normal); } set { Set(value); } }
-        public FontStyle FontStyle { get { return Get<FontStyle>(); } set { Set(value); } }
         public TextWrapping TextWrapping { get { return Get(TextWrapping.NoWrap); } set { Set(value); } }
-        public TextAlignment TextAlignment { get { return Get(TextAlignment.Left); } set { Set(value); } }
-        public TextTrimming TextTrimming { get { return Get(TextTrimming.None); } set { Set(value); } }
-        public Thickness Padding { get { return Get<Thickness>(); } set { Set(value); } }
-        public double LineHeight { get { return Get(0.0); } set { Set(value); } }
     }
-
-    public class TextChangedEventArgs : RoutedEventArgs { }
-    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
 
     public class TextBox : Control
     {
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata(""));
 
-        public event TextChangedEventHandler TextChanged;
-
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value ?? ""); } }
-        public InputScope InputScope { get { return Get<InputScope>(); } set { Set(value); } }
-        public bool AcceptsReturn { get { return Get(false); } set { Set(value); } }
-        public bool IsReadOnly { get { return Get(false); } set { Set(value); } }
-        public int MaxLength { get { return Get(0); } set { Set(value); } }
-        public TextWrapping TextWrapping { get { return Get(TextWrapping.NoWrap); } set { Set(value); } }
-        public TextAlignment TextAlignment { get { return Get(TextAlignment.Left); } set { Set(value); } }
-        public int SelectionStart { get { return Get(0); } set { Set(value); } }
-        public int SelectionLength { get { return Get(0); } set { Set(value); } }
-        public string SelectedText { get { return Text.Substring(Math.Min(SelectionStart, Text.Length), Math.Min(SelectionLength, Text.Length - Math.Min(SelectionStart, Text.Length))); } }
-
-        public void Select(int start, int length) { SelectionStart = start; SelectionLength = length; }
-        public void SelectAll() { Select(0, Text.Length); }
-
-        internal override void OnValueChanged(string name, object old, object value)
-        {
-            base.OnValueChanged(name, old, value);
-            if (name == "Text" && TextChanged != null) TextChanged(this, new TextChangedEventArgs { OriginalSource = this });
-        }
     }
 
     public class Button : ButtonBase { }
 
-    public class HyperlinkButton : ButtonBase
-    {
-        public Uri NavigateUri { get { return Get<Uri>(); } set { Set(value); } }
-        public string TargetName { get { return Get<string>(); } set { Set(value); } }
-    }
-
     public class CheckBox : ToggleButton { }
-
-    public class RadioButton : ToggleButton
-    {
-        public string GroupName { get { return Get<string>(); } set { Set(value); } }
-    }
 
     public class ListBox : Selector
     {
-        public SelectionMode SelectionMode { get { return Get(SelectionMode.Single); } set { Set(value); } }
-
         protected override bool IsItemItsOwnContainerOverride(object item) { return item is ListBoxItem; }
         protected override DependencyObject GetContainerForItemOverride() { return new ListBoxItem(); }
-
-        public void ScrollIntoView(object item) { }
     }
-
-    public enum SelectionMode { Single, Multiple, Extended }
 
     public class ListBoxItem : ContentControl
     {
-        public bool IsSelected { get { return Get(false); } set { Set(value); } }
-
         // Host-only: a tap selects the item in its list (after its own pointer events).
         internal override void HostTap()
         {
@@ -107,25 +59,8 @@ namespace System.Windows.Controls
 
     public sealed class Image : FrameworkElement
     {
-        public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
-        public event EventHandler<RoutedEventArgs> ImageOpened;
-
         public Stretch Stretch { get { return Get(Stretch.Uniform); } set { Set(value); } }
-
-        public ImageSource Source
-        {
-            get { return Get<ImageSource>(); }
-            set {
-                var old = Source as Media.Imaging.BitmapImage;
-                if (old != null) { old.ImageOpened -= Opened; old.ImageFailed -= Failed; }
-                Set(value);
-                var b = value as Media.Imaging.BitmapImage;
-                if (b != null) { b.ImageOpened += Opened; b.ImageFailed += Failed; }
-            }
-        }
-
-        private void Opened(object sender, RoutedEventArgs e) { if (ImageOpened != null) ImageOpened(this, e); }
-        private void Failed(object sender, ExceptionRoutedEventArgs e) { if (ImageFailed != null) ImageFailed(this, e); }
+        public ImageSource Source { get { return Get<ImageSource>(); } set { Set(value); } }
     }
 
     public class ProgressBar : RangeBase
@@ -133,11 +68,7 @@ namespace System.Windows.Controls
         public bool IsIndeterminate { get { return Get(false); } set { Set(value); } }
     }
 
-    public class Slider : RangeBase
-    {
-        public Orientation Orientation { get { return Get(Orientation.Horizontal); } set { Set(value); } }
-        public bool IsDirectionReversed { get { return Get(false); } set { Set(value); } }
-    }
+    public class Slider : RangeBase { }
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 
@@ -151,14 +82,9 @@ namespace System.Windows.Controls
 
 namespace System.Windows.Controls.Primitives
 {
-    public enum ClickMode { Release, Press, Hover }
-
     public abstract class ButtonBase : ContentControl
     {
         public event RoutedEventHandler Click;
-
-        public ClickMode ClickMode { get { return Get(ClickMode.Release); } set { Set(value); } }
-        public bool IsPressed { get { return false; } }
 
         protected virtual void OnClick()
         {
@@ -177,25 +103,11 @@ namespace System.Windows.Controls.Primitives
     {
         public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool?), typeof(ToggleButton), new PropertyMetadata(false));
 
-        public event RoutedEventHandler Checked;
-        public event RoutedEventHandler Unchecked;
-        public event RoutedEventHandler Indeterminate;
-
         public bool? IsChecked { get { return (bool?)GetValue(IsCheckedProperty); } set { SetValue(IsCheckedProperty, value); } }
-        public bool IsThreeState { get { return Get(false); } set { Set(value); } }
-
-        internal override void OnValueChanged(string name, object old, object value)
-        {
-            base.OnValueChanged(name, old, value);
-            if (name != "IsChecked") return;
-            var v = (bool?)value;
-            RoutedEventHandler h = v == true ? Checked : v == false ? Unchecked : Indeterminate;
-            if (h != null) h(this, new RoutedEventArgs { OriginalSource = this });
-        }
 
         protected override void OnClick()
         {
-            IsChecked = IsChecked == true ? (IsThreeState ? (bool?)null : false) : IsChecked == null ? false : true;
+            IsChecked = IsChecked != true;
             base.OnClick();
         }
     }
@@ -221,8 +133,6 @@ namespace System.Windows.Controls.Primitives
             set { Select(value == null ? -1 : Items.IndexOf(value)); }
         }
 
-        public object SelectedValue { get { return _item; } }
-
         private void Select(int index)
         {
             object item = index < 0 ? null : Items[index];
@@ -230,10 +140,6 @@ namespace System.Windows.Controls.Primitives
             object old = _item;
             _index = index;
             _item = item;
-            for (int i = 0; i < Containers.Count; i++) {
-                var li = Containers[i] as ListBoxItem;
-                if (li != null) li.IsSelected = i == index;
-            }
             var removed = old == null ? new List<object>() : new List<object> { old };
             var added = item == null ? new List<object>() : new List<object> { item };
             if (SelectionChanged != null) SelectionChanged(this, new SelectionChangedEventArgs(removed, added) { OriginalSource = this });
@@ -255,8 +161,6 @@ namespace System.Windows.Controls.Primitives
 
         public double Minimum { get { return Get(0.0); } set { Set(value); } }
         public double Maximum { get { return Get(1.0); } set { Set(value); } }
-        public double SmallChange { get { return Get(0.1); } set { Set(value); } }
-        public double LargeChange { get { return Get(1.0); } set { Set(value); } }
         public double Value { get { return (double)GetValue(ValueProperty); } set { SetValue(ValueProperty, Math.Max(Minimum, Math.Min(Maximum, value))); } }
 
         internal override void OnValueChanged(string name, object old, object value)

@@ -1,5 +1,5 @@
 // Stand-in of Silverlight's one-way data binding: a path (with indexers) read from the
-// DataContext, a Source, an ElementName or the element itself, through an optional converter,
+// DataContext, a Source or an ElementName, through an optional converter,
 // refreshed when INotifyPropertyChanged or a dependency property says the value changed.
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -8,21 +8,11 @@ using System.Reflection;
 
 namespace System.Windows.Data
 {
-    public enum BindingMode { OneWay = 1, OneTime = 2, TwoWay = 3 }
-    public enum RelativeSourceMode { TemplatedParent = 1, Self = 2 }
-    public enum UpdateSourceTrigger { Default = 0, PropertyChanged = 1, Explicit = 3 }
 
     public interface IValueConverter
     {
         object Convert(object value, Type targetType, object parameter, CultureInfo culture);
         object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture);
-    }
-
-    public class RelativeSource
-    {
-        public RelativeSource() { }
-        public RelativeSource(RelativeSourceMode mode) { Mode = mode; }
-        public RelativeSourceMode Mode { get; set; }
     }
 
     public class Binding
@@ -33,22 +23,11 @@ namespace System.Windows.Data
         public PropertyPath Path { get; set; }
         public object Source { get; set; }
         public string ElementName { get; set; }
-        public RelativeSource RelativeSource { get; set; }
         public IValueConverter Converter { get; set; }
         public object ConverterParameter { get; set; }
-        public CultureInfo ConverterCulture { get; set; }
-        public BindingMode Mode { get; set; }
-        public string StringFormat { get; set; }
-        public object FallbackValue { get; set; }
-        public object TargetNullValue { get; set; }
-        public UpdateSourceTrigger UpdateSourceTrigger { get; set; }
-        public bool NotifyOnValidationError { get; set; }
-        public bool ValidatesOnExceptions { get; set; }
     }
 
-    public abstract class BindingExpressionBase { }
-
-    public sealed class BindingExpression : BindingExpressionBase
+    internal sealed class BindingExpression
     {
         private readonly DependencyObject _target;
         private readonly FrameworkElement _context;
@@ -56,8 +35,7 @@ namespace System.Windows.Data
         private readonly DependencyProperty _dp;
         private readonly List<Action> _unhook = new List<Action>();
 
-        public Binding ParentBinding { get; private set; }
-        public object DataItem { get; private set; }
+        internal Binding ParentBinding { get; private set; }
 
         private BindingExpression(DependencyObject target, FrameworkElement context, string property, Binding b, DependencyProperty dp)
         {
@@ -87,9 +65,7 @@ namespace System.Windows.Data
             object src;
             if (b.Source != null) src = b.Source;
             else if (b.ElementName != null) src = _context == null ? null : _context.FindName(b.ElementName);
-            else if (b.RelativeSource != null) src = _target;
             else src = _context == null ? null : _context.DataContext;
-            DataItem = src;
             bool ok = src != null || (b.Path == null && b.Source == null && b.ElementName == null);
             object v = src;
             string path = b.Path == null ? null : b.Path.Path;
@@ -100,12 +76,8 @@ namespace System.Windows.Data
                     if (!TryStep(v, step, out v)) { ok = false; break; }
                 }
             }
-            if (!ok) v = b.FallbackValue;
-            else if (v == null && b.TargetNullValue != null) v = b.TargetNullValue;
-            Type type = TargetType();
-            if (ok && b.Converter != null)
-                v = b.Converter.Convert(v, type, b.ConverterParameter, b.ConverterCulture ?? CultureInfo.CurrentCulture);
-            if (ok && b.StringFormat != null) v = string.Format(CultureInfo.CurrentCulture, b.StringFormat.Contains("{") ? b.StringFormat : "{0:" + b.StringFormat + "}", v);
+            if (!ok) v = null;
+            else if (b.Converter != null) v = b.Converter.Convert(v, TargetType(), b.ConverterParameter, CultureInfo.CurrentCulture);
             Markup.XamlReader.SetProperty(_target, _property, v, null, _dp);
         }
 

@@ -29,21 +29,16 @@ namespace System.Windows.Markup
         public XamlParseException(string message, Exception inner = null) : base(message, inner) { }
     }
 
-    public static class XamlReader
+    internal static class XamlReader
     {
         internal const string Presentation = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
         internal const string X = "http://schemas.microsoft.com/winfx/2006/xaml";
         private static readonly string[] DefaultNamespaces = {
             "System.Windows", "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Documents",
-            "System.Windows.Shapes", "System.Windows.Media", "System.Windows.Media.Animation", "System.Windows.Media.Imaging",
-            "System.Windows.Data", "System.Windows.Input", "System.Windows.Navigation", "System.Windows.Ink"
+            "System.Windows.Media", "System.Windows.Media.Animation", "System.Windows.Media.Imaging",
+            "System.Windows.Data", "System.Windows.Input", "System.Windows.Navigation"
         };
         private static readonly Dictionary<XName, Type> Types = new Dictionary<XName, Type>();
-
-        public static object Load(string xaml)
-        {
-            return new XamlLoader(null, null).Load(XElement.Parse(xaml, LoadOptions.SetLineInfo), null);
-        }
 
         internal static void LoadComponent(object component, string xaml)
         {
@@ -126,9 +121,6 @@ namespace System.Windows.Markup
             if (type == typeof(bool)) return bool.Parse(s);
             if (type.IsPrimitive || type == typeof(decimal)) return System.Convert.ChangeType(s, type, inv);
             if (type == typeof(Thickness)) { double[] v = Numbers(s); return v.Length == 1 ? new Thickness(v[0]) : v.Length == 2 ? new Thickness(v[0], v[1], v[0], v[1]) : new Thickness(v[0], v[1], v[2], v[3]); }
-            if (type == typeof(CornerRadius)) { double[] v = Numbers(s); return v.Length == 1 ? new CornerRadius(v[0]) : new CornerRadius { TopLeft = v[0], TopRight = v[1], BottomRight = v[2], BottomLeft = v[3] }; }
-            if (type == typeof(Point)) { double[] v = Numbers(s); return new Point(v[0], v[1]); }
-            if (type == typeof(Size)) { double[] v = Numbers(s); return new Size(v[0], v[1]); }
             if (type == typeof(GridLength)) {
                 if (s == "Auto") return GridLength.Auto;
                 if (s.EndsWith("*")) return new GridLength(s == "*" ? 1 : double.Parse(s.TrimEnd('*'), inv), GridUnitType.Star);
@@ -139,17 +131,9 @@ namespace System.Windows.Markup
             if (type == typeof(Uri)) return new Uri(s, UriKind.RelativeOrAbsolute);
             if (typeof(ImageSource).IsAssignableFrom(type)) return new BitmapImage(new Uri(s, UriKind.RelativeOrAbsolute));
             if (type == typeof(FontFamily)) return new FontFamily(s);
-            if (type == typeof(FontWeight)) return typeof(FontWeights).GetProperty(s).GetValue(null);
-            if (type == typeof(FontStyle)) return typeof(FontStyles).GetProperty(s).GetValue(null);
             if (type == typeof(TimeSpan)) return TimeSpan.Parse(s, inv);
-            if (type == typeof(Duration)) return s == "Automatic" || s == "Forever" ? Duration.Automatic : new Duration(TimeSpan.Parse(s, inv));
+            if (type == typeof(Duration)) return new Duration(TimeSpan.Parse(s, inv));
             if (type == typeof(PropertyPath)) return new PropertyPath(s);
-            if (type == typeof(CacheMode)) return new BitmapCache();
-            if (type == typeof(Input.InputScope)) {
-                var scope = new Input.InputScope();
-                scope.Names.Add(new Input.InputScopeName { NameValue = (Input.InputScopeNameValue)Enum.Parse(typeof(Input.InputScopeNameValue), s, true) });
-                return scope;
-            }
             TypeConverter tc = TypeDescriptor.GetConverter(type);
             if (tc != null && tc.CanConvertFrom(typeof(string))) return tc.ConvertFromInvariantString(s);
             throw new XamlParseException("Cannot convert '" + s + "' to " + type.Name);
@@ -228,7 +212,6 @@ namespace System.Windows.Markup
                 return o;
             }
             if (o is FrameworkElement) _created.Add((FrameworkElement)o);
-            if (o is Media.Animation.Timeline) ((Media.Animation.Timeline)o).NameRoot = _root;
             _stack.Add(o);
             try {
                 // x:Name and Style first, so that other attributes override the style's setters.
@@ -275,7 +258,7 @@ namespace System.Windows.Markup
             string local = n.LocalName;
             if (o is Setter) {
                 var s = (Setter)o;
-                if (local == "Property") s.PropertyName = a.Value;
+                if (local == "Property") s.Property = a.Value;
                 else if (local == "Value") s.Value = Value(e, a.Value);
                 return;
             }
@@ -415,8 +398,6 @@ namespace System.Windows.Markup
                 case "StaticResource": return Resource(e, positional[0]);
                 case "x:Null": return null;
                 case "TemplateBinding": return new TemplateBindingMarker();
-                case "RelativeSource":
-                    return new RelativeSource((RelativeSourceMode)Enum.Parse(typeof(RelativeSourceMode), positional.Count > 0 ? positional[0] : named[0].Value));
                 case "Binding": {
                     var b = new Binding(positional.Count > 0 ? positional[0] : null);
                     foreach (var kv in named) {

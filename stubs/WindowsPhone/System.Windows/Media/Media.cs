@@ -39,20 +39,9 @@ namespace System.Windows.Media
         public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
         public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
-        public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
-        public static Color DarkGray { get { return Color.FromArgb(255, 169, 169, 169); } }
-        public static Color LightGray { get { return Color.FromArgb(255, 211, 211, 211); } }
-        public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
-        public static Color Green { get { return Color.FromArgb(255, 0, 128, 0); } }
-        public static Color Blue { get { return Color.FromArgb(255, 0, 0, 255); } }
-        public static Color Orange { get { return Color.FromArgb(255, 255, 165, 0); } }
-        public static Color Yellow { get { return Color.FromArgb(255, 255, 255, 0); } }
     }
 
-    public abstract class Brush : DependencyObject
-    {
-        public double Opacity { get { return Get(1.0); } set { Set(value); } }
-    }
+    public abstract class Brush : DependencyObject { }
 
     public class SolidColorBrush : Brush
     {
@@ -60,16 +49,6 @@ namespace System.Windows.Media
         public SolidColorBrush(Color color) { Color = color; }
         public Color Color { get { return Get<Color>(); } set { Set(value); } }
         public override string ToString() { return Color.ToString(); }
-    }
-
-    public abstract class TileBrush : Brush
-    {
-        public Stretch Stretch { get { return Get(Stretch.Fill); } set { Set(value); } }
-    }
-
-    public sealed class ImageBrush : TileBrush
-    {
-        public ImageSource ImageSource { get { return Get<ImageSource>(); } set { Set(value); } }
     }
 
     public enum Stretch { None, Fill, Uniform, UniformToFill }
@@ -81,36 +60,7 @@ namespace System.Windows.Media
         public override string ToString() { return Source; }
     }
 
-    public struct FontWeight
-    {
-        internal int Weight;
-        public override string ToString() { return Weight.ToString(); }
-    }
-
-    public static class FontWeights
-    {
-        public static FontWeight Normal { get { return new FontWeight { Weight = 400 }; } }
-        public static FontWeight SemiBold { get { return new FontWeight { Weight = 600 }; } }
-        public static FontWeight Bold { get { return new FontWeight { Weight = 700 }; } }
-        public static FontWeight Light { get { return new FontWeight { Weight = 300 }; } }
-    }
-
-    public struct FontStyle
-    {
-        internal int Style;
-    }
-
-    public static class FontStyles
-    {
-        public static FontStyle Normal { get { return new FontStyle(); } }
-        public static FontStyle Italic { get { return new FontStyle { Style = 2 }; } }
-    }
-
     public abstract class ImageSource : DependencyObject { }
-
-    public abstract class CacheMode : DependencyObject { }
-
-    public sealed class BitmapCache : CacheMode { }
 
     public abstract class GeneralTransform : DependencyObject { }
 
@@ -122,33 +72,5 @@ namespace System.Windows.Media
         public static readonly DependencyProperty YProperty = DependencyProperty.Register("Y", typeof(double), typeof(TranslateTransform), new PropertyMetadata(0.0));
         public double X { get { return (double)GetValue(XProperty); } set { SetValue(XProperty, value); } }
         public double Y { get { return (double)GetValue(YProperty); } set { SetValue(YProperty, value); } }
-    }
-
-    public sealed class ScaleTransform : Transform
-    {
-        public double ScaleX { get { return Get(1.0); } set { Set(value); } }
-        public double ScaleY { get { return Get(1.0); } set { Set(value); } }
-        public double CenterX { get { return Get(0.0); } set { Set(value); } }
-        public double CenterY { get { return Get(0.0); } set { Set(value); } }
-    }
-
-    public sealed class RotateTransform : Transform
-    {
-        public double Angle { get { return Get(0.0); } set { Set(value); } }
-    }
-
-    public sealed class CompositeTransform : Transform
-    {
-        public double TranslateX { get { return Get(0.0); } set { Set(value); } }
-        public double TranslateY { get { return Get(0.0); } set { Set(value); } }
-        public double ScaleX { get { return Get(1.0); } set { Set(value); } }
-        public double ScaleY { get { return Get(1.0); } set { Set(value); } }
-        public double Rotation { get { return Get(0.0); } set { Set(value); } }
-    }
-
-    public sealed class PlaneProjection : DependencyObject
-    {
-        public double RotationX { get { return Get(0.0); } set { Set(value); } }
-        public double RotationY { get { return Get(0.0); } set { Set(value); } }
     }
 }

@@ -8,8 +8,7 @@ using System.Threading;
 
 namespace System.Windows.Media.Imaging
 {
-    [Flags]
-    public enum BitmapCreateOptions { None = 0, DelayCreation = 2, IgnoreImageCache = 8, BackgroundCreation = 16 }
+    public enum BitmapCreateOptions { None = 0, DelayCreation = 2 }
 
     public abstract class BitmapSource : ImageSource
     {
@@ -42,7 +41,6 @@ namespace System.Windows.Media.Imaging
 
         public event EventHandler<RoutedEventArgs> ImageOpened;
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
-        public event EventHandler<DownloadProgressEventArgs> DownloadProgress;
 
         public BitmapCreateOptions CreateOptions { get { return Get(BitmapCreateOptions.DelayCreation); } set { Set(value); } }
 
@@ -107,29 +105,14 @@ namespace System.Windows.Media.Imaging
         }
     }
 
-    public sealed class DownloadProgressEventArgs : EventArgs
-    {
-        public int Progress { get; internal set; }
-    }
-
     public sealed class WriteableBitmap : BitmapSource
     {
-        public WriteableBitmap(int pixelWidth, int pixelHeight) { PixelWidth = pixelWidth; PixelHeight = pixelHeight; Pixels = new int[pixelWidth * pixelHeight]; }
+        public WriteableBitmap(int pixelWidth, int pixelHeight) { PixelWidth = pixelWidth; PixelHeight = pixelHeight; }
         public WriteableBitmap(BitmapSource source) : this(source.PixelWidth, source.PixelHeight) { Bytes = source.Bytes; }
-        public WriteableBitmap(UIElement element, Transform transform) : this(Size(element, true), Size(element, false)) { }
-
-        public int[] Pixels { get; private set; }
 
         // Nothing is drawn.
         public void Render(UIElement element, Transform transform) { }
         public void Invalidate() { }
-
-        private static int Size(UIElement e, bool width)
-        {
-            var fe = e as FrameworkElement;
-            double v = fe == null ? 0 : width ? fe.Width : fe.Height;
-            return double.IsNaN(v) ? 0 : (int)v;
-        }
     }
 
     public static class Extensions
@@ -140,8 +123,6 @@ namespace System.Windows.Media.Imaging
             byte[] jpeg = BlankJpeg.Make(targetWidth, targetHeight);
             targetStream.Write(jpeg, 0, jpeg.Length);
         }
-
-        public static void LoadJpeg(this WriteableBitmap bitmap, Stream sourceStream) { bitmap.SetSource(sourceStream); }
     }
 
     internal static class BlankJpeg

@@ -1,0 +1,266 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows;
+using System.Windows.Controls;
+using GarmeVik.Controllers;
+using GarmeVik.Services;
+using GarmeVik.Stubs.Services;
+using GarmeVik.Utils;
+using Microsoft.Phone.BackgroundAudio;
+using Microsoft.Phone.Shell;
+using WindowsPhone.Host;
+using Xunit;
+
+namespace GarmeVik.Tests.AppLogic
+{
+    /// <summary>The app as the example starts it and a user drives it through the shell.</summary>
+    static class User
+    {
+        public static int Mark { get { lock (HostLog.Lines) return HostLog.Lines.Count; } }
+
+        static List<string> Since(int from)
+        {
+            lock (HostLog.Lines) return HostLog.Lines.Skip(from).ToList();
+        }
+
+        /// <summary>A new start (a quit first if the app runs), on a newly installed phone if clean.</summary>
+        public static List<string> Start(AppFixture f, bool clean, string uri = "/MainPage.xaml", Action before = null)
+        {
+            Assert.NotNull(f.App);
+            int from = Mark;
+            if (f.App.RootFrame.Content != null && !PhoneShell.Closed) PhoneShell.Execute("quit");
+            if (clean) Devices.CleanStart();
+            if (before != null) before();
+            BackgroundAudioPlayer.AgentType = typeof(ZensaVan.AudioTrackStreamer);
+            PhoneShell.Launch();
+            f.App.RootFrame.Navigate(new Uri(uri, UriKind.Relative));
+            PhoneShell.Pump(PhoneShell.Settle);
+            return Since(from);
+        }
+
+        public static List<string> Do(params string[] lines)
+        {
+            int from = Mark;
+            foreach (string line in lines) PhoneShell.Execute(line);
+            return Since(from);
+        }
+
+        /// <summary>Looks at the screen until the text is printed (since the mark, if given; 30 s at
+        /// most); gives the last look.</summary>
+        public static List<string> ScreenWith(string text, int from = -1)
+        {
+            var time = Stopwatch.StartNew();
+            List<string> shown;
+            do shown = Do("screen"); while (!(from < 0 ? shown : Since(from)).Any(l => l.Contains(text)) && time.Elapsed.TotalSeconds < 30);
+            return shown;
+        }
+
+        /// <summary>The guide requests the stand-in has read whose url contains the text.</summary>
+        public static string[] Asked(string text)
+        {
+            return StubServices.Requests.Where(u => u.Contains("opml.renlalix.com/") && u.Contains(text)).ToArray();
+        }
+
+        public static void Wait(Func<bool> until)
+        {
+            Assert.True(AppFixture.Run(until, 30));
+        }
+    }
+
+    [Collection("App")]
+    public class GuideJobTests
+    {
+        private readonly AppFixture _f;
+
+        public GuideJobTests(AppFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        [Fact]
+        public void Job01_FirstStartAsksOnceAndStoresTheAnswer()
+        {
+            var shown = User.Start(_f, true, before: () => Devices.Answer(false));
+            Assert.Single(shown, l => l.StartsWith("[message box] Play when the screen is locked?") && l.EndsWith("-> cancel"));
+            shown = User.Start(_f, false);
+            User.ScreenWith("- music");
+            Assert.DoesNotContain(shown, l => l.StartsWith("[message box]"));
+            Assert.False(_f.App.Settings.IsFirstRun);
+            Assert.False(_f.App.Settings.PlayWhenTheScreenIsLocked);
+        }
+
+        [Fact]
+        public void Job02_HomeListsCategoriesPresetsAndLastPlayed()
+        {
+            bool added = false;
+            try {
+                User.Start(_f, true, before: () => {
+                    new GarmeVikSettings { IsFirstRun = false, LastPlayed = new RadioGuideNode { Title = "Metro News 24", GuideId = "s1004", Type = RadioGuideNodeType.Audio } }.Save();
+                    RenlaLixService.AddPreset("s1007", () => added = true);
+                    User.Wait(() => added);
+                });
+                var shown = User.ScreenWith("- Radio Seine Jazz");
+                Assert.Equal(new[] { "- local radio", "- music", "- talk", "- sports", "- by location", "- by language", "- podcasts" },
+                             shown.SkipWhile(l => l != "browse the guide").Skip(1).Where(l => l.StartsWith("- ")));
+                Assert.Equal(new[] { "last played", "<Metro News 24>" }, shown.SkipWhile(l => l != "last played").Take(2));
+                var items = Tree.Descendants((DependencyObject)_f.App.RootFrame.Content).OfType<ListBoxItem>().ToList();
+                var music = items.Single(i => ((RadioGuideNode)i.Content).Title == "music");
+                Assert.Equal("/Assets/Icons/icon-music.png", ((RadioGuideNode)music.Content).CategoryIcon);
+                Assert.Same(Application.Current.Resources["SimpleNodeTemplateHomePano"], music.ContentTemplate);
+                Assert.Same(Application.Current.Resources["HomePresetTemplate"], items.Single(i => ((RadioGuideNode)i.Content).GuideId == "s1007").ContentTemplate);
+            } finally {
+                RenlaLixService.RemovePreset("s1007");
+            }
+        }
+
+        [Fact]
+        public void Job03_CategoryOpensBrowsePageAndErrorPageReloads()
+        {
+            const string tabs = "pivot: [genres] | top stations | shows";
+            User.Start(_f, true);
+            User.ScreenWith("- music");
+            Assert.Contains("navigated: /Browse/title/music/url/http%3A%2F%2Fopml.renlalix.com%2FBrowse.ashx%3Fc%3Dmusic (MainPage)", User.Do("tap music"));
+            Assert.Contains(tabs, User.ScreenWith("- rock"));
+            User.Do("tap rock");
+            User.ScreenWith("ROCK");
+            User.Do("back");
+            Assert.Equal(tabs, Assert.Single(User.ScreenWith("- rock"), l => l.StartsWith("pivot:")));
+
+            User.Start(_f, false, "/Browse/title/Bad/url/Browse.ashx%3Fid%3Dzz99");
+            var shown = User.ScreenWith(_f.App.L["error_network_error"]);
+            Assert.Contains("<" + _f.App.L["reload_screen"] + ">", shown);
+            int asked = User.Asked("id=zz99").Length;
+            User.Do("tap " + _f.App.L["reload_screen"]);
+            User.Wait(() => User.Asked("id=zz99").Length > asked);
+            Assert.Contains(_f.App.L["error_network_error"], User.ScreenWith(_f.App.L["error_network_error"]));
+        }
+
+        [Fact]
+        public void Job04_SearchOpensResultsAndEnterOnEmptyBoxLeavesIt()
+        {
+            User.Start(_f, true);
+            User.ScreenWith("- music");
+            var shown = User.Do("tap SearchQueryText", "enter", "screen");
+            Assert.DoesNotContain(shown, l => l.StartsWith("navigated"));
+            Assert.Contains("box SearchQueryText: \"Search stations and shows\"", shown);
+            Assert.Contains("appbar: menu: Settings", shown);
+            shown = User.Do("tap SearchQueryText", "type SearchQueryText jazz", "enter");
+            Assert.Contains(shown, l => l.StartsWith("navigated: /Browse/title/Results%20for%20jazz/url/Search.aspx%3Fquery%3Djazz"));
+            shown = User.ScreenWith("- Harbor Jazz 890");
+            Assert.Contains("RESULTS FOR JAZZ", shown);
+        }
+
+        [Fact]
+        public void Job10_SettingsShowTakeEffectAndStay()
+        {
+            User.Start(_f, true, before: () => Devices.Answer(false));
+            User.ScreenWith("- music");
+            var shown = User.Do("tap Settings", "screen");
+            Assert.Contains("GarmeVik (v. " + App.CurrentVersion + ")", shown);
+            Assert.Equal(5, shown.Count(l => l.StartsWith("[ ] ") || l.StartsWith("[x] ")));
+            User.Do("tap playWhenLockedCheckbox");
+            Assert.Equal(IdleDetectionMode.Disabled, PhoneApplicationService.Current.ApplicationIdleDetectionMode);
+            Assert.Contains("[message box] : " + _f.App.L["app_restart_required"] + " [ok] -> ok", User.Do("tap playWhenLockedCheckbox"));
+            User.Do("tap playWhenLockedCheckbox", "tap Disable auto-lock", "tap Use FM tuner", "tap Use my location", "tap Enable debug log");
+            Assert.True(RenlaLixService.EnableFM && _f.App.Player.EnableFM && RenlaLixService.EnableLocation);
+            Assert.False(Log.Enabled);
+            Assert.Contains("[email] to: " + _f.App.L["log_mail_address"], User.Do("tap Send log to support", "back"));
+            Assert.Contains("[email] to: support@radio.example", User.Do("tap E-mail support", "return"));
+            Assert.Contains("[browser] http://radio.example/policies/privacy/", User.Do("tap Privacy policy", "back"));
+            Assert.Contains("navigated: /Account/ (AccountPage)", User.Do("tap Account"));
+            User.Start(_f, false);
+            shown = User.Do("tap Settings", "screen");
+            Assert.Equal(new[] { "[x] Play when the screen is locked", "[x] Disable auto-lock", "[x] Use FM tuner", "[x] Use my location", "[ ] Enable debug log" },
+                         shown.Where(l => l.StartsWith("[ ] ") || l.StartsWith("[x] ")).Select(l => l.Substring(0, l.IndexOf(" ("))));
+        }
+
+        [Fact]
+        public void Job11_AccountShowsCodeThenLinkedNameOrError()
+        {
+            User.Start(_f, true);
+            User.ScreenWith("- music");
+            User.Do("tap Settings", "tap Account");
+            var shown = User.ScreenWith("Use this code");
+            string code = shown[shown.FindIndex(l => l.Contains("Use this code")) + 1];
+            Assert.Matches("^[A-Z0-9]{6}$", code);
+            using (var web = new WebClient())
+                Assert.Contains("linked to the account Alice", web.DownloadString("http://opml.renlalix.com/link?code=" + code + "&name=Alice"));
+            User.Do("tap check again");
+            Assert.Contains("Alice", User.ScreenWith("Alice"));
+
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)closed.LocalEndpoint).Port);
+            closed.Stop();
+            try {
+                User.Do("tap check again");
+                Assert.Contains(User.ScreenWith(_f.App.L["error_account_service"]), l => l.StartsWith(_f.App.L["error_account_service"]));
+            } finally {
+                WebRequest.DefaultWebProxy = proxy;
+            }
+        }
+
+        [Fact]
+        public void Job13_SwitchReturnQuitAndStartKeepSettingsAndLastPlayed()
+        {
+            try {
+                User.Start(_f, true);
+                User.ScreenWith("- music");
+                User.Do("tap Settings", "tap Disable auto-lock", "back", "tap music");
+                User.ScreenWith("top stations");
+                User.Do("swipe top stations");
+                User.ScreenWith("WGVK Rock 101.1");
+                int mark = User.Mark;
+                Assert.Contains("navigated: /Play/id/s1001 (NowPlayingPage)", User.Do("tap WGVK Rock 101.1"));
+                User.ScreenWith("audio: Playing", mark);
+                User.Do("back", "back");
+                Assert.Contains("<WGVK Rock 101.1>", User.ScreenWith("<WGVK Rock 101.1>"));
+                Assert.Contains("(the app is away: switched)", User.Do("switch", "screen"));
+                Assert.Contains("returned: /MainPage.xaml (MainPage)", User.Do("return"));
+                Assert.Contains("<WGVK Rock 101.1>", User.ScreenWith("<WGVK Rock 101.1>"));
+                User.Do("switch", "return tombstoned");
+                Assert.True(_f.App.Settings.DisableAutolock);
+                BackgroundAudioPlayer.Instance.Stop();
+                User.Start(_f, false);
+                var shown = User.ScreenWith("<WGVK Rock 101.1>");
+                Assert.Equal(new[] { "last played", "<WGVK Rock 101.1>" }, shown.SkipWhile(l => l != "last played").Take(2));
+                Assert.True(_f.App.Settings.DisableAutolock);
+            } finally {
+                BackgroundAudioPlayer.Instance.Stop();
+            }
+        }
+
+        [Fact]
+        public void Job14_LocationGoesIntoGuideRequestsOnlyWhenOnAndKnown()
+        {
+            User.Start(_f, true);
+            User.ScreenWith("- music");
+            Func<string[], string> localRadio = lines => {
+                User.Do(lines);
+                User.Do("tap local radio");
+                User.ScreenWith("LOCAL RADIO");
+                return User.Asked("Browse.ashx?c=local&").Last();
+            };
+            Assert.DoesNotContain("latlon=", localRadio(new[] { "tap Settings", "tap Use my location", "back" }));
+            Assert.Contains("&latlon=51.5000000000,-0.1200000000&", localRadio(new[] { "back", "tap Settings", "gps 51.5 -0.12", "back" }));
+            Assert.Equal(new[] { "- Thames Pop 98.8 · London's hit music  (hold)" }, User.ScreenWith("- Thames").Where(l => l.StartsWith("- ")));
+            Assert.DoesNotContain("latlon=", localRadio(new[] { "back", "tap Settings", "tap Use my location", "back" }));
+        }
+
+        [Fact]
+        public void Job16_ServiceStringsOverlayTheBundledOnes()
+        {
+            var shown = User.Start(_f, true);
+            Assert.Contains(shown, l => l.StartsWith("[message box] Play when the screen is locked?: Keep playing while"));
+            shown = User.ScreenWith("- music");
+            Assert.Contains("my presets", shown);
+            Assert.Contains("browse the guide", shown);
+            Assert.Equal("The guide could not be reached.", _f.App.L["error_network_error"]);
+        }
+    }
+}
