@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using GarmeVik.Controllers;
+using GarmeVik.Streaming;
 using GarmeVik.Tests.AppLogic;
 using Microsoft.Phone.Controls;
 using WindowsPhone.Host;
@@ -115,29 +116,31 @@ namespace GarmeVik.Tests.Play
         {
             Player player = Shell.Start(_fixture);
             var states = new List<PlayerState>();
+            var titles = new List<string>();
             EventHandler seen = (s, e) => { lock (states) states.Add(player.State); };
+            StreamTitleHandler titled = (t, stamp) => { lock (titles) titles.Add(t); };
             player.StateChanged += seen;
+            player.StreamTitleAvailable += titled;
             try {
                 Shell.Do("tap music", "swipe top stations", "tap WGVK");
                 string screens = Shell.ScreenUntil("/ Live");
                 Assert.Matches(@"Buffering \d+%", screens);
                 Assert.Contains("appbar: [stop]", screens);
                 lock (states) Assert.True(InOrder(states, PlayerState.FetchingPlaylist, PlayerState.Opening, PlayerState.Buffering, PlayerState.Playing), string.Join(",", states));
+                // the stream title becomes the song (name · artist), with its album art from Last.fm
+                Shell.ScreenUntil(screen => { lock (titles) return titles.Select(t => t.Split(" - ")).Any(t => screen.Contains("{" + t[1] + " · " + t[0] + "}")); }, "a stream title");
+                Assert.True(AppFixture.Run(() => (player.NowPlayingSong.AlbumArtUrl ?? "").StartsWith("http://userserve-ak.last.fm/serve/"), 40));
             } finally {
                 player.StateChanged -= seen;
+                player.StreamTitleAvailable -= titled;
             }
-            // the stream title becomes the song, with its album art from Last.fm
-            Assert.True(AppFixture.Run(() => (player.NowPlayingSong.AlbumArtUrl ?? "").StartsWith("http://userserve-ak.last.fm/serve/"), 40));
-            Shell.ScreenUntil("{" + player.NowPlayingSong.Name + " · " + player.NowPlayingSong.Artist + "}");
 
-            Assert.Contains("audio: Stopped", Shell.Do("tap stop"));
+            Shell.Expect("audio: Stopped", "tap stop");
             Assert.Contains("appbar: [play]", Shell.ScreenUntil("\n  stopped"));
-            Assert.Contains("audio: BufferingStarted", Shell.Do("tap play"));
+            Shell.Expect("audio: BufferingStarted", "tap play");
             Shell.ScreenUntil("/ Live");
 
-            int mark = Shell.Mark();
-            Shell.Do("swipe you may also like", "tap Dead Air", "tap play");
-            Shell.PrintedUntil(mark, "[message box] Playback error: There was a problem connecting to the server");
+            Shell.Expect("[message box] Playback error: There was a problem connecting to the server", "swipe you may also like", "tap Dead Air", "tap play");
             Assert.Contains("appbar: [play]", Shell.ScreenUntil("\n  stopped"));
             Assert.Equal("s1009", player.NowPlaying.GuideId);
         }
@@ -153,24 +156,24 @@ namespace GarmeVik.Tests.Play
             Assert.Matches(@"\[on now\].*\n  \w.*\n  \d\d:\d\d - \d\d:\d\d\n", Shell.Do("swipe on now", "screen"));
 
             Assert.Contains("navigated: /LineUp/id/p2001", Shell.Do("swipe lineup", "tap Morning Drive"));
-            screen = Shell.ScreenUntil("Rock, traffic and the morning's talk of the town.");
-            Assert.DoesNotContain("appbar:", screen);
+            Shell.Do("swipe about");
+            Assert.DoesNotContain("appbar:", Shell.ScreenUntil("Rock, traffic and the morning's talk of the town."));
             Shell.Do("back");
 
             // the song panel asks the guide again once its song is stale
-            Shell.Do("tap stop");
+            Shell.Expect("audio: Stopped", "tap stop");
             player.NowPlayingSong.Name = "Stale";
-            Shell.Do("tap SongArtistPanel");
+            Shell.Do("tap SongArtistPanel", "wait 2");
             Assert.Equal("Stale", player.NowPlayingSong.Name);
             player.NowPlayingSong.LastUpdated = DateTime.Now.AddMinutes(-3);
             Shell.Do("tap SongArtistPanel");
             Assert.True(AppFixture.Run(() => player.NowPlayingSong.Name != "Stale", 30));
             Assert.Contains(player.NowPlayingSong.Name, new[] { "Paper Planes", "Northern Summer", "Slow Parade" });
 
-            Assert.Contains("navigated: /Browse/title/choose%20a%20stream/", Shell.Do("swipe options", "tap choose a stream"));
+            Shell.Expect("navigated: /Browse/title/choose%20a%20stream/", "swipe options", "tap choose a stream");
             Assert.Contains("- 128 kbps MP3", Shell.ScreenUntil("CHOOSE A STREAM"));
             Shell.Do("back");
-            Assert.Contains("navigated: /Play/id/s1003", Shell.Do("swipe you may also like", "tap Classic Nine"));
+            Shell.Expect("navigated: /Play/id/s1003", "swipe you may also like", "tap Classic Nine");
             Shell.Do("swipe on now");
             Shell.ScreenUntil("Symphonies, chamber music and opera, all day.");
         }
@@ -184,19 +187,17 @@ namespace GarmeVik.Tests.Play
             string screens = Shell.ScreenUntil("/ Live");
             Assert.Contains("Headphones\nPlug in headphones: they are the FM radio's antenna.", screens);
             Assert.Contains("[fm]", screens);
-            Assert.False(player.IsFM);
 
-            string printed = Shell.Do("fm signal 0.8", "tap fm");
-            Assert.Contains("[fm] power on", printed);
+            Shell.Expect("[fm] power on", "fm signal 0.8", "tap fm");
             screens = Shell.ScreenUntil("101.1 FM ↑↓80");
             Assert.Contains("\n  playing\n", screens);
             Assert.Contains("[stream]", screens);
+            Assert.True(player.IsFM);
 
-            Assert.Contains("[fm] power off", Shell.Do("tap stream", "wait 1"));
+            Shell.Expect("[fm] power off", "tap stream");
             Shell.ScreenUntil("/ Live");
             Shell.Do("fm signal 0.1", "tap fm");
-            screens = Shell.ScreenUntil("/ Live");
-            Assert.Contains("Weak signal\nThe FM signal is weak.", screens);
+            Assert.Contains("Weak signal\nThe FM signal is weak.", Shell.ScreenUntil("/ Live"));
             Assert.False(player.IsFM);
         }
 
@@ -224,20 +225,15 @@ namespace GarmeVik.Tests.Play
             Player player = Shell.Start(_fixture);
             Shell.Do("tap music", "swipe top stations", "tap Thames Pop");
             Shell.ScreenUntil("/ Live");
-            int mark = Shell.Mark();
-            Shell.Do("tap pin to start");
-            Shell.PrintedUntil(mark, "[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1005 ");
-            Shell.PrintedUntil(mark, "[app] deactivated (launcher)");
+            Shell.Expect("[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1005 ", "tap pin to start");
+            Shell.Expect("[app] deactivated (launcher)");
             Shell.Do("back");
             Assert.Contains("[pin to start (disabled)]", Shell.ScreenUntil("/ Live"));
             // the tile follows what plays
-            mark = Shell.Mark();
-            Shell.PrintedUntil(mark, "[tile] updated /Views/NowPlayingPage.xaml?GuideId=s1005 ");
+            Shell.Expect("[tile] updated /Views/NowPlayingPage.xaml?GuideId=s1005 ");
 
             Shell.Do("back", "hold Berlin Welle");
-            mark = Shell.Mark();
-            Shell.Do("tap pin to start");
-            Shell.PrintedUntil(mark, "[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1006 ");
+            Shell.Expect("[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1006 ", "tap pin to start");
 
             Shell.Start(_fixture, "/Views/NowPlayingPage.xaml?GuideId=s1005", false);
             Shell.ScreenUntil("/ Live");
@@ -248,19 +244,20 @@ namespace GarmeVik.Tests.Play
         public void Job12_AdsOnBrowsePages()
         {
             Shell.Start(_fixture);
-            Assert.DoesNotContain("(tap)\nappbar", Shell.ScreenUntil("browse the guide"));
+            Func<FrameworkElement> ad = () => (FrameworkElement)Shell.Page<PhoneApplicationPage>(_fixture).FindName("Ad");
             Assert.True(AppFixture.Run(() => _fixture.App.Settings.DisplayAds, 20));
+            Shell.Do("wait 2");
+            Assert.Equal(Visibility.Collapsed, ad().Visibility);
             var shown = new List<string>();
             foreach (string category in new[] { "music", "talk", "local radio" }) {
                 Shell.Do("tap " + category);
-                var ad = (FrameworkElement)Shell.Page<PhoneApplicationPage>(_fixture).FindName("Ad");
-                Assert.True(AppFixture.Run(() => ad.Visibility == Visibility.Visible, 20), category);
-                shown.Add(new[] { "AdText", "AdImage", "AdGifImage" }.Single(n => ((UIElement)ad.FindName(n)).Visibility == Visibility.Visible));
+                Assert.True(AppFixture.Run(() => ad().Visibility == Visibility.Visible, 20), category);
+                shown.Add(new[] { "AdText", "AdImage", "AdGifImage" }.Single(n => ((UIElement)ad().FindName(n)).Visibility == Visibility.Visible));
                 if (category != "local radio") Shell.Do("back");
             }
-            Assert.Contains("AdGifImage", shown);
-            Assert.Contains("AdImage", shown);
-            Assert.Contains("[browser] http://soma.smaato.net/oapi/click.jsp?ad=ad102&", Shell.Do("tap Ad"));
+            Assert.Equal(new[] { "AdGifImage", "AdImage" }, shown.Skip(1));
+            Assert.Contains(shown[0], new[] { "AdText", "AdImage" });
+            Shell.Expect("[browser] http://soma.smaato.net/oapi/click.jsp?ad=ad102&", "tap Ad");
         }
 
         [Fact]
