@@ -15,9 +15,7 @@ namespace GarmeVik.Stubs.Services.Streams
 
         public StreamHost()
         {
-            string file = Path.Combine(AppContext.BaseDirectory, "StubData", "streams.json");
-            _data = JsonSerializer.Deserialize<StreamData>(File.ReadAllText(file),
-                new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
+            _data = StubWeb.Load<StreamData>("streams.json");
         }
 
         public bool Serves(string host)
