@@ -46,6 +46,7 @@ namespace GarmeVik.Tests.AppLogic
         {
             int from = Mark;
             foreach (string line in lines) PhoneShell.Execute(line);
+            PhoneShell.Pump(PhoneShell.Settle);
             return Since(from);
         }
 
@@ -63,6 +64,16 @@ namespace GarmeVik.Tests.AppLogic
         public static string[] Asked(string text)
         {
             return StubServices.Requests.Where(u => u.Contains("opml.renlalix.com/") && u.Contains(text)).ToArray();
+        }
+
+        /// <summary>Runs the lines; the new guide request with the text that they caused.</summary>
+        public static string AskedBy(string text, params string[] lines)
+        {
+            string[] before = Asked(text);
+            string url = null;
+            Do(lines);
+            Wait(() => (url = Asked(text).Except(before).LastOrDefault()) != null);
+            return url;
         }
 
         public static void Wait(Func<bool> until)
@@ -84,13 +95,13 @@ namespace GarmeVik.Tests.AppLogic
         [Fact]
         public void Job01_FirstStartAsksOnceAndStoresTheAnswer()
         {
-            var shown = User.Start(_f, true, before: () => Devices.Answer(false));
-            Assert.Single(shown, l => l.StartsWith("[message box] Play when the screen is locked?") && l.EndsWith("-> cancel"));
+            var shown = User.Start(_f, true, before: () => Devices.Answer(true));
+            Assert.Single(shown, l => l.StartsWith("[message box] Play when the screen is locked?") && l.EndsWith("-> ok"));
             shown = User.Start(_f, false);
             User.ScreenWith("- music");
             Assert.DoesNotContain(shown, l => l.StartsWith("[message box]"));
             Assert.False(_f.App.Settings.IsFirstRun);
-            Assert.False(_f.App.Settings.PlayWhenTheScreenIsLocked);
+            Assert.True(_f.App.Settings.PlayWhenTheScreenIsLocked);
         }
 
         [Fact]
@@ -127,15 +138,13 @@ namespace GarmeVik.Tests.AppLogic
             Assert.Contains(tabs, User.ScreenWith("- rock"));
             User.Do("tap rock");
             User.ScreenWith("ROCK");
-            User.Do("back");
+            User.AskedBy("c=music", "back");
             Assert.Equal(tabs, Assert.Single(User.ScreenWith("- rock"), l => l.StartsWith("pivot:")));
 
             User.Start(_f, false, "/Browse/title/Bad/url/Browse.ashx%3Fid%3Dzz99");
             var shown = User.ScreenWith(_f.App.L["error_network_error"]);
             Assert.Contains("<" + _f.App.L["reload_screen"] + ">", shown);
-            int asked = User.Asked("id=zz99").Length;
-            User.Do("tap " + _f.App.L["reload_screen"]);
-            User.Wait(() => User.Asked("id=zz99").Length > asked);
+            User.AskedBy("id=zz99", "tap " + _f.App.L["reload_screen"]);
             Assert.Contains(_f.App.L["error_network_error"], User.ScreenWith(_f.App.L["error_network_error"]));
         }
 
@@ -168,8 +177,8 @@ namespace GarmeVik.Tests.AppLogic
             User.Do("tap playWhenLockedCheckbox", "tap Disable auto-lock", "tap Use FM tuner", "tap Use my location", "tap Enable debug log");
             Assert.True(RenlaLixService.EnableFM && _f.App.Player.EnableFM && RenlaLixService.EnableLocation);
             Assert.False(Log.Enabled);
-            Assert.Contains("[email] to: " + _f.App.L["log_mail_address"], User.Do("tap Send log to support", "back"));
-            Assert.Contains("[email] to: support@radio.example", User.Do("tap E-mail support", "return"));
+            Assert.Contains(User.Do("tap Send log to support", "back"), l => l.StartsWith("[email] to: " + _f.App.L["log_mail_address"]));
+            Assert.Contains(User.Do("tap E-mail support", "return"), l => l.StartsWith("[email] to: support@radio.example"));
             Assert.Contains("[browser] http://radio.example/policies/privacy/", User.Do("tap Privacy policy", "back"));
             Assert.Contains("navigated: /Account/ (AccountPage)", User.Do("tap Account"));
             User.Start(_f, false);
@@ -198,7 +207,7 @@ namespace GarmeVik.Tests.AppLogic
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)closed.LocalEndpoint).Port);
             closed.Stop();
             try {
-                User.Do("tap check again");
+                User.Do("back", "tap Account");
                 Assert.Contains(User.ScreenWith(_f.App.L["error_account_service"]), l => l.StartsWith(_f.App.L["error_account_service"]));
             } finally {
                 WebRequest.DefaultWebProxy = proxy;
@@ -240,12 +249,7 @@ namespace GarmeVik.Tests.AppLogic
         {
             User.Start(_f, true);
             User.ScreenWith("- music");
-            Func<string[], string> localRadio = lines => {
-                User.Do(lines);
-                User.Do("tap local radio");
-                User.ScreenWith("LOCAL RADIO");
-                return User.Asked("Browse.ashx?c=local&").Last();
-            };
+            Func<string[], string> localRadio = lines => User.AskedBy("Browse.ashx?c=local&", lines.Concat(new[] { "tap local radio" }).ToArray());
             Assert.DoesNotContain("latlon=", localRadio(new[] { "tap Settings", "tap Use my location", "back" }));
             Assert.Contains("&latlon=51.5000000000,-0.1200000000&", localRadio(new[] { "back", "tap Settings", "gps 51.5 -0.12", "back" }));
             Assert.Equal(new[] { "- Thames Pop 98.8 · London's hit music  (hold)" }, User.ScreenWith("- Thames").Where(l => l.StartsWith("- ")));

@@ -9,6 +9,7 @@ using System.Windows;
 using GarmeVik.Controllers;
 using GarmeVik.Streaming;
 using GarmeVik.Tests.AppLogic;
+using Microsoft.Phone.BackgroundAudio;
 using Microsoft.Phone.Controls;
 using WindowsPhone.Host;
 using Xunit;
@@ -26,6 +27,7 @@ namespace GarmeVik.Tests.Play
             Stop(app.Player);
             if (!PhoneShell.Closed && app.RootFrame.Content != null) PhoneShell.Execute("quit");
             if (clean) Devices.CleanStart();
+            BackgroundAudioPlayer.AgentType = typeof(ZensaVan.AudioTrackStreamer);
             PhoneShell.Launch();
             app.RootFrame.Navigate(new Uri(uri, UriKind.Relative));
             PhoneShell.Pump(TimeSpan.FromSeconds(1));
@@ -155,7 +157,7 @@ namespace GarmeVik.Tests.Play
             Assert.Contains("- wgvkrock · Morning Drive is live: Dan & Kim have the new Nova Lane single <3", Shell.Do("swipe twitter", "screen"));
             Assert.Matches(@"\[on now\].*\n  \w.*\n  \d\d:\d\d - \d\d:\d\d\n", Shell.Do("swipe on now", "screen"));
 
-            Assert.Contains("navigated: /LineUp/id/p2001", Shell.Do("swipe lineup", "tap Morning Drive"));
+            Shell.Expect("navigated: /LineUp/id/p2001", "swipe lineup", "tap Morning Drive");
             Shell.Do("swipe about");
             Assert.DoesNotContain("appbar:", Shell.ScreenUntil("Rock, traffic and the morning's talk of the town."));
             Shell.Do("back");
@@ -215,8 +217,8 @@ namespace GarmeVik.Tests.Play
             Shell.ScreenUntil("[remove from presets]");
             Shell.Do("tap remove from presets");
             Shell.ScreenUntil("[add to presets]");
-            Shell.Do("back", "wait 2");
-            Assert.DoesNotContain("Classic Nine", Shell.ScreenUntil("browse the guide"));
+            Shell.Do("back");
+            Shell.ScreenUntil("my presets\nbrowse the guide");
         }
 
         [Fact]
@@ -251,8 +253,10 @@ namespace GarmeVik.Tests.Play
             var shown = new List<string>();
             foreach (string category in new[] { "music", "talk", "local radio" }) {
                 Shell.Do("tap " + category);
-                Assert.True(AppFixture.Run(() => ad().Visibility == Visibility.Visible, 20), category);
-                shown.Add(new[] { "AdText", "AdImage", "AdGifImage" }.Single(n => ((UIElement)ad().FindName(n)).Visibility == Visibility.Visible));
+                Func<string> kind = () => ad().Visibility == Visibility.Collapsed ? null
+                    : new[] { "AdText", "AdImage", "AdGifImage" }.SingleOrDefault(n => ((UIElement)ad().FindName(n)).Visibility == Visibility.Visible);
+                Assert.True(AppFixture.Run(() => kind() != null, 20), category);
+                shown.Add(kind());
                 if (category != "local radio") Shell.Do("back");
             }
             Assert.Equal(new[] { "AdGifImage", "AdImage" }, shown.Skip(1));
@@ -307,7 +311,9 @@ namespace GarmeVik.Tests.Play
                 phone = Process.Start(start);
                 var output = new List<string>();
                 phone.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+                phone.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
                 phone.BeginOutputReadLine();
+                phone.BeginErrorReadLine();
                 Func<string, bool> printed = text => SpinWait.SpinUntil(() => { lock (output) return output.Any(o => o.Contains(text)); }, TimeSpan.FromSeconds(60));
                 phone.StandardInput.WriteLine("tap music\nswipe top stations\ntap WGVK");
                 phone.StandardInput.Flush();
