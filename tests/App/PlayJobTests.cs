@@ -26,6 +26,7 @@ namespace GarmeVik.Tests.Play
             GarmeVik.App app = fixture.App;
             Stop(app.Player);
             if (!PhoneShell.Closed && app.RootFrame.Content != null) PhoneShell.Execute("quit");
+            app.Player.NowPlaying = null;   // as a new process: Launching restores the last played
             if (clean) Devices.CleanStart();
             BackgroundAudioPlayer.AgentType = typeof(ZensaVan.AudioTrackStreamer);
             PhoneShell.Launch();
@@ -37,9 +38,16 @@ namespace GarmeVik.Tests.Play
         /// <summary>What the user's stop does, so that no watchdog or agent runs into other tests.</summary>
         public static void Stop(Player player)
         {
-            if (player.IsBusy || player.State == PlayerState.Tuning) player.PlayOrStop();
-            AppFixture.Run(() => !player.IsBusy && player.State != PlayerState.Tuning, 10);
+            if (player.IsBusy) player.PlayOrStop();
+            AppFixture.Run(() => !player.IsBusy, 10);
             PhoneShell.Pump(TimeSpan.FromSeconds(1.5));
+        }
+
+        /// <summary>The end of a test: stopped, and no station left for the next (as a new process).</summary>
+        public static void End(Player player)
+        {
+            Stop(player);
+            player.NowPlaying = null;
         }
 
         public static int Mark()
@@ -103,7 +111,7 @@ namespace GarmeVik.Tests.Play
 
         public void Dispose()
         {
-            Shell.Stop(_fixture.App.Player);
+            Shell.End(_fixture.App.Player);
         }
 
         private static bool InOrder<T>(IList<T> seen, params T[] wanted)
@@ -158,12 +166,13 @@ namespace GarmeVik.Tests.Play
             Assert.Matches(@"\[on now\].*\n  \w.*\n  \d\d:\d\d - \d\d:\d\d\n", Shell.Do("swipe on now", "screen"));
 
             Shell.Expect("navigated: /LineUp/id/p2001", "swipe lineup", "tap Morning Drive");
+            Shell.ScreenUntil("| about |");
             Shell.Do("swipe about");
             Assert.DoesNotContain("appbar:", Shell.ScreenUntil("Rock, traffic and the morning's talk of the town."));
             Shell.Do("back");
 
             // the song panel asks the guide again once its song is stale
-            Shell.Expect("audio: Stopped", "tap stop");
+            Shell.Expect("audio: Stopped", "swipe now playing", "tap stop");
             player.NowPlayingSong.Name = "Stale";
             Shell.Do("tap SongArtistPanel", "wait 2");
             Assert.Equal("Stale", player.NowPlayingSong.Name);
@@ -229,16 +238,14 @@ namespace GarmeVik.Tests.Play
             Shell.ScreenUntil("/ Live");
             Shell.Expect("[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1005 ", "tap pin to start");
             Shell.Expect("[app] deactivated (launcher)");
-            Shell.Do("back");
-            Assert.Contains("[pin to start (disabled)]", Shell.ScreenUntil("/ Live"));
             // the tile follows what plays
-            Shell.Expect("[tile] updated /Views/NowPlayingPage.xaml?GuideId=s1005 ");
+            Shell.Expect("[tile] updated /Views/NowPlayingPage.xaml?GuideId=s1005 ", "back");
 
-            Shell.Do("back", "hold Berlin Welle");
+            Shell.Do("back", "swipe top stations", "hold Berlin Welle");
             Shell.Expect("[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1006 ", "tap pin to start");
 
             Shell.Start(_fixture, "/Views/NowPlayingPage.xaml?GuideId=s1005", false);
-            Shell.ScreenUntil("/ Live");
+            Assert.Contains("[pin to start (disabled)]", Shell.ScreenUntil("/ Live"));
             Assert.Equal("s1005", player.NowPlaying.GuideId);
         }
 
@@ -315,7 +322,7 @@ namespace GarmeVik.Tests.Play
                 phone.BeginOutputReadLine();
                 phone.BeginErrorReadLine();
                 Func<string, bool> printed = text => SpinWait.SpinUntil(() => { lock (output) return output.Any(o => o.Contains(text)); }, TimeSpan.FromSeconds(60));
-                phone.StandardInput.WriteLine("tap music\nswipe top stations\ntap WGVK");
+                phone.StandardInput.WriteLine("tap music\nswipe top stations\ntap WGVK\nwait 40");
                 phone.StandardInput.Flush();
                 Assert.True(printed("audio: Playing"), string.Join("\n", output));
 
@@ -324,7 +331,7 @@ namespace GarmeVik.Tests.Play
                     Ip(ns, "link set " + link + " down");
                     Ip(ns, "addr flush dev " + link);
                 }
-                phone.StandardInput.WriteLine("wait 3\nscreen\nquit");
+                phone.StandardInput.WriteLine("screen\nquit");
                 phone.StandardInput.Flush();
                 Assert.True(phone.WaitForExit(60000));
                 phone.WaitForExit();
