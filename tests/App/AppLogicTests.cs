@@ -72,6 +72,9 @@ namespace GarmeVik.Tests.AppLogic
                 .Where(f => f.IsAssembly && typeof(DependencyObject).IsAssignableFrom(f.FieldType)).ToList();
             Assert.NotEmpty(named);
             Assert.Empty(named.Where(f => f.GetValue(made) == null).Select(f => f.Name));
+            // a Now Playing page follows the player's song from its making; one never shown leaves it
+            if (made is GarmeVik.Views.NowPlayingPage)
+                _fixture.App.Player.NowPlayingSong.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)Delegate.CreateDelegate(typeof(System.ComponentModel.PropertyChangedEventHandler), made, "NowPlayingSong_PropertyChanged");
         }
 
         [Theory]

@@ -76,6 +76,13 @@ namespace GarmeVik.Tests.AppLogic
             return url;
         }
 
+        /// <summary>What the user's stop does, so that no agent plays on into other tests.</summary>
+        public static void Stop(Player player)
+        {
+            if (player.IsBusy || player.State == PlayerState.Tuning) player.PlayOrStop();
+            Wait(() => !player.IsBusy && player.State != PlayerState.Tuning);
+        }
+
         public static void Wait(Func<bool> until)
         {
             Assert.True(AppFixture.Run(until, 30));
@@ -234,13 +241,13 @@ namespace GarmeVik.Tests.AppLogic
                 Assert.Contains("<WGVK Rock 101.1>", User.ScreenWith("<WGVK Rock 101.1>"));
                 User.Do("switch", "return tombstoned");
                 Assert.True(_f.App.Settings.DisableAutolock);
-                BackgroundAudioPlayer.Instance.Stop();
+                User.Stop(_f.App.Player);
                 User.Start(_f, false);
                 var shown = User.ScreenWith("<WGVK Rock 101.1>");
                 Assert.Equal(new[] { "last played", "<WGVK Rock 101.1>" }, shown.SkipWhile(l => l != "last played").Take(2));
                 Assert.True(_f.App.Settings.DisableAutolock);
             } finally {
-                BackgroundAudioPlayer.Instance.Stop();
+                User.Stop(_f.App.Player);
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using GarmeVik.Controllers;
 using GarmeVik.Helpers.Ads;
@@ -52,6 +54,8 @@ namespace GarmeVik.Tests.Play
             Player player = Shell.Start(_fixture);
             player.Play(Station("s1001"));
             Assert.True(AppFixture.Run(() => player.State == (played ? PlayerState.Playing : PlayerState.Buffering), 40));
+            PhoneShell.Pump(TimeSpan.FromMilliseconds(500));   // the whole playlist has come
+            Assert.Equal(played ? PlayerState.Playing : PlayerState.Buffering, player.State);
             string first = Tag();
             if (byUser) player.PlayOrStop();
             else BackgroundAudioPlayer.Instance.Stop();
@@ -135,9 +139,11 @@ namespace GarmeVik.Tests.Play
             Devices.CleanStart();
             RadioGuideNode node = Station(id, fm);
             node.Title = title;
+            int mark = Shell.Mark();
             new MediaHub().SetNowPlaying(node);
             MediaHistoryItem item = MediaHistory.Instance.NowPlaying;
-            Assert.Equal(context, item == null ? null : string.Join(" ", item.PlayerContext.Select(kv => kv.Key + "=" + kv.Value)));
+            Assert.Equal(context == null ? null : context + " From=NP", item == null ? null : string.Join(" ", item.PlayerContext.Select(kv => kv.Key + "=" + kv.Value)));
+            Assert.Equal(context == null ? "" : "From=H", Regex.Match(Shell.Since(mark), @"\[hub\] recent .*(From=H)").Groups[1].Value);
         }
 
         [Theory]
@@ -196,21 +202,20 @@ namespace GarmeVik.Tests.Play
         {
             Player player = Shell.Start(_fixture);
             player.NowPlaying = Station("s1001");
-            {
-                var page = new NowPlayingPage();
-                var listing = new RadioListingNode();
-                listing.InitWithGuideNode(new RadioGuideNode { GuideId = "s1001", Title = "Listing", ImageUrl = "http://img.test/listing.png" });
-                page.CurrentElement = listing;
-                if (song) {
-                    player.NowPlayingSong.Name = "Song";
-                    player.NowPlayingSong.Artist = "Artist";
-                    player.NowPlayingSong.AlbumArtUrl = art;
-                }
-                var show = new RadioScheduleNode { Title = "On Now", ImageUrl = "http://img.test/show.png", Start = DateTime.Now.AddMinutes(onNow ? -10 : 10), Duration = 3600 };
-                page.Schedule = new Schedule("s1001", new List<RadioScheduleNode> { show });
-                page.UpdateMeta();
-                Assert.Equal(new[] { title, subtitle == "airtime" ? show.AirTime : subtitle, image }, new[] { page.MetaTitle, page.MetaSubtitle, page.MetaImageUrl });
+            var page = new NowPlayingPage();
+            var listing = new RadioListingNode();
+            listing.InitWithGuideNode(new RadioGuideNode { GuideId = "s1001", Title = "Listing", ImageUrl = "http://img.test/listing.png" });
+            page.CurrentElement = listing;
+            if (song) {
+                player.NowPlayingSong.Name = "Song";
+                player.NowPlayingSong.Artist = "Artist";
+                player.NowPlayingSong.AlbumArtUrl = art;
             }
+            var show = new RadioScheduleNode { Title = "On Now", ImageUrl = "http://img.test/show.png", Start = DateTime.Now.AddMinutes(onNow ? -10 : 10), Duration = 3600 };
+            page.Schedule = new Schedule("s1001", new List<RadioScheduleNode> { show });
+            page.UpdateMeta();
+            Assert.Equal(new[] { title, subtitle == "airtime" ? show.AirTime : subtitle, image }, new[] { page.MetaTitle, page.MetaSubtitle, page.MetaImageUrl });
+            player.NowPlayingSong.PropertyChanged -= (PropertyChangedEventHandler)Delegate.CreateDelegate(typeof(PropertyChangedEventHandler), page, "NowPlayingSong_PropertyChanged");
         }
     }
 }
