@@ -38,8 +38,22 @@ namespace GarmeVik.Tests.AppLogic
             return Deployment.Current.Dispatcher.RunUntil(until, TimeSpan.FromSeconds(seconds));
         }
 
+        /// <summary>The player stopped by the user and left with no station: as a closed app, it no longer
+        /// acts on the phone's audio (the agent tests play it next).</summary>
+        public void Quiet()
+        {
+            if (!_app.IsValueCreated) return;
+            Player player = App.Player;
+            if (player.IsBusy) player.PlayOrStop();
+            Run(() => !player.IsBusy, 10);
+            typeof(Player).GetField("_userStop", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player, true);
+            Deployment.Current.Dispatcher.RunUntil(null, TimeSpan.FromSeconds(1.5));
+            player.NowPlaying = null;
+        }
+
         public void Dispose()
         {
+            Quiet();
             Services.Stop();
         }
     }

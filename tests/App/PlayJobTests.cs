@@ -35,19 +35,12 @@ namespace GarmeVik.Tests.Play
             return app.Player;
         }
 
-        /// <summary>What the user's stop does, so that no watchdog or agent runs into other tests.</summary>
+        /// <summary>What the user's stop does, so that no watchdog or agent runs into the next start.</summary>
         public static void Stop(Player player)
         {
             if (player.IsBusy) player.PlayOrStop();
             AppFixture.Run(() => !player.IsBusy, 10);
             PhoneShell.Pump(TimeSpan.FromSeconds(1.5));
-        }
-
-        /// <summary>The end of a test: stopped, and no station left for the next (as a new process).</summary>
-        public static void End(Player player)
-        {
-            Stop(player);
-            player.NowPlaying = null;
         }
 
         public static int Mark()
@@ -111,7 +104,7 @@ namespace GarmeVik.Tests.Play
 
         public void Dispose()
         {
-            Shell.End(_fixture.App.Player);
+            _fixture.Quiet();
         }
 
         private static bool InOrder<T>(IList<T> seen, params T[] wanted)
@@ -151,7 +144,8 @@ namespace GarmeVik.Tests.Play
             Shell.ScreenUntil("/ Live");
 
             Shell.Expect("[message box] Playback error: There was a problem connecting to the server", "swipe you may also like", "tap Dead Air", "tap play");
-            Assert.Contains("appbar: [play]", Shell.ScreenUntil("\n  stopped"));
+            Shell.ScreenUntil("appbar: [play]");
+            Assert.False(player.IsBusy);
             Assert.Equal("s1009", player.NowPlaying.GuideId);
         }
 
@@ -162,7 +156,8 @@ namespace GarmeVik.Tests.Play
             Shell.Do("tap music", "swipe top stations", "tap WGVK");
             string screen = Shell.ScreenUntil("pivot: [now playing] | lineup | twitter | on now | you may also like | options");
             Assert.Contains("WGVK Rock 101.1\n101.1 FM, Boston, MA\n", screen);
-            Assert.Contains("- wgvkrock · Morning Drive is live: Dan & Kim have the new Nova Lane single <3", Shell.Do("swipe twitter", "screen"));
+            Shell.Do("swipe twitter");
+            Shell.ScreenUntil("- wgvkrock · Morning Drive is live: Dan & Kim have the new Nova Lane single <3");
             Assert.Matches(@"\[on now\].*\n  \w.*\n  \d\d:\d\d - \d\d:\d\d\n", Shell.Do("swipe on now", "screen"));
 
             Shell.Expect("navigated: /LineUp/id/p2001", "swipe lineup", "tap Morning Drive");

@@ -31,7 +31,7 @@ namespace GarmeVik.Tests.Play
         {
             Devices.ZuneConnected = false;
             Devices.FmSignal = 0;
-            Shell.End(_fixture.App.Player);
+            _fixture.Quiet();
         }
 
         private static RadioGuideNode Station(string id, double fm = 0)
