@@ -373,6 +373,7 @@ namespace GarmeVik
         private void StartPlaybackFromHistory()
         {
             // Both the home list and the presets list call this when they fill; only the first plays.
+            _lauchedFromHistory = false;
             //
             // Get the information for the item we want to play - very annoying that we need to pass it around as fields to the
             // querystring - serializing a RadioGuideNode didn't work last time I tried it
