@@ -17,29 +17,36 @@ using Xunit;
 
 namespace GarmeVik.Tests.AppLogic
 {
-    /// <summary>The app as the example starts it and a user drives it through the shell.</summary>
-    static class User
+    /// <summary>The one App as the example starts it and a user drives it through the shell.</summary>
+    internal static class User
     {
         public static int Mark { get { lock (HostLog.Lines) return HostLog.Lines.Count; } }
 
-        static List<string> Since(int from)
+        public static List<string> Since(int from)
         {
             lock (HostLog.Lines) return HostLog.Lines.Skip(from).ToList();
         }
 
-        /// <summary>A new start (a quit first if the app runs), on a newly installed phone if clean.</summary>
-        public static List<string> Start(AppFixture f, bool clean, string uri = "/MainPage.xaml", Action before = null)
+        public static string Text(IEnumerable<string> lines)
+        {
+            return string.Join("\n", lines);
+        }
+
+        /// <summary>A new start: the user's stop and a quit first if the app runs, on a newly installed
+        /// phone if clean.</summary>
+        public static Player Start(AppFixture f, bool clean = true, string uri = "/MainPage.xaml", Action before = null)
         {
             Assert.NotNull(f.App);
-            int from = Mark;
+            Stop(f.App.Player);
             if (f.App.RootFrame.Content != null && !PhoneShell.Closed) PhoneShell.Execute("quit");
+            f.App.Player.NowPlaying = null;   // as a new process: Launching restores the last played
             if (clean) Devices.CleanStart();
             if (before != null) before();
             BackgroundAudioPlayer.AgentType = typeof(ZensaVan.AudioTrackStreamer);
             PhoneShell.Launch();
             f.App.RootFrame.Navigate(new Uri(uri, UriKind.Relative));
-            PhoneShell.Pump(PhoneShell.Settle);
-            return Since(from);
+            PhoneShell.Pump(TimeSpan.FromSeconds(1));
+            return f.App.Player;
         }
 
         public static List<string> Do(params string[] lines)
@@ -54,10 +61,43 @@ namespace GarmeVik.Tests.AppLogic
         /// most); gives the last look.</summary>
         public static List<string> ScreenWith(string text, int from = -1)
         {
+            return Look(shown => (from < 0 ? shown : Since(from)).Any(l => l.Contains(text)), 30);
+        }
+
+        /// <summary>Looks at the screen until it shows what is asked (or fails); every screen seen.</summary>
+        public static string ScreenUntil(Func<string, bool> shows, string what, int seconds = 40)
+        {
+            int from = Mark;
+            string last = Text(Look(shown => shows(Text(shown)), seconds));
+            Assert.True(shows(last), "never shown: " + what + "\n" + last);
+            return Text(Since(from));
+        }
+
+        public static string ScreenUntil(string text, int seconds = 40)
+        {
+            return ScreenUntil(s => s.Contains(text), text, seconds);
+        }
+
+        static List<string> Look(Func<List<string>, bool> shows, int seconds)
+        {
             var time = Stopwatch.StartNew();
             List<string> shown;
-            do shown = Do("screen"); while (!(from < 0 ? shown : Since(from)).Any(l => l.Contains(text)) && time.Elapsed.TotalSeconds < 30);
+            do shown = Do("screen"); while (!shows(shown) && time.Elapsed.TotalSeconds < seconds);
             return shown;
+        }
+
+        /// <summary>Runs shell lines, then waits until the text has been printed; all printed.</summary>
+        public static string Expect(string text, params string[] lines)
+        {
+            int from = Mark;
+            foreach (string line in lines) PhoneShell.Execute(line);
+            Assert.True(AppFixture.Run(() => Text(Since(from)).Contains(text), 40), "never printed: " + text + "\n" + Text(Since(from)));
+            return Text(Since(from));
+        }
+
+        public static T Page<T>(AppFixture f) where T : class
+        {
+            return f.App.RootFrame.Content as T;
         }
 
         /// <summary>The guide requests the stand-in has read whose url contains the text.</summary>
@@ -76,11 +116,12 @@ namespace GarmeVik.Tests.AppLogic
             return url;
         }
 
-        /// <summary>What the user's stop does, so that no agent plays on into other tests.</summary>
+        /// <summary>What the user's stop does, so that no watchdog or agent plays on into other tests.</summary>
         public static void Stop(Player player)
         {
             if (player.IsBusy || player.State == PlayerState.Tuning) player.PlayOrStop();
             Wait(() => !player.IsBusy && player.State != PlayerState.Tuning);
+            PhoneShell.Pump(TimeSpan.FromSeconds(1.5));
         }
 
         public static void Wait(Func<bool> until)
@@ -102,9 +143,13 @@ namespace GarmeVik.Tests.AppLogic
         [Fact]
         public void Job01_FirstStartAsksOnceAndStoresTheAnswer()
         {
-            var shown = User.Start(_f, true, before: () => Devices.Answer(true));
+            int mark = User.Mark;
+            User.Start(_f, true, before: () => Devices.Answer(true));
+            var shown = User.Since(mark);
             Assert.Single(shown, l => l.StartsWith("[message box] Play when the screen is locked?") && l.EndsWith("-> ok"));
-            shown = User.Start(_f, false);
+            mark = User.Mark;
+            User.Start(_f, false);
+            shown = User.Since(mark);
             User.ScreenWith("- music");
             Assert.DoesNotContain(shown, l => l.StartsWith("[message box]"));
             Assert.False(_f.App.Settings.IsFirstRun);
@@ -266,7 +311,9 @@ namespace GarmeVik.Tests.AppLogic
         [Fact]
         public void Job16_ServiceStringsOverlayTheBundledOnes()
         {
-            var shown = User.Start(_f, true);
+            int mark = User.Mark;
+            User.Start(_f, true);
+            var shown = User.Since(mark);
             Assert.Contains(shown, l => l.StartsWith("[message box] Play when the screen is locked?: Keep playing while"));
             shown = User.ScreenWith("- music");
             Assert.Contains("my presets", shown);

@@ -51,7 +51,7 @@ namespace GarmeVik.Tests.Play
         [InlineData(false, false, true)]    // an address stopped before it played: the watchdog tries the next
         public void WatchdogAfterAStop(bool byUser, bool played, bool nextAddress)
         {
-            Player player = Shell.Start(_fixture);
+            Player player = User.Start(_fixture);
             player.Play(Station("s1001"));
             Assert.True(AppFixture.Run(() => player.State == (played ? PlayerState.Playing : PlayerState.Buffering), 40));
             PhoneShell.Pump(TimeSpan.FromMilliseconds(500));   // the whole playlist has come
@@ -78,7 +78,7 @@ namespace GarmeVik.Tests.Play
         [InlineData(true, 0.8, 101.1, null, false)]                        // Zune: a failure, no stream
         public void FmErrorsFallBackToTheStream(bool zune, double signal, double frequency, InfoEvent? notice, bool fm)
         {
-            Player player = Shell.Start(_fixture);
+            Player player = User.Start(_fixture);
             var notices = new List<InfoEvent>();
             var failures = new List<string>();
             InformativeEventHandler noticed = (s, e) => notices.Add(e);
@@ -108,7 +108,7 @@ namespace GarmeVik.Tests.Play
         [InlineData("s1011", 1, 1)]   // the guide gives nothing: reported at once; a later play asks once more
         public void EmptyPlaylistAsksTheGuideOnceMore(string id, int tunes, int tunesAgain)
         {
-            Player player = Shell.Start(_fixture);
+            Player player = User.Start(_fixture);
             int failures = 0;
             PlayerErrorHandler failed = (s, e) => Interlocked.Increment(ref failures);
             Func<int> asked = () => StubServices.Requests.Count(r => r.Contains("/Tune.ashx?id=" + id + "&"));
@@ -139,11 +139,11 @@ namespace GarmeVik.Tests.Play
             Devices.CleanStart();
             RadioGuideNode node = Station(id, fm);
             node.Title = title;
-            int mark = Shell.Mark();
+            int mark = User.Mark;
             new MediaHub().SetNowPlaying(node);
             MediaHistoryItem item = MediaHistory.Instance.NowPlaying;
             Assert.Equal(context == null ? null : context + " From=NP", item == null ? null : string.Join(" ", item.PlayerContext.Select(kv => kv.Key + "=" + kv.Value)));
-            Assert.Equal(context == null ? "" : "From=H", Regex.Match(Shell.Since(mark), @"\[hub\] recent .*(From=H)").Groups[1].Value);
+            Assert.Equal(context == null ? "" : "From=H", Regex.Match(User.Text(User.Since(mark)), @"\[hub\] recent .*(From=H)").Groups[1].Value);
         }
 
         [Theory]
@@ -200,7 +200,7 @@ namespace GarmeVik.Tests.Play
         [InlineData(false, "", false, "Listing", null, "http://img.test/listingq.png")]
         public void NowPlayingMetadataPrecedence(bool song, string art, bool onNow, string title, string subtitle, string image)
         {
-            Player player = Shell.Start(_fixture);
+            Player player = User.Start(_fixture);
             player.NowPlaying = Station("s1001");
             var page = new NowPlayingPage();
             var listing = new RadioListingNode();
