@@ -121,9 +121,17 @@ namespace GarmeVik.Tests.Play
             Assert.Contains("\n  playing\n", screens);
             Assert.Contains("[stream]", screens);
             Assert.True(player.IsFM);
+            User.Expect("[fm] power off", "tap stop");
+            Assert.Contains("appbar: [play]", User.ScreenUntil("\n  stopped"));
+            User.Expect("[fm] power on", "tap play");
+            User.ScreenUntil("\n  playing\n");
 
+            // back to the stream: the tuner's power-off stops nothing, the first address plays
+            int from = User.Mark;
             User.Expect("[fm] power off", "tap stream");
             User.ScreenUntil("/ Live");
+            Assert.DoesNotContain("audio: Stopped", User.Text(User.Since(from)));
+            Assert.DoesNotContain("Playback error", User.Text(User.Since(from)));
             User.Do("fm signal 0.1", "tap fm");
             Assert.Contains("Weak signal\nThe FM signal is weak.", User.ScreenUntil("/ Live"));
             Assert.False(player.IsFM);

@@ -490,7 +490,9 @@ namespace GarmeVik.Controllers
                     this.UpdateState(PlayerState.Playing);
                     break;
                 case FMTunerState.PoweredOff:
-                    this.UpdateState(PlayerState.Stopped);
+                    // Only in FM mode: after a switch to the stream, the stream sets the state.
+                    if (this.IsFM)
+                        this.UpdateState(PlayerState.Stopped);
                     break;
                 case FMTunerState.Error:
                     this.IsFM = false;
