@@ -130,8 +130,9 @@ namespace GarmeVik.Tests.Play
             int from = User.Mark;
             User.Expect("[fm] power off", "tap stream");
             User.ScreenUntil("/ Live");
-            Assert.DoesNotContain("audio: Stopped", User.Text(User.Since(from)));
-            Assert.DoesNotContain("Playback error", User.Text(User.Since(from)));
+            string printed = User.Text(User.Since(from));
+            Assert.DoesNotContain("audio: Stopped", printed);
+            Assert.DoesNotContain("Playback error", printed);
             User.Do("fm signal 0.1", "tap fm");
             Assert.Contains("Weak signal\nThe FM signal is weak.", User.ScreenUntil("/ Live"));
             Assert.False(player.IsFM);
