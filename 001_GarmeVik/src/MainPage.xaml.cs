@@ -99,8 +99,8 @@ namespace GarmeVik
             // Get the localization stuff and hook up events
             //
             _L = Application.Current.Resources["L"] as Localization;
-            // The handler subscribes once per page instance and is never removed, so the
-            // localization table keeps every MainPage it has seen reachable.
+            // The handler subscribes once per page instance and is removed when the page is left
+            // by going back (OnNavigatedFrom), so the table does not keep closed pages reachable.
             _L.PropertyChanged += new PropertyChangedEventHandler(LocalizationUpdated);
 
             //
@@ -496,17 +496,16 @@ namespace GarmeVik
 
                         if (!IsHome)
                         {
-                            // Tabs are used only on browse pages with more than one group after
-                            // flattening. A single group, or none, falls through to the plain flat
-                            // list below.
+                            // Tabs are used only on browse pages with more than one top-level
+                            // group. A single group, or none, falls through to the plain flat list
+                            // below.
                             var nodes2 = RadioGuideNode.Flatten(page.Nodes);
                             bool yes = nodes2.Any(r => r.Type == RadioGuideNodeType.Group);
                             if (yes)
                             {
-                                // Flatten may include groups nested below the top level, but only
-                                // top-level groups in page.Nodes become pivot items. Groups
-                                // counted only at a deeper level therefore get no tab.
-                                int groups = nodes2.Where(r => r.Type == RadioGuideNodeType.Group).Count();
+                                // Only top-level groups in page.Nodes become pivot items, so only
+                                // they are counted; groups nested deeper stay in the flat list.
+                                int groups = page.Nodes.Where(r => r.Type == RadioGuideNodeType.Group).Count();
                                 if (groups > 1)
                                 {
                                     // Loaded runs again on each return to the page, so the tabs are made anew.
@@ -731,6 +730,11 @@ namespace GarmeVik
             // The handler is detached here and attached again in OnNavigatedTo, so returning to
             // the page never subscribes twice.
             _player.StateChanged -= _player_StateChanged;
+            // Going back leaves the page for good: the localization table lets go of it.
+            if (e.NavigationMode == NavigationMode.Back)
+            {
+                _L.PropertyChanged -= LocalizationUpdated;
+            }
         }
 
         //

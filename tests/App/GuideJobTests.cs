@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using GarmeVik.Controllers;
@@ -128,6 +129,15 @@ namespace GarmeVik.Tests.AppLogic
         {
             Assert.True(AppFixture.Run(until, 30));
         }
+
+        /// <summary>How many pages of the type the source's PropertyChanged still calls.</summary>
+        public static int Listening<T>(object source)
+        {
+            Type type = source.GetType();
+            FieldInfo field = type.GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance) ?? type.GetField("_propertyChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            var handler = (Delegate)field.GetValue(source);
+            return handler == null ? 0 : handler.GetInvocationList().Count(d => d.Target is T);
+        }
     }
 
     [Collection("App")]
@@ -188,9 +198,12 @@ namespace GarmeVik.Tests.AppLogic
             User.ScreenWith("- music");
             Assert.Contains("navigated: /Browse/title/music/url/http%3A%2F%2Fopml.renlalix.com%2FBrowse.ashx%3Fc%3Dmusic (MainPage)", User.Do("tap music"));
             Assert.Contains(tabs, User.ScreenWith("- rock"));
+            int pages = User.Listening<MainPage>(_f.App.L);
             User.Do("tap rock");
             User.ScreenWith("ROCK");
             User.AskedBy("c=music", "back");
+            // the page gone back from no longer hangs on the app's strings
+            Assert.Equal(pages, User.Listening<MainPage>(_f.App.L));
             Assert.Equal(tabs, Assert.Single(User.ScreenWith("- rock"), l => l.StartsWith("pivot:")));
 
             User.Start(_f, false, "/Browse/title/Bad/url/Browse.ashx%3Fid%3Dzz99");

@@ -9,6 +9,7 @@ using System.Windows;
 using GarmeVik.Controllers;
 using GarmeVik.Streaming;
 using GarmeVik.Tests.AppLogic;
+using GarmeVik.Views;
 using Microsoft.Phone.Controls;
 using Xunit;
 
@@ -82,11 +83,14 @@ namespace GarmeVik.Tests.Play
             User.ScreenUntil("- wgvkrock · Morning Drive is live: Dan & Kim have the new Nova Lane single <3");
             Assert.Matches(@"\[on now\].*\n  \w.*\n  \d\d:\d\d - \d\d:\d\d\n", User.Text(User.Do("swipe on now", "screen")));
 
+            int pages = User.Listening<NowPlayingPage>(_fixture.App.L), songs = User.Listening<NowPlayingPage>(player.NowPlayingSong);
             User.Expect("navigated: /LineUp/id/p2001", "swipe lineup", "tap Morning Drive");
             User.ScreenUntil("| about |");
             User.Do("swipe about");
             Assert.DoesNotContain("appbar:", User.ScreenUntil("Rock, traffic and the morning's talk of the town."));
             User.Do("back");
+            // the page gone back from no longer hangs on the app's strings or the player's song
+            Assert.Equal(new[] { pages, songs }, new[] { User.Listening<NowPlayingPage>(_fixture.App.L), User.Listening<NowPlayingPage>(player.NowPlayingSong) });
 
             // the song panel asks the guide again once its song is stale
             User.Expect("audio: Stopped", "swipe now playing", "tap stop");

@@ -26,6 +26,7 @@ namespace GarmeVik.Controllers
 
         private MediaHistoryItem _history;
         private MediaHistoryItem _current;
+        private BitmapImage _image;
 
         /// <summary>
         /// Both items carry enough context to restart playback: a Url for streams, or a GuideId
@@ -71,11 +72,15 @@ namespace GarmeVik.Controllers
             // With no station image the default tiles are used straight away. Otherwise they are
             // used only if the download fails.
             if (!node.HasImage) {
+                _image = null;
                 OnNowPlayingImageStream(null, null);
                 return;
             }
 
             BitmapImage image = new BitmapImage();
+            // Only the last station's image is used; a download still running for an earlier
+            // station is ignored when it ends.
+            _image = image;
             // None disables delayed creation, so the image starts downloading right away and
             // ImageOpened fires without the bitmap being in the visual tree.
             image.CreateOptions = BitmapCreateOptions.None;
@@ -86,11 +91,17 @@ namespace GarmeVik.Controllers
 
         void image_ImageFailed(object sender, ExceptionRoutedEventArgs e)
         {
+            if (sender != _image) {
+                return;
+            }
             OnNowPlayingImageStream(null, null);
         }
 
         void image_ImageOpened(object sender, RoutedEventArgs e)
         {
+            if (sender != _image) {
+                return;
+            }
             // Composes a 358x358 tile. The station art is scaled into the centre square, which is
             // 358 - 2*64 = 230 pixels on each side, and the logo is drawn at its natural size 12
             // px from the left edge at the top.

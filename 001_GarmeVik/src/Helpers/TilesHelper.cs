@@ -48,10 +48,10 @@ namespace GarmeVik.Helpers
                             wb.Render(tileFront, null);
                             wb.Invalidate();
                             wb.SaveJpeg(isoFileStream, 173, 173, 0, 100);
-                            // A tile already pinned for this GuideId is left as it is, so pinning
-                            // twice never makes a duplicate tile; only the image file is
-                            // rewritten.
-                            var appTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().Contains("GuideId=" + radioNodeBase.GuideId));
+                            // A tile already pinned for this GuideId (the one that ends its URI) is
+                            // left as it is, so pinning twice never makes a duplicate tile; only
+                            // the image file is rewritten.
+                            var appTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().EndsWith("GuideId=" + radioNodeBase.GuideId));
                             if (appTile == null)
                             {
                                 // Create the new tile data

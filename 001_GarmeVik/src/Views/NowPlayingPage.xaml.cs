@@ -216,6 +216,12 @@ namespace GarmeVik.Views
             HasLineup = Schedule != null && Schedule.Lineup != null && Schedule.Lineup.Count > 0;
             IsCurrent = Schedule != null && Schedule.IsCurrent;
 
+            // Nothing to show until a listing is loaded.
+            if (CurrentElement == null)
+            {
+                return;
+            }
+
             Uri tileBackUrl = null;
 
             // Song metadata takes precedence over the schedule, and the schedule over the
@@ -243,8 +249,11 @@ namespace GarmeVik.Views
                 MetaTitle = Schedule.OnNow.Title;
                 MetaSubtitle = Schedule.OnNow.AirTime;
                 // The tile back reuses the on-now image, so the same URL feeds both the page and
-                // the tile.
-                tileBackUrl = new Uri(MetaImageUrl);
+                // the tile; an entry without an image leaves the tile back as it is.
+                if (!string.IsNullOrEmpty(MetaImageUrl))
+                {
+                    tileBackUrl = new Uri(MetaImageUrl);
+                }
             }
             else
             {
@@ -335,8 +344,8 @@ namespace GarmeVik.Views
                 }
                 else
                 {
-                    // This branch runs only when both the title and the image URL are empty.
-                    if (CurrentElement != null && string.IsNullOrEmpty(CurrentElement.Title) && string.IsNullOrEmpty(CurrentElement.SquareImageUrl))
+                    // This branch runs only when both the title and the image URL are set.
+                    if (CurrentElement != null && !string.IsNullOrEmpty(CurrentElement.Title) && !string.IsNullOrEmpty(CurrentElement.SquareImageUrl))
                     {
                         StandardTileData newTileData = new StandardTileData
                         {
@@ -411,7 +420,7 @@ namespace GarmeVik.Views
                     break;
                 // Tuning does not change the play/stop button, which keeps its previous state.
                 case PlayerState.Tuning:
-                    StatusText.Text = _L["tuning_fm".ToLower()];
+                    StatusText.Text = _L["tuning_fm"].ToLower();
                     IsLoading = false;
                     break;
 
@@ -965,7 +974,7 @@ namespace GarmeVik.Views
             UpdatePreset();
 
             // Tile Pinned State
-            if (ShellTile.ActiveTiles.Any(x => x.NavigationUri.ToString().Contains("GuideId=" + CurrentElement.GuideId)))
+            if (ShellTile.ActiveTiles.Any(x => x.NavigationUri.ToString().EndsWith("GuideId=" + CurrentElement.GuideId)))
                 AppBarPinToStartButton.IsEnabled = false;
             else
                 AppBarPinToStartButton.IsEnabled = true;
@@ -1037,6 +1046,17 @@ namespace GarmeVik.Views
                 _player.StreamTitleAvailable -= _player_StreamTitleAvailable;
                 _player.InformativeEventOccured -= _player_InformativeEventOccured;
                 _player.SourceChanged -= _player_SourceChanged;
+            }
+
+            // Going back leaves the page for good: the app-wide objects let go of it.
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back)
+            {
+                _L.PropertyChanged -= LocalizationUpdated;
+                _player.NowPlayingSong.PropertyChanged -= NowPlayingSong_PropertyChanged;
+                if (Schedule != null)
+                {
+                    Schedule.PropertyChanged -= Schedule_PropertyChanged;
+                }
             }
 
             // Leaving the page always turns auto-lock back on.
@@ -1370,9 +1390,9 @@ namespace GarmeVik.Views
 
         private ShellTile GetShellTile()
         {
-            // Finds a pinned tile by "GuideId=" in its URI; this substring match can also hit ids
-            // that start with the current one.
-            ShellTile tile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().Contains("GuideId=" + CurrentElement.GuideId));
+            // Finds a pinned tile by the "GuideId=" that ends its URI, so an id that starts with
+            // the current one is not taken for it.
+            ShellTile tile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().EndsWith("GuideId=" + CurrentElement.GuideId));
             return tile;
         }
     }
