@@ -94,10 +94,12 @@ namespace GarmeVik.Tests.AppLogic
         [Theory]
         [InlineData("/Browse/title/m/url/Browse.ashx%3Fc%3Dmusic", "pivot: [genres] | top stations | shows", "- genres")]
         [InlineData("/Browse/title/p/url/Browse.ashx%3Fid%3Dp2001", "- on the air", "pivot:")]
-        [InlineData("/Browse/title/s/url/Browse.ashx%3Fc%3Dsports", "- Stadium Sports 98.5 · Sports Desk  (hold)", "pivot:")]
+        [InlineData("/Browse/title/s/url/Browse.ashx%3Fc%3Dsports", "- Stadium Sports 98.5 · {on now}  (hold)", "pivot:")]
         [InlineData("/Browse/title/g/url/http%3A%2F%2Fopml.renlalix.com%2FBrowse.ashx", "- podcasts", "- settings|- presets")]
         public void BrowsePageContent(string uri, string shown, string notShown)
         {
+            // the station's subtitle is its show on now: Game Night from 18:00 to 23:00, else Sports Desk
+            shown = shown.Replace("{on now}", DateTime.Now.Hour >= 18 && DateTime.Now.Hour < 23 ? "Game Night" : "Sports Desk");
             User.Start(_f, true, uri);
             var screen = User.ScreenWith(shown);
             Assert.Contains(shown, screen);

@@ -12,6 +12,7 @@ using GarmeVik.Tests.AppLogic;
 using GarmeVik.Views;
 using Microsoft.Devices;
 using Microsoft.Phone.BackgroundAudio;
+using Microsoft.Phone.Shell;
 using WindowsPhone.Host;
 using Xunit;
 
@@ -146,6 +147,21 @@ namespace GarmeVik.Tests.Play
             Assert.Equal(context == null ? "" : "From=H", Regex.Match(User.Text(User.Since(mark)), @"\[hub\] recent .*(From=H)").Groups[1].Value);
         }
 
+        [Fact]
+        public void MediaHubTakesNoLateImageOfAnEarlierStation()
+        {
+            Assert.NotNull(_fixture.App);
+            Devices.CleanStart();
+            RadioGuideNode first = Station("s1001");
+            first.ImageUrl = "http://opml.renlalix.com/logos/s1001.png";
+            int mark = User.Mark;
+            var hub = new MediaHub();
+            hub.SetNowPlaying(first);
+            hub.SetNowPlaying(Station("s1003"));
+            PhoneShell.Pump(TimeSpan.FromSeconds(3));   // the first station's image has come
+            Assert.Equal(new[] { "[hub] recent 'Station s1003'" }, User.Since(mark).Where(l => l.StartsWith("[hub] recent")).Select(l => l.Split(" /")[0]));
+        }
+
         [Theory]
         [InlineData("jazz", "ad101", "TXT", "Harbor Jazz 890: live jazz every night from 8", "")]
         [InlineData("rock", "ad102", "IMG", "", "http://soma.smaato.net/oapi/img/ad102.png")]
@@ -182,8 +198,8 @@ namespace GarmeVik.Tests.Play
         [Theory]
         [InlineData("Nova Lane", "Paper Planes", "http://userserve-ak.last.fm/serve/300x300/a4101.png")]
         [InlineData("Nova Lane", "Paper Planes (Live)", "http://userserve-ak.last.fm/serve/300x300/a4101.png")]
-        [InlineData("Mira Okafor", "Slow Parade", "error")]     // a track with no album
-        [InlineData("Nobody", "Nothing", "error")]              // a track Last.fm does not know
+        [InlineData("Mira Okafor", "Slow Parade", "")]          // a track with no album
+        [InlineData("Nobody", "Nothing", "")]                   // a track Last.fm does not know: an error reply
         [InlineData("", "", null)]                              // nothing to ask
         public void LastFmAlbumArt(string artist, string track, string art)
         {
@@ -215,6 +231,26 @@ namespace GarmeVik.Tests.Play
             page.Schedule = new Schedule("s1001", new List<RadioScheduleNode> { show });
             page.UpdateMeta();
             Assert.Equal(new[] { title, subtitle == "airtime" ? show.AirTime : subtitle, image }, new[] { page.MetaTitle, page.MetaSubtitle, page.MetaImageUrl });
+            player.NowPlayingSong.PropertyChanged -= (PropertyChangedEventHandler)Delegate.CreateDelegate(typeof(PropertyChangedEventHandler), page, "NowPlayingSong_PropertyChanged");
+        }
+
+        [Fact]
+        public void NowPlayingMetadataWithoutListingOrOnNowImage()
+        {
+            Player player = User.Start(_fixture);
+            player.NowPlaying = Station("s1001");
+            var page = new NowPlayingPage();
+            page.UpdateMeta();   // no listing yet: nothing to show
+            Assert.Equal("", page.MetaTitle);
+            var listing = new RadioListingNode();
+            listing.InitWithGuideNode(new RadioGuideNode { GuideId = "s1001", Title = "Listing", ImageUrl = "http://opml.renlalix.com/logos/s1001.png" });
+            page.CurrentElement = listing;
+            ShellTile.Create(new Uri("/Views/NowPlayingPage.xaml?GuideId=s1001", UriKind.Relative), new StandardTileData());
+            page.Schedule = new Schedule("s1001", new List<RadioScheduleNode> { new RadioScheduleNode { Title = "On Now", Start = DateTime.Now.AddMinutes(-10), Duration = 3600 } });
+            int mark = User.Mark;
+            page.UpdateMeta();   // an on-now entry with no image: the pinned tile takes the listing's title and image
+            Assert.Equal(new[] { "On Now", "" }, new[] { page.MetaTitle, page.MetaImageUrl });
+            Assert.True(AppFixture.Run(() => User.Text(User.Since(mark)).Contains("[tile] updated /Views/NowPlayingPage.xaml?GuideId=s1001 "), 20));
             player.NowPlayingSong.PropertyChanged -= (PropertyChangedEventHandler)Delegate.CreateDelegate(typeof(PropertyChangedEventHandler), page, "NowPlayingSong_PropertyChanged");
         }
     }

@@ -215,6 +215,9 @@ namespace Ads
             // dispatcher.
             Dispatcher.BeginInvoke(() =>
             {
+                // A stopped control stays hidden when its image arrives late.
+                if (_ad == null)
+                    return;
                 var image = new ExtendedImage();
                 image.SetSource(stream);
 
@@ -231,6 +234,8 @@ namespace Ads
         {
             Dispatcher.BeginInvoke(() =>
             {
+                if (_ad == null)
+                    return;
                 BitmapImage image = new BitmapImage();
                 image.SetSource(stream);
 

@@ -199,6 +199,7 @@ namespace GarmeVik.Controllers
                             return;
                         }
 
+                        SetError(FMTunerError.None);
                         UpdateState(FMTunerState.Tuned);
                         // A frequency was just written, so one more pass 1 s later rechecks the
                         // signal once the tuner has settled.
@@ -213,6 +214,7 @@ namespace GarmeVik.Controllers
                         _isBusy = false;
                     }
                 } else {
+                    UpdateState(FMTunerState.PoweredOff);
                     _isBusy = false;
                 }
             }

@@ -61,7 +61,7 @@ namespace GarmeVik.Controllers
                 Log.WriteLine("Default localization file is not found");
                 return;
             }
-            StreamReader reader = new StreamReader(resource.Stream);
+            using StreamReader reader = new StreamReader(resource.Stream);
 
             JObject m = JObject.Parse(reader.ReadToEnd());
             var i = m.GetEnumerator();

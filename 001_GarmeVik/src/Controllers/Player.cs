@@ -95,7 +95,8 @@ namespace GarmeVik.Controllers
                 return State == PlayerState.Buffering 
                     || State == PlayerState.FetchingPlaylist 
                     || State == PlayerState.Opening 
-                    || State == PlayerState.Playing;
+                    || State == PlayerState.Playing
+                    || State == PlayerState.Tuning;
             }
         }
 
@@ -312,7 +313,7 @@ namespace GarmeVik.Controllers
                 }
             }
             else if (
-                   (_lastHealthyTime > 0 && timestamp > _lastHealthyTime + _watchDogTimeout) 
+                   (_lastHealthyTime != 0 && timestamp - _lastHealthyTime > _watchDogTimeout) 
                 || (this.State == PlayerState.Stopped && !_userStop && timestamp - _lastHealthyTime > 2000))
             {
                 Log.WriteLine("WatchDog alert");
@@ -348,7 +349,7 @@ namespace GarmeVik.Controllers
             if (ZensaVan.Utils.BufferingStateWrapper.Buffering != null)
             {
                 var newProgress = ZensaVan.Utils.BufferingStateWrapper.Buffering.Value;
-                if (_lastPlayerProgress != newProgress) _lastPlayerProgress = _bufferingProgress = newProgress;
+                if (_bufferingProgress != newProgress) _lastPlayerProgress = _bufferingProgress = newProgress;
                 if (this.BufferingProgressChanged != null) this.BufferingProgressChanged(this, null);
             }
             else

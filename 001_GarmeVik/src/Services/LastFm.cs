@@ -82,8 +82,8 @@ namespace GarmeVik.Services
             string img = "";
             if (response != null)
             {
-                JToken item = response["track"]["album"]["image"];
-                if (item != null)
+                JToken item = response.SelectToken("track.album.image");
+                if (item != null && item.Last != null)
                 {
                     img = item.Last["#text"].Value<string>();
                 }

@@ -110,7 +110,7 @@ namespace GarmeVik.Services
                     {
                         // Link and group titles are lower-cased for display, while audio and text
                         // titles keep their case.
-                        this.Title = this.Title.ToLower(); this.Type = RadioGuideNodeType.Link;
+                        this.Title = this.Title == null ? null : this.Title.ToLower(); this.Type = RadioGuideNodeType.Link;
                     }
                     break;
                 case "audio":

@@ -509,18 +509,18 @@ namespace GarmeVik.Services
 
             url += url.Contains("?") ? "&" : "?";
 
-            // Presence is tested as a substring of the whole URL, so a parameter the caller
-            // already supplied is kept and not repeated.
-            if (!url.Contains("partnerId"))
+            // Presence is tested as "name=" in the whole URL (an escaped query value holds no
+            // "="), so a parameter the caller already supplied is kept and not repeated.
+            if (!url.Contains("partnerId="))
                 url += string.Format("partnerId={0}&", PartnerId);
 
-            if (!url.Contains("serial"))
+            if (!url.Contains("serial="))
                 url += string.Format("serial={0}&", GetDeviceSerialNumber());
 
-            if (!url.Contains("formats"))
+            if (!url.Contains("formats="))
                 url += string.Format("formats={0}&", Formats);
 
-            if (!url.Contains("locale"))
+            if (!url.Contains("locale="))
                 url += string.Format("locale={0}&", GetLocale());
 
             if (!url.Contains("render=json"))
@@ -530,7 +530,7 @@ namespace GarmeVik.Services
                 url += "trace=1&";
 
             // Location is sent only when it is enabled, valid and not already present.
-            if (!url.Contains("latlon") && EnableLocation && Location.Instance.IsValid)
+            if (!url.Contains("latlon=") && EnableLocation && Location.Instance.IsValid)
                 url += string.Format("latlon={0}&", Location.Instance.ToLatLonString());
 
             // This runs after formats is appended so the default list can be found and extended. A

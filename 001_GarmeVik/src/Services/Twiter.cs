@@ -58,7 +58,7 @@ namespace GarmeVik.Services
 							return;
 						}
 
-						Stream response = e.Result;
+						using Stream response = e.Result;
 
 						var json = new DataContractJsonSerializer(typeof(TwitterResults));
 						var result = (TwitterResults)json.ReadObject(response);

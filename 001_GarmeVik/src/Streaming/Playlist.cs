@@ -432,7 +432,7 @@ namespace GarmeVik.Streaming
             {
                 this.ParseAsf(response);
             }
-            else if (this.FindRegex(response, RAM_CONTENT_TYPE_REGEX))
+            else if (this.FindRegex(contentType, RAM_CONTENT_TYPE_REGEX))
             {
                 this.ParseRam(response);
             }

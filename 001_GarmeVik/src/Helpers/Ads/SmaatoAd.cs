@@ -75,6 +75,7 @@ namespace GarmeVik.Helpers.Ads
             AdText = "";
             AdImageUri = "";
             Uri = "";
+            BeaconUri = "";
         }
 
         void loader_DataReceived(object sender, EventArgs e)
