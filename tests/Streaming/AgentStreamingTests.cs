@@ -104,6 +104,34 @@ namespace GarmeVik.Tests.Streaming
             }
         }
 
+        /// <summary>Sources fed from given bytes instead of a download.</summary>
+        private class Mp3Source : Mp3MediaStreamSource
+        {
+            public Mp3Source() : base(new Url("http://radio.test/a.mp3")) { }
+            public void Open(byte[] data) { _buffer.Write(data); InitPlayback(); }
+            public long NextSampleAt() { DoGetSampleSync(); return _currentFrameStartPosition; }
+        }
+
+        private class AacSource : AacMediaStreamSource
+        {
+            public AacSource() : base(new Url("http://radio.test/a.aac")) { }
+            public void Open(byte[] data) { _buffer.Write(data); InitPlayback(); }
+        }
+
+        [Fact]
+        public void SourcesFindFramesInBufferedBytes()
+        {
+            // One ADTS header and nothing after it is not AAC.
+            Assert.Throws<InvalidOperationException>(() => new AacSource().Open(StreamingRulesTests.Hex("FF F1 50 80 17 5F FC")));
+
+            // Ten MP3 frames (playing starts at the tenth), five stray bytes, then frames again.
+            byte[] frame = new byte[417];
+            StreamingRulesTests.Hex("FF FB 90 64").CopyTo(frame, 0);
+            var source = new Mp3Source();
+            source.Open(Enumerable.Repeat(frame, 10).SelectMany(f => f).Concat(new byte[5]).Concat(frame).Concat(frame).ToArray());
+            Assert.Equal(10 * 417 + 5, source.NextSampleAt());
+        }
+
         [Fact]
         public void HostThatDoesNotAnswerEndsInError()
         {

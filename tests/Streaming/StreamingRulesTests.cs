@@ -23,6 +23,7 @@ namespace GarmeVik.Tests.Streaming
         [InlineData("mms://media.test/stream", StreamingProtocol.MMS, "http://media.test:80/stream", PlaylistFormat.NONE)]
         [InlineData("rtsp://media.test:5540/x.ram", StreamingProtocol.RTSP, "http://media.test:5540/x.ram", PlaylistFormat.RAM)]
         [InlineData("http://radio.test/list.pls?id=1", StreamingProtocol.HTTP, "http://radio.test:80/list.pls?id=1", PlaylistFormat.NONE)]
+        [InlineData("http://radio.test/LIST.PLS", StreamingProtocol.HTTP, "http://radio.test:80/LIST.PLS", PlaylistFormat.PLS)]
         [InlineData("ftp://radio.test/a.mp3", StreamingProtocol.NONE, null, PlaylistFormat.NONE)]
         public void UrlParsesProtocolPortAndFormat(string address, StreamingProtocol protocol, string http, PlaylistFormat format)
         {
@@ -140,14 +141,17 @@ namespace GarmeVik.Tests.Streaming
                 + "0100" + "00000000" + "A101" + "0100" + "7105", wfx.ToHexString());
         }
 
-        [Fact]
-        public void CircularBufferWrapsAround()
+        [Theory]
+        [InlineData(8)]
+        [InlineData(16)]    // grown after the data wrapped
+        public void CircularBufferWrapsAround(int capacity)
         {
             var buffer = new CircularByteBuffer(8);
             buffer.Write(Hex("01 02 03 04 05 06"));
             byte[] read = new byte[8];
             Assert.Equal(4, buffer.Read(read, 0, 4));
             buffer.Write(Hex("07 08 09 0A 0B"));
+            buffer.SetCapacity(capacity);
             Assert.Equal(7, buffer.Available);
             Assert.Equal(7, buffer.Read(read, 0, 8));
             Assert.Equal(Hex("05 06 07 08 09 0A 0B"), read.Take(7).ToArray());
@@ -173,6 +177,7 @@ namespace GarmeVik.Tests.Streaming
         [Theory]
         [InlineData("ICY 200 OK\r\nicy-name:Radio\r\nicy-metaint:8192\r\ncontent-type:audio/aacp\r\n\r\n", "8192", "audio/aacp")]
         [InlineData("ICY 200 OK\r\nicy-url:http://radio.test/\r\nicy-metaint:16000\r\n\r\n", "16000", null)]
+        [InlineData("ICY 200 OK\r\nLocation:http://radio.test/\r\nicy-metaint:16000\r\n\r\n", "16000", null)]
         [InlineData("ICY 200 OK\r\nnot a header\r\nicy-metaint:8192\r\n\r\n", null, null)]
         public void ParseIcyHeadersReadsUpToBlankLine(string headers, string metaint, string type)
         {

@@ -102,7 +102,7 @@ namespace GarmeVik.Streaming
             {
                 // Mpeg4 AAC syncword (12 bits)
                 pos = BitTools.FindBitPattern(bytes, new byte[] { 0xFF, 0xF0 }, new byte[] { 0xFF, 0xF0 }, pos);
-                if (pos >= bytes.Length - 1)
+                if (pos == -1 || pos >= bytes.Length - 1)
                     break;
 
                 UdpLogger.WriteLine("Get frame at pos: {0}", pos);

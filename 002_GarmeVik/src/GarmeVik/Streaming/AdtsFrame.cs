@@ -205,7 +205,7 @@ namespace GarmeVik.Streaming
             {
                 // Frame bits times frames per second; e.g. 372 bytes at 44100 Hz with 1024 samples
                 // gives 372*8*44100/1024 = 128165 in integer arithmetic.
-                return this.FrameSize * 8 * this.SamplingRate / this.Samples;
+                return (int)((long)this.FrameSize * 8 * this.SamplingRate / this.Samples);
             }
         }
 

@@ -273,15 +273,19 @@ namespace GarmeVik.Streaming
         protected override void GetSampleAsync(MediaStreamType mediaStreamType)
         {
             // Fast path answers on the calling thread; otherwise a pool thread waits for data so
-            // the player thread is not blocked.
-            if (!DoGetSampleSync())
+            // the player thread is not blocked. The lock keeps the fast path from running while a
+            // pool thread that has just reported a sample still advances the frame position.
+            lock (_asyncGetSampleLock)
             {
-                if (_endOfMedia)
+                if (!DoGetSampleSync())
                 {
-                    ReportEmptySample();
-                    return;
+                    if (_endOfMedia)
+                    {
+                        ReportEmptySample();
+                        return;
+                    }
+                    ThreadPool.QueueUserWorkItem(DoGetSample);
                 }
-                ThreadPool.QueueUserWorkItem(DoGetSample);
             }
         }
 
@@ -371,8 +375,8 @@ namespace GarmeVik.Streaming
 
         protected void DoGetSample(Object stateInfo)
         {
-            // Serializes pool-thread requests so two samples cannot advance the frame position at
-            // once.
+            // Serializes requests with each other and with the fast path, so two samples cannot
+            // advance the frame position at once.
             lock (_asyncGetSampleLock)
             {
                 UdpLogger.WriteLine("HttpMediaStreamSource.DoGetSample");
@@ -467,6 +471,8 @@ namespace GarmeVik.Streaming
 
                     UpdateFormat(frame);
                     _buffer.OutputStream.Position -= frame.HeaderSize;
+                    // The next sample starts at the header found.
+                    _currentFrameStartPosition = _buffer.OutputStream.Position;
                 }
             }
             frame = null;
@@ -520,6 +526,8 @@ namespace GarmeVik.Streaming
             // connection is dropped instead of filling the buffer.
             if (DateTime.UtcNow - _buffer.LastReadTimeStamp > _pauseTimeout)
             {
+                // Stopped, the download loop ends after this chunk and no retry follows.
+                _stopped = true;
                 ErrorOccurred(string.Format("The stream was not used for {0}.", _pauseTimeout));
                 if (_loader != null)
                 {
@@ -574,26 +582,31 @@ namespace GarmeVik.Streaming
 
         protected void ReportStreamTitle(long pos, long timestamp)
         {
-            // locate prev position
-            long prevKey = 0;
-            // Finds the largest title position strictly before pos; a title stored at position 0
-            // is never selected.
-            foreach (long key in _streamTitles.Keys)
+            // The download thread adds titles while this runs on the player thread, so both lock.
+            lock (_streamTitles)
             {
-                if (key < pos && prevKey < key)
+                // locate prev position
+                long prevKey = 0;
+                // Finds the largest title position strictly before pos; a title stored at position
+                // 0 is never selected.
+                foreach (long key in _streamTitles.Keys)
                 {
-                    prevKey = key;
+                    if (key < pos && prevKey < key)
+                    {
+                        prevKey = key;
+                    }
                 }
-            }
 
-            // Fires only when the title changes, so repeated metadata blocks with the same text do
-            // not raise the event again.
-            if (prevKey > 0 && _streamTitleAvailable != null && _streamTitles[prevKey] != _lastStreamTitle)
-            {
-                UdpLogger.WriteLine("maxKey: {0}, last Title: {1}, pos: {2}", prevKey, _lastStreamTitle, pos);
+                // Fires only when the title changes, so repeated metadata blocks with the same text
+                // do not raise the event again.
+                var streamTitleAvailable = _streamTitleAvailable;
+                if (prevKey > 0 && streamTitleAvailable != null && _streamTitles[prevKey] != _lastStreamTitle)
+                {
+                    UdpLogger.WriteLine("maxKey: {0}, last Title: {1}, pos: {2}", prevKey, _lastStreamTitle, pos);
 
-                _lastStreamTitle = _streamTitles[prevKey];
-                _streamTitleAvailable(_streamTitles[prevKey], timestamp);
+                    _lastStreamTitle = _streamTitles[prevKey];
+                    streamTitleAvailable(_streamTitles[prevKey], timestamp);
+                }
             }
         }
 
@@ -612,9 +625,9 @@ namespace GarmeVik.Streaming
 
                 UdpLogger.WriteLine("Try to resume download");
 
-                // Resuming from BytesDownloaded assumes the buffer write position counts from the
-                // start of this request's data.
-                StartDownloadAt(BytesDownloaded);
+                // The buffer write position counts from the first request's start offset, so the
+                // download resumes at that offset plus BytesDownloaded.
+                StartDownloadAt(_startOffset + BytesDownloaded);
             }
             else
             {
@@ -727,7 +740,11 @@ namespace GarmeVik.Streaming
             // Only stream titles are kept; other metadata fields are ignored.
             if (name != "streamtitle") return;
 
-            _streamTitles[streamPos] = value;
+            // The player thread looks titles up in ReportStreamTitle under the same lock.
+            lock (_streamTitles)
+            {
+                _streamTitles[streamPos] = value;
+            }
         }
 
         #endregion

@@ -103,8 +103,9 @@ namespace GarmeVik.Streaming
 
             Match m = r.Match(_url);
 
-            string p = m.Groups[1].Value;
-            // The lookup is by exact key, so any scheme text not found in the map becomes HTTP.
+            string p = m.Groups[1].Value.ToLowerInvariant();
+            // The regex ignores case, so the scheme is lower-cased for the exact-key lookup; any
+            // scheme text not found in the map becomes HTTP.
             Protocol = PROTOCOL_MAP.ContainsKey(p) ? PROTOCOL_MAP[p] : StreamingProtocol.HTTP;
             _host = m.Groups[2].Value;
             string portSt = m.Groups[3].Value;
@@ -126,7 +127,7 @@ namespace GarmeVik.Streaming
                 if (r.IsMatch(query))
                 {
                     var mm = r.Match(query);
-                    string f = mm.Groups[1].Value;
+                    string f = mm.Groups[1].Value.ToLowerInvariant();
                     Format = FORMAT_MAP.ContainsKey(f) ? FORMAT_MAP[f] : PlaylistFormat.MP3;
                 }
             }

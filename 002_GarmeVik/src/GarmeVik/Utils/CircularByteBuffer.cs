@@ -90,7 +90,8 @@ namespace GarmeVik.Utils
         }
 
         /// <summary>
-        /// Only grows; a capacity less than or equal to the current one does nothing.
+        /// Only grows; a capacity less than or equal to the current one does nothing. Each kept
+        /// byte moves to its position modulo the new capacity, as the positions stay.
         /// </summary>
         public void SetCapacity(int capacity)
         {
@@ -99,7 +100,8 @@ namespace GarmeVik.Utils
                 if (capacity > _buffer.Length)
                 {
                     byte[] newBuffer = new byte[capacity];
-                    Buffer.BlockCopy(_buffer, 0, newBuffer, 0, _buffer.Length);
+                    for (long pos = Math.Max(0, _writePos - Length); pos < _writePos; pos++)
+                        newBuffer[pos % capacity] = _buffer[pos % Length];
                     _buffer = newBuffer;
                     Length = capacity;
                 }

@@ -123,6 +123,13 @@ namespace GarmeVik.Utils
             {
                 this._runningQuery.Dispose();
                 this._runningQuery = null;
+
+                // A socket request still waiting for its response calls back no more once
+                // disposed, so its timeout reaches OnError here.
+                if (this._isTimedOut && this._request != null)
+                {
+                    this.OnError(new WebException("The request timed out", WebExceptionStatus.Timeout));
+                }
             }
         }
 
@@ -211,10 +218,11 @@ namespace GarmeVik.Utils
 
             this._webRequest.BeginGetResponse(new AsyncCallback((result) =>
                 {
+                    HttpWebResponse response = null;
                     try
                     {
                         HttpWebRequest request = (HttpWebRequest)result.AsyncState;
-                        this._response = (HttpWebResponse)request.EndGetResponse(result);
+                        this._response = response = (HttpWebResponse)request.EndGetResponse(result);
                         if (this._response == null)
                         {
                             throw new Exception("Response is null");
@@ -228,7 +236,7 @@ namespace GarmeVik.Utils
                         // Location, or one equal to the current URL, falls through and the body of
                         // this reply is read instead.
                         if ((this._response.StatusCode == HttpStatusCode.Redirect || this._response.StatusCode == HttpStatusCode.Moved ||
-                                    this._response.StatusCode == HttpStatusCode.Moved)
+                                    this._response.StatusCode == HttpStatusCode.TemporaryRedirect || this._response.StatusCode == HttpStatusCode.SeeOther)
                                     && this._redirectsCount < MAX_REDIRECTS)
                         {
                             string newUri = this._response.Headers["Location"];
@@ -263,6 +271,9 @@ namespace GarmeVik.Utils
                         this._streamResponse = _response.GetResponseStream();
 
                         StringBuilder builder = new StringBuilder("");
+                        // The decoder keeps a character split between two reads until its end
+                        // arrives.
+                        Decoder decoder = Encoding.UTF8.GetDecoder();
 
                         long totalBytes = 0;
                         int count = 1;
@@ -276,7 +287,8 @@ namespace GarmeVik.Utils
                             totalBytes += count;
                             if (count != 0)
                             {
-                                builder.Append(Encoding.UTF8.GetString(this._readBuffer, 0, count));
+                                char[] chars = new char[decoder.GetCharCount(this._readBuffer, 0, count)];
+                                builder.Append(chars, 0, decoder.GetChars(this._readBuffer, 0, count, chars, 0));
                             }
                         }
 
@@ -295,17 +307,32 @@ namespace GarmeVik.Utils
                     }
                     finally
                     {
-                        Cleanup();
+                        // Closing the response frees its connection. A retry or redirect started
+                        // above has its own request and timer, which stay.
+                        if (response != null)
+                        {
+                            response.Close();
+                        }
+
+                        if (this._webRequest == result.AsyncState)
+                        {
+                            Cleanup();
+                        }
                     }
                 }), this._webRequest);
         }
 
         private void ProcessHttp(Uri uri)
         {
+            // No generic request is current now, so the finally of one that redirected here
+            // leaves this request's timer and subscription.
+            this._webRequest = null;
             this._runningQuery = this._request.Create(uri, "GET", this.Headers).Subscribe(
                 (ZensaVan.Utils.SocketsHttpWebRequest.SocketsHttpWebResponse r) =>
                     {
                         this._response = r;
+                        // Answered, so a timeout from now on is not reported by Cancel.
+                        this._request = null;
 
                         try
                         {
@@ -331,7 +358,7 @@ namespace GarmeVik.Utils
                             }
 
                             if ((this._response.StatusCode == HttpStatusCode.Redirect || this._response.StatusCode == HttpStatusCode.Moved ||
-                                this._response.StatusCode == HttpStatusCode.Moved)
+                                this._response.StatusCode == HttpStatusCode.TemporaryRedirect || this._response.StatusCode == HttpStatusCode.SeeOther)
                                 && this._redirectsCount < MAX_REDIRECTS)
                             {
                                 string newUri = this._response.Headers["Location"];
@@ -350,8 +377,8 @@ namespace GarmeVik.Utils
                             }
 
                             // Unlike the generic path, the stream is taken before HeadersReceived.
-                            // A cancel from the listener is caught by the read loop rather than by
-                            // an explicit check.
+                            // A listener may call Cancel there, which ends the request as on the
+                            // generic path.
                             this._streamResponse = this._response.GetResponseStream();
 
                             if (this.HeadersReceived != null)
@@ -359,7 +386,13 @@ namespace GarmeVik.Utils
                                 this.HeadersReceived(this, null);
                             }
 
+                            if (_isCancelled)
+                            {
+                                throw new Exception("Cancelled by the listener based on headers");
+                            }
+
                             StringBuilder builder = new StringBuilder("");
+                            Decoder decoder = Encoding.UTF8.GetDecoder();
 
                             long totalBytes = 0;
                             int count = 1;
@@ -370,7 +403,8 @@ namespace GarmeVik.Utils
                                 totalBytes += count;
                                 if (count != 0)
                                 {
-                                    builder.Append(Encoding.UTF8.GetString(_readBuffer, 0, count));
+                                    char[] chars = new char[decoder.GetCharCount(_readBuffer, 0, count)];
+                                    builder.Append(chars, 0, decoder.GetChars(_readBuffer, 0, count, chars, 0));
                                 }
                             }
 
@@ -393,6 +427,7 @@ namespace GarmeVik.Utils
                     {
                         // Failures while connecting, sending or parsing the status line and
                         // headers arrive here.
+                        this._request = null;
                         this.OnError(e);
                     });
         }

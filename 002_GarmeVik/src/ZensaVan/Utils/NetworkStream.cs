@@ -47,6 +47,12 @@ namespace ZensaVan.Utils
 
                 UdpLogger.WriteLine(e.ToString());
                 _pendingEvent.Set();
+            }), new Action(
+            () =>
+            {
+                // The peer has closed the connection: once the queue is drained, Read returns 0.
+                _wait = false;
+                _pendingEvent.Set();
             })
             );
         }
@@ -118,7 +124,7 @@ namespace ZensaVan.Utils
         /// <summary>
         /// Blocks until queued data or a stored error is present, checking again every 5 s. It
         /// returns at most count bytes. It returns 0 only once TotalReadBytes has reached
-        /// MaxLength, or when waiting is turned off.
+        /// MaxLength, or when waiting is turned off because the peer has closed the connection.
         /// </summary>
         public override int Read(byte[] buffer, int offset, int count)
         {
@@ -189,7 +195,8 @@ namespace ZensaVan.Utils
                 }
                 else
                 {
-                    if (!_wait)
+                    // Data queued just before the peer closed is still read.
+                    if (!_wait && _pendingBytes.Count == 0)
                     {
                         break;
                     }

@@ -34,8 +34,15 @@ namespace ZensaVan.Utils
 
                 if (!socket.ConnectAsync(asyncArgs))
                 {
-                    observable.OnNext(socket);
-                    observable.OnCompleted();
+                    if (asyncArgs.SocketError != SocketError.Success)
+                    {
+                        observable.OnError(new SocketException((int)asyncArgs.SocketError));
+                    }
+                    else
+                    {
+                        observable.OnNext(socket);
+                        observable.OnCompleted();
+                    }
                 }
 
                 return () => { return; };
@@ -44,7 +51,8 @@ namespace ZensaVan.Utils
 
         /// <summary>
         /// Emits each receive as a new array of exactly BytesTransferred bytes, so the arrays it
-        /// emits are never reused. The stream never completes; it ends only with an error.
+        /// emits are never reused. The stream completes when the peer closes the connection and
+        /// ends with an error when a receive fails.
         /// </summary>
         public static IObservable<byte[]> AsBufferReader(this Socket socket, int bufferSize)
         {
@@ -69,6 +77,12 @@ namespace ZensaVan.Utils
 
                         observable.OnNext(data);
                     }
+                    else
+                    {
+                        // A receive of zero bytes means the peer has closed the connection.
+                        observable.OnCompleted();
+                        return;
+                    }
 
                     if (async)
                     {
@@ -82,8 +96,8 @@ namespace ZensaVan.Utils
                         bool async = false;
 
                         // Receives that complete synchronously are handled in this loop rather
-                        // than by recursion. Only an asynchronous completion calls read again,
-                        // from the Completed handler.
+                        // than by recursion, until one fails or the peer closes. Only an
+                        // asynchronous completion calls read again, from the Completed handler.
                         do
                         {
                             asyncArgs.SetBuffer(new byte[bufferSize], 0, bufferSize);
@@ -94,7 +108,7 @@ namespace ZensaVan.Utils
                             {
                                 process(false, asyncArgs);
                             }
-                        } while (!async);
+                        } while (!async && asyncArgs.SocketError == SocketError.Success && asyncArgs.BytesTransferred > 0);
                     }
                     catch (Exception e)
                     {
