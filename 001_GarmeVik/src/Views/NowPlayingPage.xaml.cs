@@ -345,7 +345,7 @@ namespace GarmeVik.Views
                 else
                 {
                     // This branch runs only when both the title and the image URL are set.
-                    if (CurrentElement != null && !string.IsNullOrEmpty(CurrentElement.Title) && !string.IsNullOrEmpty(CurrentElement.SquareImageUrl))
+                    if (!string.IsNullOrEmpty(CurrentElement.Title) && !string.IsNullOrEmpty(CurrentElement.SquareImageUrl))
                     {
                         StandardTileData newTileData = new StandardTileData
                         {
@@ -974,7 +974,7 @@ namespace GarmeVik.Views
             UpdatePreset();
 
             // Tile Pinned State
-            if (ShellTile.ActiveTiles.Any(x => x.NavigationUri.ToString().EndsWith("GuideId=" + CurrentElement.GuideId)))
+            if (GetShellTile() != null)
                 AppBarPinToStartButton.IsEnabled = false;
             else
                 AppBarPinToStartButton.IsEnabled = true;
