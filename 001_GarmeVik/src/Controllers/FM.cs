@@ -132,7 +132,8 @@ namespace GarmeVik.Controllers
         /// <summary>
         /// Each pass handles either a power change or a frequency check, never both. After a change
         /// it re-arms itself for 1 s to verify the result. _isBusy is cleared only when a pass ends
-        /// with nothing left to do or with an error.
+        /// with nothing left to do or with an error, and before the error is reported, so that a
+        /// change its listener makes schedules a pass of its own.
         /// </summary>
         private void OnTimer(Object state)
         {
@@ -156,8 +157,8 @@ namespace GarmeVik.Controllers
                     _timer.Change(1000, Timeout.Infinite);
                 } catch {
                     Log.WriteLine("Error powering on the radio -- Zune is connected");
-                    SetError(FMTunerError.ZuneConnected);
                     _isBusy = false;
+                    SetError(FMTunerError.ZuneConnected);
                 }
             } else {
 
@@ -187,15 +188,15 @@ namespace GarmeVik.Controllers
                         Log.WriteLine("Signal strength: {0}", SignalStrength);
                         if (SignalStrength == 0.0) {
                             Log.WriteLine("Headset is not connected");
-                            SetError(FMTunerError.NoHeadset);
                             _isBusy = false;
+                            SetError(FMTunerError.NoHeadset);
                             return;
                         }
 
                         if (SignalStrength < SIGNAL_THRESHOLD) {
                             Log.WriteLine("Weak signal");
-                            SetError(FMTunerError.WeakSignal);
                             _isBusy = false;
+                            SetError(FMTunerError.WeakSignal);
                             return;
                         }
 
@@ -210,8 +211,8 @@ namespace GarmeVik.Controllers
                         }
                     } catch (ArgumentException) {
                         Log.WriteLine("Failed to set frequency. Wrong region?");
-                        SetError(FMTunerError.InvalidFrequency);
                         _isBusy = false;
+                        SetError(FMTunerError.InvalidFrequency);
                     }
                 } else {
                     UpdateState(FMTunerState.PoweredOff);
