@@ -41,7 +41,7 @@ namespace GarmeVik
             InitializePhoneApplication();
 
             L = Resources["L"] as Localization;
-            L.LoadFormService();
+            L.LoadFromService();
 
             Player = new Player();
             Player.PlaybackFailed += Player_PlaybackFailed;

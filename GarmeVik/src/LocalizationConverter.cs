@@ -14,11 +14,11 @@ namespace GarmeVik {
             string param = parameter as string;
             // The parameter must be a string; a null parameter throws here.
             bool lowerCase = param.Contains("|l");
-            var txt = value as Localization;
+            var localization = value as Localization;
 
             if (lowerCase)
-                return txt[param.Substring(0, param.IndexOf("|"))].ToLower();
-            return txt[param];
+                return localization[param.Substring(0, param.IndexOf("|"))].ToLower();
+            return localization[param];
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {

@@ -56,7 +56,7 @@ namespace GarmeVik
         // 
         // Set if we have been navigated into from the History page (pressing on an item expands it)
         //
-        bool _lauchedFromHistory = false;
+        bool _launchedFromHistory = false;
 
         //
         // Localized string dictionary, I really should wrap these with a "Localize()" function that always
@@ -158,7 +158,7 @@ namespace GarmeVik
             //
             // This is set later if we are coming from the HistoryPage (then we start playing)
             //
-            _lauchedFromHistory = false;
+            _launchedFromHistory = false;
             
             //
             // Get settings, we need this to check for display ads
@@ -373,7 +373,7 @@ namespace GarmeVik
         private void StartPlaybackFromHistory()
         {
             // Both the home list and the presets list call this when they fill; only the first plays.
-            _lauchedFromHistory = false;
+            _launchedFromHistory = false;
             //
             // Get the information for the item we want to play - very annoying that we need to pass it around as fields to the
             // querystring - serializing a RadioGuideNode didn't work last time I tried it
@@ -499,9 +499,9 @@ namespace GarmeVik
                             // Tabs are used only on browse pages with more than one top-level
                             // group. A single group, or none, falls through to the plain flat list
                             // below.
-                            var nodes2 = RadioGuideNode.Flatten(page.Nodes);
-                            bool yes = nodes2.Any(r => r.Type == RadioGuideNodeType.Group);
-                            if (yes)
+                            var flatNodes = RadioGuideNode.Flatten(page.Nodes);
+                            bool hasGroups = flatNodes.Any(r => r.Type == RadioGuideNodeType.Group);
+                            if (hasGroups)
                             {
                                 // Only top-level groups in page.Nodes become pivot items, so only
                                 // they are counted; groups nested deeper stay in the flat list.
@@ -510,16 +510,16 @@ namespace GarmeVik
                                 {
                                     // Loaded runs again on each return to the page, so the tabs are made anew.
                                     _pivot.Items.Clear();
-                                    foreach (var node2 in page.Nodes)
+                                    foreach (var groupNode in page.Nodes)
                                     {
-                                        if (node2.Type == RadioGuideNodeType.Group)
+                                        if (groupNode.Type == RadioGuideNodeType.Group)
                                         {
-                                            PivotItem item = new Microsoft.Phone.Controls.PivotItem() { Header = node2.Title.ToLower() };
+                                            PivotItem item = new Microsoft.Phone.Controls.PivotItem() { Header = groupNode.Title.ToLower() };
                                             _pivot.Items.Add(item);
-                                            ListBox _listGroupNodes = new ListBox();
-                                            _listGroupNodes.SelectionChanged += new SelectionChangedEventHandler(listNodes_SelectionChanged);
-                                            item.Content = _listGroupNodes;
-                                            foreach (var node in node2.Children)
+                                            ListBox listGroupNodes = new ListBox();
+                                            listGroupNodes.SelectionChanged += new SelectionChangedEventHandler(listNodes_SelectionChanged);
+                                            item.Content = listGroupNodes;
+                                            foreach (var node in groupNode.Children)
                                             {
                                                 string key;
                                                 if (node.HasImage)
@@ -531,13 +531,13 @@ namespace GarmeVik
                                                     key = "SimpleNodeTemplate";
                                                 }
                                                 DataTemplate template = Application.Current.Resources[key] as DataTemplate;
-                                                ListBoxItem item2 = new ListBoxItem();
-                                                item2.ContentTemplate = template;
+                                                ListBoxItem listBoxItem = new ListBoxItem();
+                                                listBoxItem.ContentTemplate = template;
                                                 // The -12 left margin cancels the PivotItem's own
                                                 // inset so entries line up with the headers.
-                                                item2.Margin = new Thickness(-12, item2.Margin.Top, item2.Margin.Right, item2.Margin.Bottom);
-                                                item2.Content = node;
-                                                _listGroupNodes.Items.Add(item2);
+                                                listBoxItem.Margin = new Thickness(-12, listBoxItem.Margin.Top, listBoxItem.Margin.Right, listBoxItem.Margin.Bottom);
+                                                listBoxItem.Content = node;
+                                                listGroupNodes.Items.Add(listBoxItem);
                                             }
                                         }
                                     }
@@ -549,7 +549,7 @@ namespace GarmeVik
                                     this.UpdateLayout();
                                     // Playback from History waits until the content is on screen,
                                     // so the navigation to Play runs on top of a finished page.
-                                    if (_lauchedFromHistory)
+                                    if (_launchedFromHistory)
                                     {
                                         StartPlaybackFromHistory();
                                     }
@@ -634,7 +634,7 @@ namespace GarmeVik
                         }
                         IsLoading = false;
                         this.UpdateLayout();
-                        if (_lauchedFromHistory)
+                        if (_launchedFromHistory)
                         {
                             StartPlaybackFromHistory();
                         }
@@ -649,17 +649,17 @@ namespace GarmeVik
                         // Errors always draw into BrowsePanel, whatever page this is.
                         _listNodes.Items.Clear();
                         BrowsePanel.Children.Clear();
-                        TextBlock error2            = new TextBlock();
-                        error2.Foreground           = new SolidColorBrush(Colors.White);
-                        error2.FontSize             = 32;
-                        error2.Margin               = new Thickness(80, 0, 0, 0);
+                        TextBlock errorText         = new TextBlock();
+                        errorText.Foreground        = new SolidColorBrush(Colors.White);
+                        errorText.FontSize          = 32;
+                        errorText.Margin            = new Thickness(80, 0, 0, 0);
                         // The message is picked by whether any network is available at all: with a
                         // connection the network error text is shown, without one the connection
                         // error text.
                         if (NetworkInterface.GetIsNetworkAvailable())
-                            error2.Text = _L["error_network_error"];
+                            errorText.Text = _L["error_network_error"];
                         else
-                            error2.Text = _L["guide_connection_error"];
+                            errorText.Text = _L["guide_connection_error"];
                         Button reload               = new Button();
                         reload.Content              = _L["reload_screen"];
                         reload.Template             = Resources["emptyButtonContent"] as ControlTemplate;
@@ -670,13 +670,13 @@ namespace GarmeVik
                         reload.VerticalAlignment    = System.Windows.VerticalAlignment.Bottom;
                         // The reload button re-runs the fetch for the current _url through Reload.
                         reload.Click                += (object sender, RoutedEventArgs ev) => Reload();
-                        Image error                 = new Image();
-                        error.Stretch = System.Windows.Media.Stretch.None;
-                        error.VerticalAlignment     = System.Windows.VerticalAlignment.Top;
-                        error.HorizontalAlignment   = System.Windows.HorizontalAlignment.Left;
-                        error.Source = (Resources["ErrorIcon"] as Image).Source;
-                        BrowsePanel.Children.Add(error);
-                        BrowsePanel.Children.Add(error2);
+                        Image icon                  = new Image();
+                        icon.Stretch = System.Windows.Media.Stretch.None;
+                        icon.VerticalAlignment      = System.Windows.VerticalAlignment.Top;
+                        icon.HorizontalAlignment    = System.Windows.HorizontalAlignment.Left;
+                        icon.Source = (Resources["ErrorIcon"] as Image).Source;
+                        BrowsePanel.Children.Add(icon);
+                        BrowsePanel.Children.Add(errorText);
                         BrowsePanel.Children.Add(reload);
                         IsLoading = false;
                         this.UpdateLayout();
@@ -762,7 +762,7 @@ namespace GarmeVik
                 //
                 // Yep we are creating
                 //
-                _lauchedFromHistory = true;
+                _launchedFromHistory = true;
 
                 //
                 // Start it in "LoadedFromHistory"
@@ -774,7 +774,7 @@ namespace GarmeVik
                 //
                 // IT's too late to start playback
                 //
-                _lauchedFromHistory = false;
+                _launchedFromHistory = false;
             }
 
             // StateChanged is attached on every navigation to the page and paired with the removal

@@ -173,17 +173,17 @@ namespace Ads
             // ignored.
             if (!string.IsNullOrEmpty(_ad.BeaconUri))
             {
-                HttpLoader holder = new HttpLoader(false) { UserAgent = UA };
-                holder.Open(_ad.BeaconUri);
+                HttpLoader loader = new HttpLoader(false) { UserAgent = UA };
+                loader.Open(_ad.BeaconUri);
             }
         }
 
         private void LoadAdImage()
         {
-            HttpLoader holder = new HttpLoader(false);
-            holder.UserAgent = UA;
-            holder.HeadersReceived += new EventHandler(loader_HeadersReceived);
-            holder.Open(_ad.AdImageUri);
+            HttpLoader loader = new HttpLoader(false);
+            loader.UserAgent = UA;
+            loader.HeadersReceived += new EventHandler(loader_HeadersReceived);
+            loader.Open(_ad.AdImageUri);
         }
 
         /// <summary>
@@ -192,21 +192,21 @@ namespace Ads
         /// </summary>
         private void loader_HeadersReceived(object sender, EventArgs e)
         {
-            HttpLoader holder = sender as HttpLoader;
-            if (holder.Response != null && holder.Response.StatusCode == HttpStatusCode.OK)
+            HttpLoader loader = sender as HttpLoader;
+            if (loader.Response != null && loader.Response.StatusCode == HttpStatusCode.OK)
             {
                 MemoryStream stream = new MemoryStream();
-                CopyStream(holder.Response.GetResponseStream(), stream);
+                CopyStream(loader.Response.GetResponseStream(), stream);
                 // Rewinds so the image decoder reads from the start of the copied bytes.
                 stream.Seek(0, SeekOrigin.Begin);
                 // GIFs go to the animated image control so animation plays; every other content
                 // type goes through BitmapImage.
-                if(holder.Response.ContentType == "image/gif")
+                if(loader.Response.ContentType == "image/gif")
                     ApplyGifImage(stream);
                 else
                     ApplyImage(stream);
             }
-            holder.Cancel();
+            loader.Cancel();
         }
 
         private void ApplyGifImage(Stream stream)

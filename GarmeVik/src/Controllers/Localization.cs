@@ -34,7 +34,7 @@ namespace GarmeVik.Controllers
         /// Server values replace or add keys but never remove defaults. HTML tags are stripped so
         /// the text can go into plain text controls.
         /// </summary>
-        public void LoadFormService()
+        public void LoadFromService()
         {
             RenlaLixService.GetConfig( config => {
                 foreach (KeyValuePair<string, string> k in config.Locale) {

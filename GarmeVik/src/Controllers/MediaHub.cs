@@ -128,11 +128,11 @@ namespace GarmeVik.Controllers
             logo.Source = logoImage;
             logo.Stretch = Stretch.None;
 
-            TranslateTransform transform2 = new TranslateTransform();
-            transform2.X = 12;
-            transform2.Y = 0;
+            TranslateTransform logoTransform = new TranslateTransform();
+            logoTransform.X = 12;
+            logoTransform.Y = 0;
 
-            canvas.Render(logo, transform2);
+            canvas.Render(logo, logoTransform);
             canvas.Invalidate();
 
             // Optimize jpeg for now playing 358x358
@@ -187,16 +187,16 @@ namespace GarmeVik.Controllers
             historyImageStream.Position = 0;
             _history.ImageStream = historyImageStream;
 
-            var h = MediaHistory.Instance;
+            var mediaHistory = MediaHistory.Instance;
             // The two hub writes are wrapped separately, so a failure of the now-playing update
             // does not stop the history write.
             try {
-                h.NowPlaying = _current;
+                mediaHistory.NowPlaying = _current;
             } catch (Exception e) {
                 Log.WriteLine("MediaHistory.Instance.NowPlaying Exception: " + e.Message);
             }
             try {
-                h.WriteRecentPlay(_history);
+                mediaHistory.WriteRecentPlay(_history);
             } catch (Exception e) {
                 Log.WriteLine("MediaHistory.Instance.WriteRecentPlay Exception: " + e.Message);
             }

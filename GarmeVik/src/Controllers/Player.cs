@@ -428,15 +428,15 @@ namespace GarmeVik.Controllers
             // update now playing
             NowPlaying = node;
             // First() throws if there are no active tiles. The null check after it never applies.
-            ShellTile TIleToFind = ShellTile.ActiveTiles.First();
-            if (TIleToFind != null)
+            ShellTile TileToFind = ShellTile.ActiveTiles.First();
+            if (TileToFind != null)
             {
                 StandardTileData NewTileData = new StandardTileData
                 {
                     BackgroundImage = new Uri("173-icon.png", UriKind.Relative)
                 };
 
-                TIleToFind.Update(NewTileData);
+                TileToFind.Update(NewTileData);
             }
             // FM is used only when it is enabled and the station has a frequency above 1.0.
             if (IsFMAvailable)

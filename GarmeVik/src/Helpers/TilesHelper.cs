@@ -85,8 +85,8 @@ namespace GarmeVik.Helpers
 
                 using (IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    var uboxto = upData.BackgroundImage.ToString();
-                    var share = uboxto.Substring(uboxto.LastIndexOf("/"), uboxto.Length - uboxto.LastIndexOf("/"));
+                    var imageUrl = upData.BackgroundImage.ToString();
+                    var share = imageUrl.Substring(imageUrl.LastIndexOf("/"), imageUrl.Length - imageUrl.LastIndexOf("/"));
                     string trimmedAbsolutePath = "Shared/ShellContent/" + share;
                     using (var isoFileStream = new IsolatedStorageFileStream(trimmedAbsolutePath, FileMode.Create, FileAccess.Write, isolatedStorage))
                     {

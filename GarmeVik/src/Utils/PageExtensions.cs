@@ -19,8 +19,8 @@ namespace GarmeVik.Utils
             if (item == null)
                 return;
             // A new transform replaces any RenderTransform the item already had.
-            TranslateTransform z = new TranslateTransform();
-            item.RenderTransform = z;
+            TranslateTransform transform = new TranslateTransform();
+            item.RenderTransform = transform;
 
             DoubleAnimation moveUp = new DoubleAnimation();
             moveUp.From = 0.0;
@@ -29,10 +29,10 @@ namespace GarmeVik.Utils
             // Negative Y moves the item up 10 pixels over 150 ms. AutoReverse brings it back, so
             // the whole bob lasts 300 ms.
             moveUp.AutoReverse = true;
-            CubicEase elasticEase = new CubicEase();
-            elasticEase.EasingMode = EasingMode.EaseOut;
-            moveUp.EasingFunction = elasticEase;
-            Storyboard.SetTarget(moveUp, z);
+            CubicEase easing = new CubicEase();
+            easing.EasingMode = EasingMode.EaseOut;
+            moveUp.EasingFunction = easing;
+            Storyboard.SetTarget(moveUp, transform);
             Storyboard.SetTargetProperty(moveUp, new PropertyPath(TranslateTransform.YProperty));
 
             Storyboard storyboard = new Storyboard();

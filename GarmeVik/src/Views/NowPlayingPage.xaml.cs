@@ -622,13 +622,13 @@ namespace GarmeVik.Views
                             {
                                 if (response.Listing is RadioStationListingNode)
                                 {
-                                    RadioStationListingNode station2 = response.Listing as RadioStationListingNode;
+                                    RadioStationListingNode updatedStation = response.Listing as RadioStationListingNode;
                                     // The result is used only if this page is still now playing
                                     // and both artist and song came back.
-                                    if (IsNowPlaying && !string.IsNullOrEmpty(station2.Artist) && !string.IsNullOrEmpty(station2.Song))
+                                    if (IsNowPlaying && !string.IsNullOrEmpty(updatedStation.Artist) && !string.IsNullOrEmpty(updatedStation.Song))
                                     {
-                                        _player.NowPlayingSong.Artist = station2.Artist;
-                                        _player.NowPlayingSong.Name = station2.Song;
+                                        _player.NowPlayingSong.Artist = updatedStation.Artist;
+                                        _player.NowPlayingSong.Name = updatedStation.Song;
                                         _player.NowPlayingSong.GetAlbumArt();
                                         _player.NowPlayingSong.LastUpdated = DateTime.Now;
                                         DimSongArtist(false);
@@ -871,8 +871,8 @@ namespace GarmeVik.Views
         {
             if (related != null && related.Count > 0)
             {
-                ListBox myRelatedUx = new ListBox();
-                myRelatedUx.SelectionChanged += new SelectionChangedEventHandler(Related_SelectionChanged);
+                ListBox relatedList = new ListBox();
+                relatedList.SelectionChanged += new SelectionChangedEventHandler(Related_SelectionChanged);
                 foreach (RadioGuideNode subnode in RadioGuideNode.Flatten(related))
                 {
                     // Nodes with the key "settings" are left out of the related list.
@@ -901,7 +901,7 @@ namespace GarmeVik.Views
                     ListBoxItem listBoxItem = new ListBoxItem();
                     listBoxItem.ContentTemplate = listboxTemplate;
                     listBoxItem.Content = subnode;
-                    myRelatedUx.Items.Add(listBoxItem);
+                    relatedList.Items.Add(listBoxItem);
                 }
 
                 // The related pivot goes before the last item, so the last pivot item stays last.
@@ -915,7 +915,7 @@ namespace GarmeVik.Views
                         Header = _L["related_wp7"].ToLower(),
                         Foreground = new SolidColorBrush { Color = Colors.White },
                         Tag = "related",
-                        Content = myRelatedUx
+                        Content = relatedList
                     };
                     PivotNowPlaying.Items.Insert(relatedPivotPosition, relatedPivot);
                 }
@@ -926,15 +926,15 @@ namespace GarmeVik.Views
         {
             List<BaseNode> options_list = new List<BaseNode>(2);
 
-            BaseNode eq_node = new BaseNode();
-            eq_node.Title = _L["choose_stream"].ToLower();
-            eq_node.Url = RenlaLixService.GetChooseStreamUrl(guide_id);
-            options_list.Add(eq_node);
+            BaseNode chooseStreamNode = new BaseNode();
+            chooseStreamNode.Title = _L["choose_stream"].ToLower();
+            chooseStreamNode.Url = RenlaLixService.GetChooseStreamUrl(guide_id);
+            options_list.Add(chooseStreamNode);
 
-            BaseNode eq_node2 = new BaseNode();
-            eq_node2.Title = _L["report_problem"].ToLower();
-            eq_node2.Url = RenlaLixService.GetReportProblemUrl(guide_id);
-            options_list.Add(eq_node2);
+            BaseNode reportProblemNode = new BaseNode();
+            reportProblemNode.Title = _L["report_problem"].ToLower();
+            reportProblemNode.Url = RenlaLixService.GetReportProblemUrl(guide_id);
+            options_list.Add(reportProblemNode);
 
             Options.ItemsSource = options_list;
         }

@@ -134,12 +134,12 @@ namespace GarmeVik.Views
 
         private void SendEmail_Click(object sender, RoutedEventArgs e)
         {
-            var object_email_task = new EmailComposeTask();
-            object_email_task.To = "support@radio.example";
+            var emailComposeTask = new EmailComposeTask();
+            emailComposeTask.To = "support@radio.example";
             // Left empty so the user writes the subject and body in the mail app.
-            object_email_task.Subject = "";
-            object_email_task.Body = "";
-            object_email_task.Show();
+            emailComposeTask.Subject = "";
+            emailComposeTask.Body = "";
+            emailComposeTask.Show();
         }
     }
 }

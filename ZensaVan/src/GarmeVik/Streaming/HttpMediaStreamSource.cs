@@ -64,7 +64,7 @@ namespace GarmeVik.Streaming
         protected int _bitrate;
 
         private object _asyncGetSampleLock = new object();
-        private Stopwatch sw = Stopwatch.StartNew();
+        private Stopwatch _sinceLastChunk = Stopwatch.StartNew();
 
         private StreamTitleHandler _streamTitleAvailable;
         private Dictionary<long, string> _streamTitles;
@@ -306,8 +306,8 @@ namespace GarmeVik.Streaming
             {
                 // Bytes to milliseconds: at 128000 bit/s, 32000 buffered bytes give 8000 * 32000 /
                 // 128000 = 2000 ms. A zero bitrate would throw here.
-                long bitrate = 8000 * _buffer.Available / _bitrate;
-                ReportGetDiagnosticCompleted(diagnosticKind, bitrate);
+                long milliseconds = 8000 * _buffer.Available / _bitrate;
+                ReportGetDiagnosticCompleted(diagnosticKind, milliseconds);
             }
             else
                 throw new NotSupportedException();
@@ -518,9 +518,9 @@ namespace GarmeVik.Streaming
 
         protected void DataChunkReceived(byte[] data, int length)
         {
-            UdpLogger.WriteLine("{0} DataChunkReceived({1})", sw.Elapsed, length);
+            UdpLogger.WriteLine("{0} DataChunkReceived({1})", _sinceLastChunk.Elapsed, length);
 
-            sw = Stopwatch.StartNew();
+            _sinceLastChunk = Stopwatch.StartNew();
 
             // A long gap since the player last read means playback was paused or abandoned, so the
             // connection is dropped instead of filling the buffer.

@@ -24,14 +24,14 @@ namespace ZensaVan.Utils
         /// </summary>
         public IObservable<SocketsHttpWebResponse> Create(Uri uri, string method, WebHeaderCollection headers)
         {
-                var dep = new DnsEndPoint(uri.Host, uri.Port);
+                var endpoint = new DnsEndPoint(uri.Host, uri.Port);
                 var socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream,
                                 System.Net.Sockets.ProtocolType.Tcp);
 
                 return Observable.Defer(() => 
-                    socket.AsConnected(dep)
+                    socket.AsConnected(endpoint)
                 )
-                .Do(e => {
+                .Do(connected => {
                     using (var memorystream = new MemoryStream())
                     {
                         using (var writer = new StreamWriter(memorystream, new UTF8Encoding(false)))
@@ -75,13 +75,13 @@ namespace ZensaVan.Utils
 
                         // The send is started and not awaited; a send failure is not reported
                         // here.
-                        e.SendAsync(asyncArgs);
+                        connected.SendAsync(asyncArgs);
                     }
                 })
                 .ObserveOn(Scheduler.ThreadPool)
-                .SelectMany(e =>
+                .SelectMany(connected =>
                 {
-                    var networkStream = new NetworkStream(e);
+                    var networkStream = new NetworkStream(connected);
 
                     string line;
                     var lines = new List<string>();
@@ -104,7 +104,7 @@ namespace ZensaVan.Utils
                     // blank line, which assumes CRLF endings and one byte per char. For example,
                     // lines of 15 and 4 chars give 17 + 6 + 2 = 25; after a 128-byte read,
                     // Restore(103) hands the extra bytes back.
-                    int offset = lines.Aggregate(0, (v, ll) => v + ll.Length + 2) + 2;
+                    int offset = lines.Aggregate(0, (size, headerLine) => size + headerLine.Length + 2) + 2;
 
                     networkStream.Restore(networkStream.TotalReadBytes - offset);
 
