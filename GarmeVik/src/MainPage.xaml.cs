@@ -241,7 +241,7 @@ namespace GarmeVik
             // Browse pages with a querystring return above, so this runs for the home page and for
             // a History launch carrying "From". Setting _url here is what makes IsHome true for
             // the block below.
-            NavigateTo("Browse.ashx");
+            NavigateTo(RenlaLixService.HOME);
 
             //
             // If it is home, then show now_playing or last_played
@@ -564,7 +564,7 @@ namespace GarmeVik
                         {
                             // Settings nodes are left out of the guide list; the app bar menu
                             // holds the Settings entry.
-                            if (node.Key == "settings" || node.Key == "settings")
+                            if (node.Key == "settings")
                             {
                                 continue;
                             }
@@ -702,7 +702,7 @@ namespace GarmeVik
             {
                 // Home is identified only by the exact relative url "Browse.ashx"; any other url,
                 // including null, counts as a browse page.
-                return "Browse.ashx".Equals(_url);
+                return RenlaLixService.HOME.Equals(_url);
             }
         }
 
