@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
-using System.Diagnostics;
 using System.Collections.Generic;
 using System.Windows.Threading;
 using System.IO.IsolatedStorage;
 using System.Net.NetworkInformation;
 using Microsoft.Phone.BackgroundAudio;
-using Microsoft.Phone.Info;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Net.NetworkInformation;
 using Microsoft.Phone.Controls;
@@ -280,13 +278,6 @@ namespace GarmeVik.Controllers
                 }
                 else
                 {
-                    if (Debugger.IsAttached)
-                    {
-                        long peak = (long)Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("ApplicationPeakMemoryUsage") / 1024L / 1024L;
-                        long current = (long)Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("ApplicationCurrentMemoryUsage") / 1024L / 1024L;
-                        long total = (long)Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("DeviceTotalMemory") / 1024L / 1024L;
-                    }
-
                     if (this.PlaybackProgress != null)
                         this.PlaybackProgress(this, this.Position, this.Duration);
 

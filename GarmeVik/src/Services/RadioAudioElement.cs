@@ -13,14 +13,13 @@ namespace GarmeVik.Services
         public static RadioAudioElement FromJson(JObject json)
         {
             // The int and bool casts throw when "bitrate" or "is_direct" is missing.
-            var result = new RadioAudioElement
+            return new RadioAudioElement
             {
                 Url = (string)json["url"],
                 Bitrate = (int)json["bitrate"],
                 MediaType = (string)json["media_type"],
                 IsDirect = (bool)json["is_direct"]
             };
-            return result;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace GarmeVik.Services
             {
                 // A bad slot is kept with zero duration and the minimum date, so it is never
                 // current or future and does not abort the whole schedule.
-                Log.WriteLine("Error parsing schedule node: {0}", new object[] { e });
+                Log.WriteLine("Error parsing schedule node: {0}", e);
                 this.Duration = 0;
                 this.Start = new DateTime();
             }

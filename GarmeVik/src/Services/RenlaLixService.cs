@@ -197,8 +197,7 @@ namespace GarmeVik.Services
                     {
                         var describeResponse = new RadioGuideDescribeResponse();
                         describeResponse.LoadJson(response);
-                        if (onSuccess != null)
-                            onSuccess(describeResponse);
+                        onSuccess(describeResponse);
                     }
                 }
                 else

@@ -480,8 +480,7 @@ namespace GarmeVik.Views
         {
             // Hours come from TotalHours, so times over a day keep counting, for example 26:05:00
             // instead of wrapping to 02:05:00.
-            string str = string.Format("{0:00}:{1:00}:{2:00}", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
-            return str;
+            return string.Format("{0:00}:{1:00}:{2:00}", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
         }
 
         //====================================================================================================
@@ -1392,8 +1391,7 @@ namespace GarmeVik.Views
         {
             // Finds a pinned tile by the "GuideId=" that ends its URI, so an id that starts with
             // the current one is not taken for it.
-            ShellTile tile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().EndsWith("GuideId=" + CurrentElement.GuideId));
-            return tile;
+            return ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().EndsWith("GuideId=" + CurrentElement.GuideId));
         }
     }
 }

@@ -399,7 +399,7 @@ namespace GarmeVik.Streaming
                         // not flash a buffering indicator.
                         if (swUp.Elapsed > TimeSpan.FromSeconds(3))
                         {
-                            BufferingStateWrapper.Buffering = (int)(((double)available / (double)_initialBufferSize) * 100);
+                            BufferingStateWrapper.Buffering = (int)(((double)available / _initialBufferSize) * 100);
                         }
 
                         Thread.Sleep(100);                        
@@ -568,7 +568,7 @@ namespace GarmeVik.Streaming
                 }
                 else
                 {
-                    BufferingStateWrapper.Buffering = (int)(((double)_buffer.Available / (double)_initialBufferSize) * 100);
+                    BufferingStateWrapper.Buffering = (int)(((double)_buffer.Available / _initialBufferSize) * 100);
                     var bufferLevelChanged = _bufferLevelChanged;
                     if (bufferLevelChanged != null)
                         bufferLevelChanged(this, null);

@@ -99,7 +99,7 @@ namespace GarmeVik.Streaming
                 // The block is consumed before audio reading resumes, so callers never see
                 // metadata bytes.
                 ReadMetadata();
-                int bytesToRead = Math.Min(count, (int)_metaint);
+                int bytesToRead = Math.Min(count, _metaint);
                 bytesRead = _in.Read(buffer, offset, bytesToRead);
                 if (bytesRead >= 0)
                 {

@@ -194,7 +194,7 @@ namespace GarmeVik.Streaming
             UdpLogger.WriteLine(firstFrame.ToString());
 
             // The position where the MP3 frames actually begin
-            var startFramesPosition = (_buffer.OutputStream).Position - mp3Buffer.Length + mpegStart;
+            var startFramesPosition = _buffer.OutputStream.Position - mp3Buffer.Length + mpegStart;
 
             // Last frame is used to paint the basics of the MfStreamSources bootstrap
             _lastFrame = firstFrame;

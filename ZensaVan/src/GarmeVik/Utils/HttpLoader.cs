@@ -61,9 +61,9 @@ namespace GarmeVik.Utils
         /// </summary>
         private void OnError(Exception e)
         {
-            UdpLogger.WriteLine("HttpLoader error: {0}", new object[] { e.Message });
+            UdpLogger.WriteLine("HttpLoader error: {0}", e.Message);
 
-            if (!this._isCancelled && this._retriesLeft > 0 &&(e) is WebException)
+            if (!this._isCancelled && this._retriesLeft > 0 && e is WebException)
             {
                 UdpLogger.WriteLine("Re-trying....");
 
@@ -81,11 +81,11 @@ namespace GarmeVik.Utils
             {
                 if (this._isCancelled)
                 {
-                    UdpLogger.WriteLine("HttpLoader cancelled: {0} ", new object[] { this.Url });
+                    UdpLogger.WriteLine("HttpLoader cancelled: {0} ", this.Url);
                 }
                 else
                 {
-                    UdpLogger.WriteLine("HttpLoader error: {0}", new object[] { e.Message });
+                    UdpLogger.WriteLine("HttpLoader error: {0}", e.Message);
                 }
 
                 if (!_isCancelled && RequestFailed != null)
@@ -150,7 +150,7 @@ namespace GarmeVik.Utils
         {
             Uri uri = new Uri(url);
 
-            UdpLogger.WriteLine("HttpLoader.Open({0})", new object[] { url });
+            UdpLogger.WriteLine("HttpLoader.Open({0})", url);
 
             this._isTimedOut = false;
 
@@ -196,7 +196,7 @@ namespace GarmeVik.Utils
 
         private void ProcessGenericScheme(Uri uri)
         {
-            this._webRequest = (HttpWebRequest)WebRequest.CreateHttp(uri);
+            this._webRequest = WebRequest.CreateHttp(uri);
             // With buffering off, the body can be read piece by piece, so the MaxResponseLength
             // and cancel checks can stop an endless stream.
             this._webRequest.AllowReadStreamBuffering = false;
@@ -214,7 +214,7 @@ namespace GarmeVik.Utils
                 this._webRequest.UserAgent = this.UserAgent;
             }
 
-            UdpLogger.WriteLine("User-Agent: {0}", new object[] { _webRequest.UserAgent });
+            UdpLogger.WriteLine("User-Agent: {0}", _webRequest.UserAgent);
 
             this._webRequest.BeginGetResponse(new AsyncCallback((result) =>
                 {
@@ -228,9 +228,9 @@ namespace GarmeVik.Utils
                             throw new Exception("Response is null");
                         }
 
-                        UdpLogger.WriteLine("Status: {0}", new object[] { this._response.StatusCode });
-                        UdpLogger.WriteLine("Content-Length: {0}", new object[] { this._response.ContentLength });
-                        UdpLogger.WriteLine("Content-Type: {0}", new object[] { this._response.ContentType });
+                        UdpLogger.WriteLine("Status: {0}", this._response.StatusCode);
+                        UdpLogger.WriteLine("Content-Length: {0}", this._response.ContentLength);
+                        UdpLogger.WriteLine("Content-Type: {0}", this._response.ContentType);
 
                         // Redirects are followed at most MAX_REDIRECTS (5) times. A missing
                         // Location, or one equal to the current URL, falls through and the body of
@@ -243,7 +243,7 @@ namespace GarmeVik.Utils
 
                             if (newUri != null && uri.ToString() != newUri)
                             {
-                                UdpLogger.WriteLine("Redirecting ({1}) to {0}", new object[] { newUri, _redirectsCount });
+                                UdpLogger.WriteLine("Redirecting ({1}) to {0}", newUri, _redirectsCount);
 
                                 // Disposes the current timer before DoOpen creates the one for the
                                 // next request.
@@ -294,7 +294,7 @@ namespace GarmeVik.Utils
 
                         this._responseString = builder.ToString();
 
-                        UdpLogger.WriteLine("HttpLoader response length: {0}", new object[] { this._responseString.Length });
+                        UdpLogger.WriteLine("HttpLoader response length: {0}", this._responseString.Length);
 
                         if (this.DataReceived != null)
                         {
@@ -336,9 +336,9 @@ namespace GarmeVik.Utils
 
                         try
                         {
-                            UdpLogger.WriteLine("Status: {0}", new object[] { r.StatusCode });
-                            UdpLogger.WriteLine("Content-Length: {0}", new object[] { this._response.Headers["Content-Length"] });
-                            UdpLogger.WriteLine("Content-Type: {0}", new object[] { this._response.Headers["Content-Type"] });
+                            UdpLogger.WriteLine("Status: {0}", r.StatusCode);
+                            UdpLogger.WriteLine("Content-Length: {0}", this._response.Headers["Content-Length"]);
+                            UdpLogger.WriteLine("Content-Type: {0}", this._response.Headers["Content-Type"]);
 
                             // The socket client does not decode chunked bodies. Sockets are
                             // switched off for this loader, and the same URL is opened again
@@ -365,7 +365,7 @@ namespace GarmeVik.Utils
 
                                 if (newUri != null && uri.ToString() != newUri)
                                 {
-                                    UdpLogger.WriteLine("Redirecting ({1}) to {0}", new object[] { newUri, _redirectsCount });
+                                    UdpLogger.WriteLine("Redirecting ({1}) to {0}", newUri, _redirectsCount);
 
                                     Cleanup();
 
@@ -410,7 +410,7 @@ namespace GarmeVik.Utils
 
                             this._responseString = builder.ToString();
 
-                            UdpLogger.WriteLine("HttpLoader response length: {0}", new object[] { this._responseString.Length });
+                            UdpLogger.WriteLine("HttpLoader response length: {0}", this._responseString.Length);
 
                             if (this.DataReceived != null)
                             {

@@ -183,7 +183,7 @@ namespace ZensaVan.Utils
                 {
                     // MaxLength is an absolute count of bytes read, so Read stops at the bytes
                     // counted so far plus Content-Length.
-                    stream.MaxLength = (int)((int)stream.TotalReadBytes + contentLength);
+                    stream.MaxLength = (int)(stream.TotalReadBytes + contentLength);
                 }
 
                 UdpLogger.WriteLine("Received headers from {0} ({1})", this.ResponseUri, lines[0]);
