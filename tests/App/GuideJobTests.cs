@@ -134,7 +134,7 @@ namespace GarmeVik.Tests.AppLogic
         public static int Listening<T>(object source)
         {
             Type type = source.GetType();
-            FieldInfo field = type.GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance) ?? type.GetField("_propertyChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo field = type.GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance);
             var handler = (Delegate)field.GetValue(source);
             return handler == null ? 0 : handler.GetInvocationList().Count(d => d.Target is T);
         }

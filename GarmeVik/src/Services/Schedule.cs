@@ -26,12 +26,6 @@ namespace GarmeVik.Services
         public IList<RadioScheduleNode> Lineup         { get { return _schedule; } }
         public bool                     IsCurrent       { get { return OnNow != null && OnNow.IsCurrent; } }
 
-        /// <summary>
-        /// Starts as an empty delegate so the handler is never null and the add and remove loops
-        /// always have a value to combine with.
-        /// </summary>
-        private PropertyChangedEventHandler _propertyChanged = (d, e) => { };
-        
         public Schedule(string guideId)
         {
             Init(guideId);
@@ -132,38 +126,14 @@ namespace GarmeVik.Services
 
         private void NotifyPropertyChanged(string propertyName)
         {
-            PropertyChangedEventHandler handler = this._propertyChanged;
+            PropertyChangedEventHandler handler = this.PropertyChanged;
             if (null != handler)
                 System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() => handler(this, new PropertyChangedEventArgs(propertyName)));
         }
 
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            // Lock-free add: it retries until the compare-exchange finds the delegate unchanged
-            // since it was read.
-            add
-            {
-                PropertyChangedEventHandler handler = _propertyChanged;
-                PropertyChangedEventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)System.Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, newHandler, handler2);
-                } while (handler != handler2);
-            }
-
-            remove
-            {
-                PropertyChangedEventHandler handler = _propertyChanged;
-                PropertyChangedEventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)System.Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, newHandler, handler2);
-                } while (handler != handler2);
-            }
-        }
+        /// <summary>
+        /// Starts as an empty delegate so the handler is never null.
+        /// </summary>
+        public event PropertyChangedEventHandler PropertyChanged = (d, e) => { };
     }
 }

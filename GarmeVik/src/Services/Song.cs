@@ -71,7 +71,6 @@ namespace GarmeVik.Services
         /// IsExpired is false until LastUpdated is set, then true 120 seconds after it.
         /// </summary>
         public bool IsExpired { get { return (DateTime.MinValue !=  LastUpdated) ? (DateTime.Now.Subtract(LastUpdated).TotalSeconds > TIMEOUT) : false; } }
-        private PropertyChangedEventHandler _propertyChanged = (d, e) => { };
         
         public Song()
         {
@@ -173,36 +172,11 @@ namespace GarmeVik.Services
 
         private void NotifyPropertyChanged(string propertyName)
         {
-            PropertyChangedEventHandler handler = this._propertyChanged;
+            PropertyChangedEventHandler handler = this.PropertyChanged;
             if (null != handler)
                 System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() => handler(this, new PropertyChangedEventArgs(propertyName)));
         }
 
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            add
-            {
-                PropertyChangedEventHandler handler = _propertyChanged;
-                PropertyChangedEventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)System.Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, newHandler, handler2);
-                } while (handler != handler2);
-            }
-
-            remove
-            {
-                PropertyChangedEventHandler handler = _propertyChanged;
-                PropertyChangedEventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)System.Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, newHandler, handler2);
-                } while (handler != handler2);
-            }
-        }
+        public event PropertyChangedEventHandler PropertyChanged = (d, e) => { };
     }
 }

@@ -66,7 +66,6 @@ namespace GarmeVik.Streaming
         private object _asyncGetSampleLock = new object();
         private Stopwatch _sinceLastChunk = Stopwatch.StartNew();
 
-        private StreamTitleHandler _streamTitleAvailable;
         private Dictionary<long, string> _streamTitles;
 
         protected long _startOffset;
@@ -75,39 +74,7 @@ namespace GarmeVik.Streaming
 
         #region Events
 
-        public event StreamTitleHandler StreamTitleAvailable
-        {
-            // Lock-free add: retry the combine until no other thread replaced the delegate between
-            // the read and the CompareExchange.
-            add
-            {
-                StreamTitleHandler handler = _streamTitleAvailable;
-                StreamTitleHandler compareHandler;
-                do
-                {
-                    compareHandler = handler;
-                    StreamTitleHandler newHandler =
-                        (StreamTitleHandler)Delegate.Combine(compareHandler, value);
-                    handler = Interlocked.CompareExchange(ref _streamTitleAvailable, newHandler, compareHandler);
-                }
-                while (handler != compareHandler);
-            }
-            remove
-            {
-                StreamTitleHandler handler = _streamTitleAvailable;
-                StreamTitleHandler compareHandler;
-                do
-                {
-                    compareHandler = handler;
-                    StreamTitleHandler newHandler =
-                        (StreamTitleHandler)Delegate.Remove(compareHandler, value);
-                    handler = Interlocked.CompareExchange(ref _streamTitleAvailable, newHandler, compareHandler);
-                }
-                while (handler != compareHandler);
-            }
-        }
-
-        private EventHandler _bufferLevelChanged;
+        public event StreamTitleHandler StreamTitleAvailable;
 
         public double BufferLevel
         {
@@ -116,67 +83,9 @@ namespace GarmeVik.Streaming
             get { return _buffer.Available / (double)_initialBufferSize; }
         }
 
-        public event EventHandler BufferLevelChanged
-        {
-            add
-            {
-                EventHandler handler = _bufferLevelChanged;
-                EventHandler compareHandler;
-                do
-                {
-                    compareHandler = handler;
-                    EventHandler newHandler =
-                        (EventHandler)Delegate.Combine(compareHandler, value);
-                    handler = Interlocked.CompareExchange(ref _bufferLevelChanged, newHandler, compareHandler);
-                }
-                while (handler != compareHandler);
-            }
-            remove
-            {
-                EventHandler handler = _bufferLevelChanged;
-                EventHandler compareHandler;
-                do
-                {
-                    compareHandler = handler;
-                    EventHandler newHandler =
-                        (EventHandler)Delegate.Remove(compareHandler, value);
-                    handler = Interlocked.CompareExchange(ref _bufferLevelChanged, newHandler, compareHandler);
-                }
-                while (handler != compareHandler);
-            }
-        }
+        public event EventHandler BufferLevelChanged;
 
-        private EventHandler _streamFormatDetected;
-
-        public event EventHandler StreamFormatDetected
-        {
-            add
-            {
-                EventHandler handler = _streamFormatDetected;
-                EventHandler compareHandler;
-                do
-                {
-                    compareHandler = handler;
-                    EventHandler newHandler =
-                        (EventHandler)Delegate.Combine(compareHandler, value);
-                    handler = Interlocked.CompareExchange(ref _streamFormatDetected, newHandler, compareHandler);
-                }
-                while (handler != compareHandler);
-            }
-            remove
-            {
-                EventHandler handler = _streamFormatDetected;
-                EventHandler compareHandler;
-                do
-                {
-                    compareHandler = handler;
-                    EventHandler newHandler =
-                        (EventHandler)Delegate.Remove(compareHandler, value);
-                    handler = Interlocked.CompareExchange(ref _streamFormatDetected, newHandler, compareHandler);
-                }
-                while (handler != compareHandler);
-            }
-        }
+        public event EventHandler StreamFormatDetected;
 
         #endregion
 
@@ -550,7 +459,7 @@ namespace GarmeVik.Streaming
                     try
                     {
                         InitPlayback();
-                        var streamFormatDetected = _streamFormatDetected;
+                        var streamFormatDetected = StreamFormatDetected;
                         if (streamFormatDetected != null)
                             streamFormatDetected(this, null);
 
@@ -569,7 +478,7 @@ namespace GarmeVik.Streaming
                 else
                 {
                     BufferingStateWrapper.Buffering = (int)(((double)_buffer.Available / _initialBufferSize) * 100);
-                    var bufferLevelChanged = _bufferLevelChanged;
+                    var bufferLevelChanged = BufferLevelChanged;
                     if (bufferLevelChanged != null)
                         bufferLevelChanged(this, null);
                 }
@@ -599,7 +508,7 @@ namespace GarmeVik.Streaming
 
                 // Fires only when the title changes, so repeated metadata blocks with the same text
                 // do not raise the event again.
-                var streamTitleAvailable = _streamTitleAvailable;
+                var streamTitleAvailable = StreamTitleAvailable;
                 if (prevKey > 0 && streamTitleAvailable != null && _streamTitles[prevKey] != _lastStreamTitle)
                 {
                     UdpLogger.WriteLine("maxKey: {0}, last Title: {1}, pos: {2}", prevKey, _lastStreamTitle, pos);
