@@ -151,7 +151,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job01_FirstStartAsksOnceAndStoresTheAnswer()
+        public void FirstStartAsksOnceAndStoresTheAnswer()
         {
             int mark = User.Mark;
             User.Start(_f, true, before: () => Devices.Answer(true));
@@ -167,7 +167,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job02_HomeListsCategoriesPresetsAndLastPlayed()
+        public void HomeListsCategoriesPresetsAndLastPlayed()
         {
             bool added = false;
             try {
@@ -191,7 +191,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job03_CategoryOpensBrowsePageAndErrorPageReloads()
+        public void CategoryOpensBrowsePageAndErrorPageReloads()
         {
             const string tabs = "pivot: [genres] | top stations | shows";
             User.Start(_f, true);
@@ -214,7 +214,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job04_SearchOpensResultsAndEnterOnEmptyBoxLeavesIt()
+        public void SearchOpensResultsAndEnterOnEmptyBoxLeavesIt()
         {
             User.Start(_f, true);
             User.ScreenWith("- music");
@@ -229,7 +229,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job10_SettingsShowTakeEffectAndStay()
+        public void SettingsShowTakeEffectAndStay()
         {
             User.Start(_f, true, before: () => Devices.Answer(false));
             User.ScreenWith("- music");
@@ -253,7 +253,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job11_AccountShowsCodeThenLinkedNameOrError()
+        public void AccountShowsCodeThenLinkedNameOrError()
         {
             User.Start(_f, true);
             User.ScreenWith("- music");
@@ -280,7 +280,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job13_SwitchReturnQuitAndStartKeepSettingsAndLastPlayed()
+        public void SwitchReturnQuitAndStartKeepSettingsAndLastPlayed()
         {
             try {
                 User.Start(_f, true);
@@ -310,7 +310,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job14_LocationGoesIntoGuideRequestsOnlyWhenOnAndKnown()
+        public void LocationGoesIntoGuideRequestsOnlyWhenOnAndKnown()
         {
             User.Start(_f, true);
             User.ScreenWith("- music");
@@ -322,7 +322,7 @@ namespace GarmeVik.Tests.AppLogic
         }
 
         [Fact]
-        public void Job16_ServiceStringsOverlayTheBundledOnes()
+        public void ServiceStringsOverlayTheBundledOnes()
         {
             int mark = User.Mark;
             User.Start(_f, true);

@@ -38,7 +38,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job5_PlayStationStopPlayAndFailure()
+        public void PlayStationStopPlayAndFailure()
         {
             Player player = User.Start(_fixture);
             var states = new List<PlayerState>();
@@ -73,7 +73,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job6_StationDetails()
+        public void StationDetails()
         {
             Player player = User.Start(_fixture);
             User.Do("tap music", "swipe top stations", "tap WGVK");
@@ -111,7 +111,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job7_FmTuner()
+        public void FmTuner()
         {
             Player player = User.Start(_fixture);
             User.Do("tap settings", "tap useFmTunerCheckbox", "back", "tap local radio", "tap WGVK");
@@ -143,7 +143,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job8_PresetsAddAndRemove()
+        public void PresetsAddAndRemove()
         {
             User.Start(_fixture);
             User.Do("tap music", "swipe top stations", "tap Classic Nine");
@@ -161,7 +161,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job9_PinToStartAndLaunchFromTile()
+        public void PinToStartAndLaunchFromTile()
         {
             Player player = User.Start(_fixture);
             User.Do("tap music", "swipe top stations", "tap Thames Pop");
@@ -180,7 +180,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job12_AdsOnBrowsePages()
+        public void AdsOnBrowsePages()
         {
             User.Start(_fixture);
             Func<FrameworkElement> ad = () => (FrameworkElement)User.Page<PhoneApplicationPage>(_fixture).FindName("Ad");
@@ -202,7 +202,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job13_HubItemsAndLaunchFromHistory()
+        public void HubItemsAndLaunchFromHistory()
         {
             Player player = User.Start(_fixture);
             User.Do("tap music", "swipe top stations", "tap WGVK");
@@ -228,7 +228,7 @@ namespace GarmeVik.Tests.Play
         }
 
         [Fact]
-        public void Job15_NetworkLossStopsPlayback()
+        public void NetworkLossStopsPlayback()
         {
             // The start in a network namespace of its own: loopback for the stand-ins, and a veth pair as the machine's network.
             string ns = "gvplay" + Environment.ProcessId;
