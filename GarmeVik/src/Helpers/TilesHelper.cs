@@ -36,8 +36,8 @@ namespace GarmeVik.Helpers
                         // Keeps the last path segment with its leading slash, e.g.
                         // ".../logos/abc.png" gives "/abc.png", so each station logo gets its own
                         // file.
-                        var share = radioNodeBase.SquareImageUrl.Substring(radioNodeBase.SquareImageUrl.LastIndexOf("/"), radioNodeBase.SquareImageUrl.Length - radioNodeBase.SquareImageUrl.LastIndexOf("/"));
-                        string trimmedAbsolutePath = "Shared/ShellContent/" + share;
+                        var fileName = radioNodeBase.SquareImageUrl.Substring(radioNodeBase.SquareImageUrl.LastIndexOf("/"), radioNodeBase.SquareImageUrl.Length - radioNodeBase.SquareImageUrl.LastIndexOf("/"));
+                        string trimmedAbsolutePath = "Shared/ShellContent/" + fileName;
                         using (var isoFileStream = new IsolatedStorageFileStream(trimmedAbsolutePath, FileMode.Create, FileAccess.Write, isolatedStorage))
                         {
                             var wb = new WriteableBitmap(173, 173);
@@ -86,8 +86,8 @@ namespace GarmeVik.Helpers
                 using (IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     var imageUrl = upData.BackgroundImage.ToString();
-                    var share = imageUrl.Substring(imageUrl.LastIndexOf("/"), imageUrl.Length - imageUrl.LastIndexOf("/"));
-                    string trimmedAbsolutePath = "Shared/ShellContent/" + share;
+                    var fileName = imageUrl.Substring(imageUrl.LastIndexOf("/"), imageUrl.Length - imageUrl.LastIndexOf("/"));
+                    string trimmedAbsolutePath = "Shared/ShellContent/" + fileName;
                     using (var isoFileStream = new IsolatedStorageFileStream(trimmedAbsolutePath, FileMode.Create, FileAccess.Write, isolatedStorage))
                     {
                         var wb = new WriteableBitmap(173, 173);

@@ -80,9 +80,9 @@ namespace GarmeVik.Views
         private static void OnScheduleChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
         {
             Log.WriteLine("OnScheduleChanged");
-            NowPlayingPage npp = obj as NowPlayingPage;
+            NowPlayingPage nowPlayingPage = obj as NowPlayingPage;
             // Any new Schedule value, including null, triggers a metadata refresh.
-            npp.UpdateMeta();
+            nowPlayingPage.UpdateMeta();
         }
 
         public static readonly DependencyProperty IsCurrentProperty =
