@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.ComponentModel;
 using System.Windows;
 using System.Reflection;
-using System.IO.IsolatedStorage;
 using System.Net.NetworkInformation;
 using System.Windows.Navigation;
 
