@@ -171,7 +171,12 @@ namespace GarmeVik.Tests.Play
             // the tile follows what plays
             User.Expect("[tile] updated /Views/NowPlayingPage.xaml?GuideId=s1005 ", "back");
 
-            User.Do("back", "swipe top stations", "hold Berlin Welle");
+            // back on the music page, its tabs are filled anew while the tile redraws
+            User.Do("back");
+            User.ScreenUntil("top stations");
+            User.Do("swipe top stations");
+            User.ScreenUntil("Berlin Welle");
+            User.Do("hold Berlin Welle");
             User.Expect("[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1006 ", "tap pin to start");
 
             User.Start(_fixture, false, "/Views/NowPlayingPage.xaml?GuideId=s1005");
