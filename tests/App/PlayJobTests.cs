@@ -103,7 +103,8 @@ namespace GarmeVik.Tests.Play
             Assert.Contains(player.NowPlayingSong.Name, new[] { "Paper Planes", "Northern Summer", "Slow Parade" });
 
             User.Expect("navigated: /Browse/title/choose%20a%20stream/", "swipe options", "tap choose a stream");
-            Assert.Contains("- 128 kbps MP3", User.ScreenUntil("CHOOSE A STREAM"));
+            // the title shows at once, the streams once the guide answers
+            User.ScreenUntil(screen => screen.Contains("CHOOSE A STREAM") && screen.Contains("- 128 kbps MP3"), "the streams to choose");
             User.Do("back");
             User.Expect("navigated: /Play/id/s1003", "swipe you may also like", "tap Classic Nine");
             User.Do("swipe on now");
