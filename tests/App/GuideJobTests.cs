@@ -65,6 +65,16 @@ namespace GarmeVik.Tests.AppLogic
             return Look(shown => (from < 0 ? shown : Since(from)).Any(l => l.Contains(text)), 30);
         }
 
+        /// <summary>Runs the taps, holds and swipes one by one, each once the screen shows what it touches, as
+        /// the guide's answers fill lists and tabs after the page shows.</summary>
+        public static void DoWhenShown(params string[] lines)
+        {
+            foreach (string line in lines) {
+                ScreenWith(line.Substring(line.IndexOf(' ') + 1));
+                Do(line);
+            }
+        }
+
         /// <summary>Looks at the screen until it shows what is asked (or fails); every screen seen.</summary>
         public static string ScreenUntil(Func<string, bool> shows, string what, int seconds = 40)
         {

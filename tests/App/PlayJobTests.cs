@@ -48,7 +48,7 @@ namespace GarmeVik.Tests.Play
             player.StateChanged += seen;
             player.StreamTitleAvailable += titled;
             try {
-                User.Do("tap music", "swipe top stations", "tap WGVK");
+                User.DoWhenShown("tap music", "swipe top stations", "tap WGVK");
                 string screens = User.ScreenUntil("/ Live");
                 Assert.Matches(@"Buffering \d+%", screens);
                 Assert.Contains("appbar: [stop]", screens);
@@ -76,7 +76,7 @@ namespace GarmeVik.Tests.Play
         public void StationDetails()
         {
             Player player = User.Start(_fixture);
-            User.Do("tap music", "swipe top stations", "tap WGVK");
+            User.DoWhenShown("tap music", "swipe top stations", "tap WGVK");
             string screen = User.ScreenUntil("pivot: [now playing] | lineup | twitter | on now | you may also like | options");
             Assert.Contains("WGVK Rock 101.1\n101.1 FM, Boston, MA\n", screen);
             User.Do("swipe twitter");
@@ -115,7 +115,8 @@ namespace GarmeVik.Tests.Play
         public void FmTuner()
         {
             Player player = User.Start(_fixture);
-            User.Do("tap settings", "tap useFmTunerCheckbox", "back", "tap local radio", "tap WGVK");
+            User.Do("tap settings", "tap useFmTunerCheckbox", "back");
+            User.DoWhenShown("tap local radio", "tap WGVK");
             // no headset: the notice, then the stream
             string screens = User.ScreenUntil("/ Live");
             Assert.Contains("Headphones\nPlug in headphones: they are the FM radio's antenna.", screens);
@@ -147,7 +148,7 @@ namespace GarmeVik.Tests.Play
         public void PresetsAddAndRemove()
         {
             User.Start(_fixture);
-            User.Do("tap music", "swipe top stations", "tap Classic Nine");
+            User.DoWhenShown("tap music", "swipe top stations", "tap Classic Nine");
             User.ScreenUntil("[add to presets]");
             User.Do("tap add to presets");
             User.ScreenUntil("[remove from presets]");
@@ -165,7 +166,7 @@ namespace GarmeVik.Tests.Play
         public void PinToStartAndLaunchFromTile()
         {
             Player player = User.Start(_fixture);
-            User.Do("tap music", "swipe top stations", "tap Thames Pop");
+            User.DoWhenShown("tap music", "swipe top stations", "tap Thames Pop");
             User.ScreenUntil("/ Live");
             User.Expect("[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1005 ", "tap pin to start");
             User.Expect("[app] deactivated (launcher)");
@@ -174,10 +175,7 @@ namespace GarmeVik.Tests.Play
 
             // back on the music page, its tabs are filled anew while the tile redraws
             User.Do("back");
-            User.ScreenUntil("top stations");
-            User.Do("swipe top stations");
-            User.ScreenUntil("Berlin Welle");
-            User.Do("hold Berlin Welle");
+            User.DoWhenShown("swipe top stations", "hold Berlin Welle");
             User.Expect("[tile] pinned /Views/NowPlayingPage.xaml?GuideId=s1006 ", "tap pin to start");
 
             User.Start(_fixture, false, "/Views/NowPlayingPage.xaml?GuideId=s1005");
@@ -211,7 +209,7 @@ namespace GarmeVik.Tests.Play
         public void HubItemsAndLaunchFromHistory()
         {
             Player player = User.Start(_fixture);
-            User.Do("tap music", "swipe top stations", "tap WGVK");
+            User.DoWhenShown("tap music", "swipe top stations", "tap WGVK");
             User.ScreenUntil("/ Live");
             string hub = User.Text(User.Do("hub"));
             Assert.Contains("[hub] now playing: 'WGVK Rock 101.1' /MainPage.xaml?GuideId=s1001&", hub);
