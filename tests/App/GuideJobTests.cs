@@ -295,9 +295,8 @@ namespace GarmeVik.Tests.AppLogic
             try {
                 User.Start(_f, true);
                 User.ScreenWith("- music");
-                User.Do("tap Settings", "tap Disable auto-lock", "back", "tap music");
-                User.ScreenWith("top stations");
-                User.Do("swipe top stations");
+                User.Do("tap Settings", "tap Disable auto-lock", "back");
+                User.DoWhenShown("tap music", "swipe top stations");
                 User.ScreenWith("WGVK Rock 101.1");
                 int mark = User.Mark;
                 Assert.Contains("navigated: /Play/id/s1001 (NowPlayingPage)", User.Do("tap WGVK Rock 101.1"));
